@@ -1,0 +1,10 @@
+namespace MineKnuckle
+{
+    /// <summary>
+    /// Holds one public Browsable flag and no behaviour.
+    /// </summary>
+    internal sealed class InternalConfigVisibility
+    {
+        public bool Browsable;
+    }
+}

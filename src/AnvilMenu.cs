@@ -13,7 +13,7 @@ namespace MineKnuckle
             if (Open) return true;
             if (player == null || player.dead || !MineKnucklePlugin.GameplayReady() || !ModKeybinds.DownOrDefault("chest", KeyCode.E)) return false;
             // Reach is capped at 4.
-            var aim = MineKnucklePlugin.Instance.World.GetAim(player, Mathf.Min(reach, 4f), fluids: true);
+            var aim = MineKnucklePlugin.Instance.World.GetAim(player, Mathf.Min(reach, 4f), true, 0);
             // pause.Begin is evaluated last, so the pause starts only when every other check has
             // passed.
             if (aim.Target == null || aim.Target.Kind != BlockKind.Anvil || MinecraftUi.ModalActive || MineKnucklePlugin.ExternalMenuOpen || !pause.Begin(true)) return false;
@@ -33,7 +33,7 @@ namespace MineKnuckle
                 var player = ENT_Player.GetPlayer();
                 if (main != null && main.World.Ready && MineKnucklePlugin.GameplayReady())
                 {
-                    var aim = main.World.GetAim(player, Mathf.Min(main.BuildReach, 4f), fluids: true);
+                    var aim = main.World.GetAim(player, Mathf.Min(main.BuildReach, 4f), true, 0);
                     if (aim.Target != null && aim.Target.Kind == BlockKind.Anvil) hint = aim.Target;
                 }
                 return;
@@ -87,7 +87,7 @@ namespace MineKnuckle
                 // book is cleared.
                 GameLanguage.Refresh(selectedTool); HeroSurface.RefreshHeld(selectedTool); selectedBook = null;
                 MineKnucklePlugin.Instance.RefreshLoadout();
-                MinecraftAudio.Creature("anvil_land", anvil.transform.position, 0.45f);
+                MinecraftAudio.Creature("anvil_land", anvil.transform.position, 0.45f, 1f);
             }
         }
         private static string Message(AnvilResult result)

@@ -1081,9 +1081,9 @@ namespace MineKnuckle {
             Vector3 origin = flame.Object.transform.position;
             FireShape shape = flame.Shape;
             for (int part = 0; part < 6; part++) {
-                FireShape bit = part == 0 ? FireShape.Center : part == 1 ? FireShape.North :
+                FireShape bit = part == 0 ? FireShape.Floor : part == 1 ? FireShape.North :
                     part == 2 ? FireShape.South : part == 3 ? FireShape.East :
-                    part == 4 ? FireShape.West : FireShape.Top;
+                    part == 4 ? FireShape.West : FireShape.Ceiling;
                 if ((shape & bit) == 0) continue;
                 Vector3 localOffset = part == 0 ? new Vector3(0, 0.5f, 0) :
                     part == 1 ? new Vector3(0, 0.5f, -0.46f) : part == 2 ? new Vector3(0, 0.5f, 0.46f) :
@@ -1223,7 +1223,7 @@ namespace MineKnuckle {
                 Collider collision = block.GetComponent<Collider>();
                 Vector3 surface = collision.ClosestPoint(origin);
                 if (Vector3.Distance(origin, surface) > ExplosiveRules.BlockRadius(block.Kind) * blastRadius ||
-                    !BlastCombat.Visible(origin, surface, collision, power: true)) continue;
+                    !BlastCombat.Visible(origin, surface, collision, null, true)) continue;
                 if (block.Kind == BlockKind.Tnt) Prime(block, ExplosiveRules.ChainFuse(UnityEngine.Random.Range(0, 20)));
                 else {
                     loot.Add(new KeyValuePair<Vector3, BlockKind>(block.transform.position, block.Kind));
@@ -1233,7 +1233,7 @@ namespace MineKnuckle {
             foreach (Charge charge in charges)
                 if (charge.Object != null && charge.Body != null &&
                     Vector3.Distance(charge.Object.transform.position, origin) < 8f * blastRadius &&
-                    BlastCombat.Visible(origin, charge.Object.transform.position, charge.Object.GetComponent<Collider>(), power: false)) {
+                    BlastCombat.Visible(origin, charge.Object.transform.position, charge.Object.GetComponent<Collider>(), null, false)) {
                     Vector3 away = charge.Object.transform.position - origin;
                     // The push falls off linearly to zero at 8 radii. At half that distance a
                     // charge gains 0.5 x 8 x radius of velocity.
@@ -1803,7 +1803,7 @@ namespace MineKnuckle {
         /// </summary>
         static void SetCakeBites(GameObject obj, CakeState state, int bites) {
             state.Bites = CakeGeometry.ClampBites(bites);
-            int left = CakeGeometry.LeftPixel(state.Bites);
+            float left = CakeGeometry.LeftPixel(state.Bites);
             obj.GetComponent<MeshFilter>().sharedMesh = CakeAssets.Mesh(state.Bites);
             state.Shape.center = new Vector3((left + 15f) / 32 - 0.5f, -0.25f, 0);
             state.Shape.size = new Vector3((15f - left) / 16, 0.5f, 7f / 8);
@@ -2057,7 +2057,7 @@ namespace MineKnuckle {
                 if (collider == null) continue;
                 Vector3 nearest = collider.ClosestPoint(origin);
                 if (Vector3.Distance(origin, nearest) > Size * 1.25f ||
-                    !BlastCombat.Visible(origin, nearest, collider, power: true)) continue;
+                    !BlastCombat.Visible(origin, nearest, collider, null, true)) continue;
                 if (block.Kind == BlockKind.Tnt) Prime(block, ExplosiveRules.ChainFuse(UnityEngine.Random.Range(0, 20)));
                 else {
                     Vector3 position = block.transform.position;
@@ -2392,7 +2392,7 @@ namespace MineKnuckle {
             if (player == null || player.dead || player.GetGodmode()) return;
             Vector3 target = player.cCon != null ? player.cCon.bounds.center : player.transform.position;
             float exposure = ExplosiveRules.Exposure(Vector3.Distance(origin, target), 8f * Size * blastScale);
-            if (exposure <= 0f || !BlastCombat.Visible(origin, target, player.cCon, player)) return;
+            if (exposure <= 0f || !BlastCombat.Visible(origin, target, player.cCon, player, false)) return;
             float amount = player.maxHealth * healthFraction * exposure;
             Damageable.DamageInfo info = Damageable.DamageInfo.CreateDamageInfo(amount,
                 "mineknuckle_lucky_explosion", new System.Collections.Generic.List<string>(new[] { "explosion", "explosive" }), null);

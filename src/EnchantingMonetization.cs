@@ -20,6 +20,7 @@ namespace MineKnuckle
         /// spaces. For example "1:6:3" parses, but "1:6:4" fails because Fortune caps at 3.
         /// </summary>
         internal static EnchantBook ParseBook(string value) { if (value == null) return null; var p = value.Split(':'); int kind, level; if (p.Length != 3 || p[0] != "1" || !int.TryParse(p[1], NumberStyles.None, CultureInfo.InvariantCulture, out kind) || !int.TryParse(p[2], NumberStyles.None, CultureInfo.InvariantCulture, out level) || kind < 0 || kind > 7 || level < 1 || level > Maximum((BookEnchant)kind)) return null; return new EnchantBook((BookEnchant)kind, level); }
+        internal static string EncodeBook(EnchantBook book) { return "1:" + (int)book.Kind + ":" + book.Level; }
         internal static EnchantBook Book(string id, IList<string> data) { return id == "WK_MineKnuckleEnchantedBook" ? ParseBook(Value(data, BookKey)) : null; }
         /// <summary>
         /// A key that appears twice counts as absent, so conflicting entries never produce a value.

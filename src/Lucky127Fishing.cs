@@ -51,7 +51,7 @@ internal static class Lucky127Fishing {
 
     internal static void Use(MineTool tool){
         if(tool==null||!tool.Available||tool.item==null||tool.item.prefabName!="WK_MineKnuckleFishingRod")return;
-        var player=tool.Hand.GetPlayer();var plugin=MineKnucklePlugin.Instance;
+        var player=tool.hand.GetPlayer();var plugin=MineKnucklePlugin.Instance;
         if(player==null||player.dead||player.cam==null||plugin==null||!plugin.World.Ready)return;
         var existing=casts.Find(c=>c.Rod==tool.item);
         // Using a rod that is already cast reels it in instead of casting again.
@@ -89,7 +89,7 @@ internal static class Lucky127Fishing {
         }
         if(bobberMesh==null){Texture2D texture=MinecraftAssets.Texture("fishing_hook");
             bobberMesh=ToolAssets.MakeMesh(PixelGeometry.Flat(ToolAssets.Mask(texture),texture.width,texture.height),
-                "Minecraft fishing hook billboard");}
+                "Minecraft fishing hook billboard",false);}
     }
 
     internal static void Tick(float dt){
@@ -168,14 +168,14 @@ internal static class Lucky127Fishing {
                 var projection=HeldToolView.Projection(camera);
                 // Hand 0 samples the pose with side -1. The rod-tip point is projected into the
                 // world at 0.55 blocks in front of the camera.
-                var tip=projection.Project(Pose(cast.Rod,cast.Tool.Hand.id==0?-1:1).Transform(new ToolPoint(.375f,.4375f,0f)));
+                var tip=projection.Project(Pose(cast.Rod,cast.Tool.hand.id==0?-1:1).Transform(new ToolPoint(.375f,.4375f,0f)));
                 Vector3 viewport=camera.WorldToViewportPoint(camera.transform.TransformPoint(new Vector3(tip.X,tip.Y,tip.Z)));
                 viewport.z=.55f*cast.Size;return cast.Owner.cam.ViewportToWorldPoint(viewport);
             }
         }
         // Without a usable view camera, the tip is placed 0.3 blocks to the hand's side and 0.2
         // below the camera.
-        return cast.Owner.cam.transform.position+cast.Owner.cam.transform.right*(cast.Tool!=null&&cast.Tool.Hand.id==0?-.3f:.3f)*cast.Size
+        return cast.Owner.cam.transform.position+cast.Owner.cam.transform.right*(cast.Tool!=null&&cast.Tool.hand.id==0?-.3f:.3f)*cast.Size
             -cast.Owner.cam.transform.up*.2f*cast.Size;
     }
 

@@ -101,7 +101,7 @@ namespace MineKnuckle {
         readonly ViewerNameDeck viewerNames = new ViewerNameDeck(new System.Random());
         internal void ObserveAmbient(Denizen native) {
             NativeEncounterSource kind = AmbientNativeSpawn.Kind(native);
-            if (kind == NativeEncounterSource.None) return;
+            if (kind == NativeEncounterSource.Other) return;
             // Capacity and activity are checked before the seen mark, so a native turned away here
             // can be observed and rolled again later.
             if (pendingAmbient.Count >= 48 || !native.gameObject.activeInHierarchy) return;
@@ -109,12 +109,12 @@ namespace MineKnuckle {
             if (manager == null || manager.noReplaceCount != 0) return;
             SeenSpawn seen;
             // The native is marked seen before the roll, so each denizen gets exactly one chance
-            // at replacement even when Choose returns None. The weak table does not keep the
+            // at replacement even when Choose returns Native. The weak table does not keep the
             // denizen alive, and its entry disappears when the denizen is collected.
             if (ambientSeen.TryGetValue(native, out seen)) return;
             ambientSeen.Add(native, new SeenSpawn());
             var encounter = AmbientEcologyRules.Choose(kind, ambientRandom.Next(100));
-            if (encounter == AmbientEncounter.None) return;
+            if (encounter == AmbientEncounter.Native) return;
             if (native.GetComponentInParent<ENV_DenizenWaveZone>() != null) return;
             var room = AmbientNativeSpawn.SourceRoom(native);
             if (room == null || room.safeArea) return;

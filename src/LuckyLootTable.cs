@@ -105,6 +105,15 @@ namespace MineKnuckle
             LuckyEquipmentProfile p = new LuckyEquipmentProfile((LuckyEquipmentKind)kind, luck);
             return Valid(p) ? p : null;
         }
+        internal static string Encode(LuckyEquipmentProfile p)
+        {
+            return "1:" + (int)p.Kind + ":" + p.Luck.ToString(CultureInfo.InvariantCulture);
+        }
+        internal static string BaseId(LuckyEquipmentProfile p)
+        {
+            return p.Kind == LuckyEquipmentKind.Sword ? "WK_MineKnuckleDiamondSword" : p.Kind == LuckyEquipmentKind.Bow ? "WK_MineKnuckleBow" :
+                p.Luck > 0 ? "WK_MineKnuckleSplashHero" : "WK_MineKnuckleSplashHarmful";
+        }
         /// <summary>
         /// Only these two event ids yield a potion. Any other id, including null, gives null.
         /// </summary>

@@ -154,7 +154,7 @@ namespace MineKnuckle
             // the phase rate, and no movement means no swing.
             float move = lastMove, s = Mathf.Cos(phase * (panicking ? 1.5f : 1f)) * move * .9f, other = -s; float burn = Mathf.Max(0f, Mathf.Sin(age * 7f)) * move;
             ApplyRootPose(age, move, airborne);
-            if (kind == LuckyMobKind.Creeper && fuse > 0f) SetFlash(LuckyMobVisualMotion.CreeperFlash(fuse));
+            if (kind == LuckyMobKind.Creeper && fuse > 0f) SetFlash(LuckyMobVisualMotion.CreeperFlash(fuse) ? 1 : 0);
             foreach (Part part in parts)
             {
                 // Each tick starts from the rest pose, so offsets never accumulate between frames.

@@ -293,6 +293,17 @@ namespace MineKnuckle
             }
         }
 
+        internal string Save()
+        {
+            if (opaque != null) return opaque;
+            var text = new StringBuilder(Version).Append(initialFeedbackSeeded ? ";seed=1" : ";seed=0").Append(IncludePassed ? ";includePassed=1" : ";includePassed=0")
+                .Append(";feedback=").Append(feedbackRevision.ToString(CultureInfo.InvariantCulture));
+            foreach (LuckyTestRecord r in records.Values)
+                text.Append(';').Append(Encode(r.Id)).Append('|').Append(((int)r.Status).ToString(CultureInfo.InvariantCulture)).Append('|').Append(Encode(r.Note))
+                    .Append('|').Append(r.CountOpened.ToString(CultureInfo.InvariantCulture)).Append(r.AutoSeen ? "|1" : "|0").Append(r.HasResult ? "|1" : "|0")
+                    .Append(r.LastSuccess ? "|1|" : "|0|").Append(Encode(r.LastResult));
+            return text.ToString();
+        }
         /// <summary>
         /// Never returns null. A missing id yields an Unchecked empty record, and a null id yields
         /// one with id "".

@@ -44,13 +44,6 @@ internal interface IFireEnvironment
     bool Prime(Cell cell);
     void Consume(Cell cell);
 }
-internal struct ChestState
-{
-    internal int Facing;
-    internal ChestHalf Half;
-    internal Cell? Partner;
-}
-
 internal struct PortraitOptions
 {
     internal bool Enabled, Center, HideLeft, HideRight;

@@ -159,7 +159,7 @@ namespace MineKnuckle
             PotionRuntime.OnTestResult = luckyMenu.Record;
             music = new MinecraftMusic(this);
             recordings = new AnnouncementExport(this);
-            // The Harmony instance uses the plugin Guid as its id, so UnpatchSelf in OnDestroy
+            // The Harmony instance uses the plugin Guid as its id, so UnpatchAll(Guid) in OnDestroy
             // removes only these patches.
             TerminalShop.Initialize(this); harmony = new Harmony(Guid);
             harmony.PatchAll(typeof(MineKnucklePlugin).Assembly);
@@ -407,7 +407,7 @@ namespace MineKnuckle
                     combat.Cancel();
                     World.HideDamage();
                     aim = World.GetFireAim(player, reach.Value);
-                    if (aim.Target != null) World.Show(aim);
+                    if (aim.Target != null) World.Show(aim, false);
                     else World.HidePreview();
                     // A fresh press acts immediately. Holding repeats every 0.35 s.
                     if (tool.Gate.Held && (tool.Gate.Pressed || Time.time >= nextPlace))
@@ -684,7 +684,7 @@ namespace MineKnuckle
             if (music != null) music.Dispose();
             if (recordings != null) recordings.Dispose();
             Survival.Dispose(); FoodAssets.Dispose(); TridentAssets.Dispose(); AdventureAssets.Dispose(); PixelText.Reset();
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             if (Registry != null) Registry.Dispose();
             BlockAssets.Dispose(); FireAssets.Dispose(); ParticleAssets.Dispose(); ToolAssets.Dispose(); MinecraftAssets.Dispose(); MinecraftAudio.Dispose(); PixelNumbers.Reset();
             // Clears the static instance only when it still points to this plugin.

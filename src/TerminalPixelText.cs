@@ -97,9 +97,9 @@ public sealed class TerminalPixelText : MonoBehaviour {
     /// </summary>
     static byte Multiply(byte a,byte b) {return (byte)((a*b+127)/255);}
     static int Glyph(char c) {
-        int index=MinecraftFontData.Characters.IndexOf(c);
+        int index=MinecraftFontData.Chars.IndexOf(c);
         // Characters missing from the font draw as '?'.
-        return index>=0?index:MinecraftFontData.Characters.IndexOf('?');
+        return index>=0?index:MinecraftFontData.Chars.IndexOf('?');
     }
     static int Measure(string text) {int width=0;foreach(char c in text)width+=MinecraftFontData.Advance[Glyph(c)];return width;}
     /// <summary>

@@ -257,7 +257,7 @@ namespace MineKnuckle
         private static string[] CreateTools()
         {
             List<string> list = new List<string>();
-            for (int i = 0; i < ToolTiers.All.Length; i++) list.Add(ToolTiers.All[i].Id);
+            for (int i = 0; i < ToolTiers.All.Count; i++) list.Add(ToolTiers.All[i].Id);
             list.Add("WK_MineKnuckleTrident");
             list.Add("WK_MineKnuckleBow");
             list.Add("WK_MineKnuckleShield");

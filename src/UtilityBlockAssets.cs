@@ -10,13 +10,13 @@ internal static class UtilityBlockAssets {
     static readonly List<UnityEngine.Object> owned = new List<UnityEngine.Object>();
     static readonly Mesh[] chestMeshes = new Mesh[2]; static readonly Material[] chestMaterials = new Material[2];
     internal static Mesh ChestMesh(ChestHalf half) {
-        if (half == ChestHalf.None) return Mesh(BlockKind.Chest);
+        if (half == ChestHalf.Single) return Mesh(BlockKind.Chest);
         int i = half == ChestHalf.Left ? 0 : 1; if (chestMeshes[i] == null)
             chestMeshes[i] = ToolAssets.MakeMesh(UtilityBlockGeometry.DoubleChest(i == 0), "Minecraft double chest " + half, false);
         return chestMeshes[i];
     }
     internal static Material ChestMaterial(ChestHalf half) {
-        if (half == ChestHalf.None) return Material(BlockKind.Chest);
+        if (half == ChestHalf.Single) return Material(BlockKind.Chest);
         int i = half == ChestHalf.Left ? 0 : 1; if (chestMaterials[i] == null) {
             var tex = MinecraftAssets.Texture(i == 0 ? "chest_normal_left" : "chest_normal_right");
             chestMaterials[i] = BlockMaterialFactory.Create(BlockMaterialFactory.Resolve(), tex, Vector2.one, "Minecraft double chest " + half);
@@ -107,26 +107,26 @@ internal static class UtilityBlockGeometry {
 }
 internal sealed class ViewerNameInk {
     internal const int Border = 1; internal const int Height = 18, Hz = 30, Frames = 180; internal readonly int Width; internal readonly Color32[] Pixels;
-    internal static bool IsOwner(string text) { return string.Equals(FriendAccounts.OwnerWireName, text, StringComparison.Ordinal); }
+    internal static bool IsOwner(string text) { return string.Equals(CommunityMobRoster.Owner, text, StringComparison.Ordinal); }
     readonly Color32[] letters; readonly Stroke[] strokes; int previousFrame = -1;
     static readonly Color32[] wheel = { new Color32(255,102,124,255), new Color32(255,170,83,255), new Color32(255,228,99,255), new Color32(126,249,125,255), new Color32(82,238,221,255), new Color32(100,198,255,255), new Color32(148,151,255,255), new Color32(224,133,255,255) };
     struct Stroke { internal int Pixel; internal int Glyph; internal byte Alpha; }
     internal ViewerNameInk(Color32[] atlas, int atlasWidth, int atlasHeight) {
-        letters = new Color32[FriendAccounts.OwnerWireName.Length];
-        string text = FriendAccounts.OwnerWireName; Width = 2 * Border;
+        letters = new Color32[CommunityMobRoster.Owner.Length];
+        string text = CommunityMobRoster.Owner; Width = 2 * Border;
         foreach (char c in text) {
-            int i = Chat.GlyphIndex(c); if (i < 0) throw new InvalidOperationException("Missing owner glyph " + c);
+            int i = MinecraftFontData.Chars.IndexOf(c); if (i < 0) throw new InvalidOperationException("Missing owner glyph " + c);
             Width += MinecraftFontData.Advance[i];
         }
         Pixels = new Color32[Width * Height];
         var glyphs = new List<Stroke>(); int x = Border;
         for (int n = 0; n < text.Length; n++) {
-            int i = Chat.GlyphIndex(text[n]); int advance = MinecraftFontData.Advance[i];
-            int column = i % Chat.AtlasColumns * Chat.GlyphPixels;
-            // Texture rows run bottom-up, so atlas glyph row r starts (r+1)*GlyphPixels below the
+            int i = MinecraftFontData.Chars.IndexOf(text[n]); int advance = MinecraftFontData.Advance[i];
+            int column = i % 16 * 16;
+            // Texture rows run bottom-up, so atlas glyph row r starts (r+1)*16 pixels below the
             // top.
-            int row = atlasHeight - (i / Chat.AtlasColumns + 1) * Chat.GlyphPixels;
-            for (int y = 0; y < Chat.GlyphPixels; y++) for (int dx = 0; dx < Math.Min(Chat.GlyphPixels, advance); dx++) {
+            int row = atlasHeight - (i / 16 + 1) * 16;
+            for (int y = 0; y < 16; y++) for (int dx = 0; dx < Math.Min(16, advance); dx++) {
                 byte a = atlas[(row + y) * atlasWidth + column + dx].a;
                 if (a != 0) glyphs.Add(new Stroke { Pixel = (y + Border) * Width + x + dx, Glyph = n, Alpha = a });
             }

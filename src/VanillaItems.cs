@@ -178,7 +178,7 @@ namespace MineKnuckle
         {
             return BlockPalette.IsWood(kind) || kind == BlockKind.Stone || kind == BlockKind.Cobblestone ||
                 kind == BlockKind.Obsidian || kind == BlockKind.Sandstone || kind == BlockKind.SandstoneStairs ||
-                kind >= BlockKind.Coal && kind <= BlockKind.Diamond;
+                kind >= BlockKind.IronBlock && kind <= BlockKind.DiamondBlock;
         }
     }
 

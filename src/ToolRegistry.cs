@@ -106,8 +106,11 @@ namespace MineKnuckle
                 // Every Build and Add below throws on a duplicate id. The catch then disposes
                 // everything built so far.
                 foreach (ToolTier tier in ToolTiers.All) Build(template, tier.Id, true, BlockKind.Grass, staging.transform);
+                // The torch is also a BlockKind, but it is built separately below as an adventure
+                // item under the same id.
                 for (int i = 0; i < ItemCatalog.BlockCount; i++)
-                    Build(template, ItemCatalog.BlockId((BlockKind)i), false, (BlockKind)i, staging.transform);
+                    if (i != (int)BlockKind.Torch)
+                        Build(template, ItemCatalog.BlockId((BlockKind)i), false, (BlockKind)i, staging.transform);
                 Build(template, "WK_MineKnuckleFlintAndSteel", false, BlockKind.Grass, staging.transform);
                 foreach (ResourceDefinition item in ResourceItems.All) Build(template, item.Id, false, BlockKind.Grass, staging.transform);
                 Build(template, "WK_MineKnuckleKit", false, BlockKind.Grass, staging.transform);

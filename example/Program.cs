@@ -15,7 +15,7 @@ using UnityEngine;
 public static class Host
 {
     public const string Help = "commands: frames N | press|hold|release KEY (a KeyCode, or a game button such as Hand-Right) | "
-        + "turn YAW PITCH | mouse X Y | click X Y | console LINE | inv | blocks [RADIUS] | quit";
+        + "turn YAW PITCH | mouse X Y | click X Y | scroll DY | console LINE | inv | blocks [RADIUS] | quit";
 
     public static UI_GamemodeScreen Screen { get; private set; }
     public static List<BaseUnityPlugin> Plugins { get; private set; }
@@ -59,6 +59,7 @@ public static class Host
                 EngineHost.Click(new Vector2(Number(words[1]), Number(words[2])));
                 EngineHost.RunFrames(3);
                 return "";
+            case "scroll": Input.SetScroll(new Vector2(0f, Number(words[1]))); EngineHost.Step(); return "";
             case "console": CommandConsole.Run(rest); EngineHost.Step(); return "";
             case "inv": return Inventory();
             case "blocks": return Blocks(words.Length > 1 ? Number(words[1]) : 8f);

@@ -15,7 +15,7 @@ internal static class BaseAssets
         database.name = database.id = "base";
         handSprite = Sprite.Create(new Texture2D(16, 32), new Rect(0f, 0f, 16f, 32f), new Vector2(0.5f, 0.5f), 32f);
         database.nullItemObject = Prefab("Item_Null");
-        Item(database, "Item_HandScanner", "HAND SCANNER", typeof(HandItem_HandScanner), typeof(Item_Object), null, null);
+        Item(database, "Item_HandScanner", "HAND SCANNER", typeof(HandItem_HandScanner), typeof(Item_Object_Flashlight), null, null);
         Item(database, "Item_Hammer", "HAMMER", typeof(HandItem_Melee), typeof(Item_Object), new List<string> { "hammer", "tool" }, hand =>
         {
             HandItem_Melee melee = (HandItem_Melee)hand;

@@ -113,8 +113,6 @@ public class GameEntity : MonoBehaviour, Damageable
     {
         Damageable.DamageInfo result = Damageable.DamageInfo.CreateDamageInfo(info.amount, info.type, new List<string>(info.tags ?? new List<string>()), info.sourceEntity);
         result.sourceObject = info.sourceObject; result.position = info.position; result.direction = info.direction; result.force = info.force;
-        if (result.sourceEntity != null && result.sourceEntity.curBuffs != null && result.type == "Melee")
-            result.amount += result.sourceEntity.curBuffs.GetBuff("addStrike");
         return result;
     }
 

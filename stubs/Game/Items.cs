@@ -131,14 +131,20 @@ public class Item_Object : MonoBehaviour
     public void OnHover() { if (CL_UIManager.instance != null && itemData != null) CL_UIManager.instance.SetDescription(itemData.GetFullItemName()); }
 }
 
-/// A lamp that its use switches on and off.
+/// A battery item (the flashlight, the hand scanner): its use switches it on and off; while it is
+/// on its battery drains, and an empty battery switches it off.
 public class Item_Object_Flashlight : Item_Object
 {
     public bool on;
+    public float battery = 1f, batteryLife = 30f;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Execute()
+    public void Execute() { Switch(!on && battery > 0f); }
+
+    void Update() { if (on && (battery = Mathf.Max(0f, battery - Time.deltaTime / batteryLife)) <= 0f) Switch(false); }
+
+    void Switch(bool value)
     {
-        on = !on;
+        on = value;
         foreach (Light light in GetComponentsInChildren<Light>(true)) light.enabled = on;
     }
 }
@@ -176,6 +182,11 @@ public class Inventory : MonoBehaviour
     public List<Item> bagItems = new List<Item>();
     public List<Pocket> pockets = new List<Pocket>();
     public float encumberance;
+    /// The bag's sounds: a hand takes an item, an item drops into the bag.
+    readonly UT_AudioClipHandler.AudioSet grabSound = Sound("inventory-grab"), dropSound = Sound("inventory-drop");
+
+    static UT_AudioClipHandler.AudioSet Sound(string name) =>
+        new UT_AudioClipHandler.AudioSet { name = name, clips = { AudioClip.Create(name, 2205, 1, 44100, false) } };
 
     void Awake() { instance = this; }
 
@@ -235,6 +246,7 @@ public class Inventory : MonoBehaviour
         TakeIn(item);
         slot.currentItem = item;
         item.inBag = false;
+        grabSound.PlayAtPoint(transform.position);
         if (item.handItemAsset != null && slot.hand != null)
         {
             GameObject held = Instantiate(item.handItemAsset.gameObject, slot.hand.handBase);
@@ -278,25 +290,15 @@ public class Inventory : MonoBehaviour
         item.inBag = false;
     }
 
-    /// Drops the hand's item at position as its world object.
+    /// Lets go of the hand's item into the bag (in the game, at position in the inventory's space).
     public bool DropItemFromHand(Vector3 position, int hand, bool playSound, bool throwItem, bool force)
     {
         if (itemHands == null || hand < 0 || hand >= itemHands.Length || itemHands[hand].currentItem == null) return false;
         Item item = itemHands[hand].currentItem;
         HandItem held = item.GetHandItem();
         if (!force && held != null && !held.CanDrop(false)) return false;
-        ClearItemFromInventory(item);
-        item.inventory = null;
-        Item_Object world = item.GetDropObject(true);
-        if (world != null)
-        {
-            world.transform.position = position;
-            world.OnDrop();
-            world.OnPlaceInWorld();
-            Rigidbody body = world.GetComponent<Rigidbody>();
-            if (throwItem && body != null && ENT_Player.GetPlayer() != null) body.velocity = ENT_Player.GetPlayer().cam.transform.forward * (5f * item.dropVel);
-        }
-        CalculateEncumberance(true);
+        AddItemToInventoryCenter(item);
+        if (playSound) dropSound.PlayAtPoint(position);
         return true;
     }
 

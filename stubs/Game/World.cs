@@ -241,7 +241,8 @@ public class UT_AudioClipHandler : MonoBehaviour
     }
 }
 
-/// Plays one-off sounds on pooled sources and holds the mixer groups and the music.
+/// Plays one-off sounds on pooled sources and holds the mixer groups and the music: the game's
+/// soundtrack loops on the music group of its mixer.
 public class AudioManager : MonoBehaviour
 {
     public static AudioManager instance;
@@ -249,7 +250,20 @@ public class AudioManager : MonoBehaviour
     public AudioMixerGroup soundtrackMixer, gameMixer, UIMixer;
     public List<AudioSource> music = new List<AudioSource>();
 
-    void Awake() { instance = this; }
+    void Awake()
+    {
+        instance = this;
+        AudioMixer mixer = new AudioMixer { name = "Master" };
+        soundtrackMixer = new AudioMixerGroup { name = "Music", audioMixer = mixer };
+        gameMixer = new AudioMixerGroup { name = "Game", audioMixer = mixer };
+        UIMixer = new AudioMixerGroup { name = "UI", audioMixer = mixer };
+        AudioSource soundtrack = new GameObject("Soundtrack").AddComponent<AudioSource>();
+        soundtrack.transform.SetParent(transform, false);
+        soundtrack.clip = AudioClip.Create("Soundtrack", 44100, 1, 44100, false);
+        soundtrack.outputAudioMixerGroup = soundtrackMixer; soundtrack.loop = true;
+        soundtrack.Play();
+        music.Add(soundtrack);
+    }
 
     public static AudioSource PlaySound(AudioClip clip, Vector3 position, float volume, float pitch, float spatial, bool loop, float delay,
         Transform parent, string group)

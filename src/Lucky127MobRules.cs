@@ -6,10 +6,10 @@ namespace MineKnuckle
     internal static class Lucky127MobRules
     {
         /// <summary>
-        /// Depends on enum order: every kind declared from Wither through Guardian counts. Hostile
+        /// Depends on enum order: every kind declared from Wither through Zombie counts. Hostile
         /// is the same set.
         /// </summary>
-        internal static bool IsExtra(LuckyMobKind k) { return k >= LuckyMobKind.Wither && k <= LuckyMobKind.Guardian; }
+        internal static bool IsExtra(LuckyMobKind k) { return k >= LuckyMobKind.Wither && k <= LuckyMobKind.Zombie; }
         internal static bool Hostile(LuckyMobKind k) { return IsExtra(k); }
         internal static float Width(LuckyMobKind k)
         {

@@ -21,7 +21,6 @@ namespace UnityEngine.Rendering
         public string name = "";
         internal readonly List<MeshDraw> draws = new List<MeshDraw>();
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0) => draws.Add(new MeshDraw { mesh = mesh, matrix = matrix, material = material, submesh = submeshIndex });
-        public void Clear() => draws.Clear();
         public void Release() => draws.Clear();
         public void Dispose() => Release();
     }
@@ -97,14 +96,7 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => props.Set(PropertyValues.N(id), value);
         public void SetInt(string name, int value) => props.Set(name, (float)value);
         public void SetColor(string name, Color value) => props.Set(name, value);
-        public void SetColor(int id, Color value) => props.Set(PropertyValues.N(id), value);
-        public void SetVector(string name, Vector4 value) => props.Set(name, value);
         public void SetVector(int id, Vector4 value) => props.Set(PropertyValues.N(id), value);
-        public void SetTexture(string name, Texture value) => props.Set(name, value);
-        public void SetTexture(int id, Texture value) => props.Set(PropertyValues.N(id), value);
-        public float GetFloat(string name) => props.Get(name, 0f);
-        public Color GetColor(string name) => props.Get(name, default(Color));
-        public Vector4 GetVector(string name) => props.Get(name, default(Vector4));
         public Texture GetTexture(string name) => props.Get<Texture>(name, null);
         internal void CopyFrom(MaterialPropertyBlock other) { Clear(); if (other != null) foreach (var p in other.props.values) props.values[p.Key] = p.Value; }
     }
@@ -133,35 +125,21 @@ namespace UnityEngine
         public int renderQueue { get => queue >= 0 ? queue : shaderRef != null ? shaderRef.renderQueue : 2000; set => queue = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
         public string[] shaderKeywords { get { var a = new string[keywords.Count]; keywords.CopyTo(a); return a; } set { keywords.Clear(); if (value != null) keywords.UnionWith(value); } }
 
         public bool HasProperty(string name) => shaderRef != null && shaderRef.properties.Contains(name);
-        public bool HasProperty(int id) => HasProperty(PropertyValues.N(id));
         void Set(string name, object value)
         {
             props.Set(name, value);
             if (shaderRef != null && shaderRef.open) shaderRef.properties.Add(name);
         }
         public void SetColor(string name, Color value) => Set(name, value);
-        public void SetColor(int id, Color value) => Set(PropertyValues.N(id), value);
         public Color GetColor(string name) => props.Get(name, name == "_Color" || name == "_TintColor" ? Color.white : name == "_EmissionColor" ? Color.black : default(Color));
-        public Color GetColor(int id) => GetColor(PropertyValues.N(id));
         public void SetFloat(string name, float value) => Set(name, value);
-        public void SetFloat(int id, float value) => Set(PropertyValues.N(id), value);
         public float GetFloat(string name) => props.Get(name, name == "_Cutoff" ? 0.5f : name == "_SrcBlend" ? 1f : name == "_ZWrite" ? 1f : 0f);
-        public float GetFloat(int id) => GetFloat(PropertyValues.N(id));
         public void SetInt(string name, int value) => Set(name, (float)value);
-        public void SetInt(int id, int value) => Set(PropertyValues.N(id), (float)value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => Set(name, value);
-        public void SetVector(int id, Vector4 value) => Set(PropertyValues.N(id), value);
-        public Vector4 GetVector(string name) => props.Get(name, default(Vector4));
         public void SetTexture(string name, Texture value) => Set(name, value);
-        public void SetTexture(int id, Texture value) => Set(PropertyValues.N(id), value);
         public Texture GetTexture(string name) => props.Get<Texture>(name, null);
-        public Texture GetTexture(int id) => GetTexture(PropertyValues.N(id));
         public void SetTextureOffset(string name, Vector2 value) { var st = ST(name); Set(name + "_ST", new Vector4(st.x, st.y, value.x, value.y)); }
         public void SetTextureScale(string name, Vector2 value) { var st = ST(name); Set(name + "_ST", new Vector4(value.x, value.y, st.z, st.w)); }
         public Vector2 GetTextureOffset(string name) { var st = ST(name); return new Vector2(st.z, st.w); }
@@ -169,7 +147,6 @@ namespace UnityEngine
         Vector4 ST(string name) => props.Get(name + "_ST", new Vector4(1, 1, 0, 0));
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) { if (string.IsNullOrEmpty(value)) tags.Remove(tag); else tags[tag] = value; }
         public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out var v) ? v : defaultValue;

@@ -13,7 +13,6 @@ namespace UnityEngine
         List<int[]> subs = new List<int[]> { new int[0] };
         Bounds box;
 
-        public Mesh() { }
 
         public int vertexCount => verts.Length;
         public bool isReadable => true;
@@ -26,24 +25,17 @@ namespace UnityEngine
         public Vector3[] normals { get => Fit(norms, verts.Length); set => norms = Copy(value); }
         public Vector4[] tangents { get => Fit(tans, verts.Length); set => tans = Copy(value); }
         public Color[] colors { get => Fit(cols, verts.Length); set => cols = Copy(value); }
-        public Color32[] colors32
-        {
-            get { var c = Fit(cols, verts.Length); var r = new Color32[c.Length]; for (int i = 0; i < c.Length; i++) r[i] = c[i]; return r; }
-            set { var c = new Color[value == null ? 0 : value.Length]; for (int i = 0; i < c.Length; i++) c[i] = value[i]; cols = c; }
-        }
         public Vector2[] uv { get => Fit(uvs[0], verts.Length); set => uvs[0] = Copy(value); }
         public Vector2[] uv2 { get => Fit(uvs[1], verts.Length); set => uvs[1] = Copy(value); }
 
         public void SetVertices(List<Vector3> v) => verts = v.ToArray();
         public void SetVertices(Vector3[] v) => verts = Copy(v);
         public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(verts); }
-        public void SetNormals(List<Vector3> v) => norms = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) => uvs[channel] = v.ToArray();
         public void SetUVs(int channel, Vector2[] v) => uvs[channel] = Copy(v);
         public void SetColors(List<Color> v) => cols = v.ToArray();
-        public void SetColors(Color[] v) => cols = Copy(v);
-        public void SetColors(List<Color32> v) => colors32 = v.ToArray();
-        public void SetColors(Color32[] v) => colors32 = v;
+        public void SetColors(List<Color32> v) => SetColors(v.ToArray());
+        public void SetColors(Color32[] v) { cols = new Color[v.Length]; for (int i = 0; i < v.Length; i++) cols[i] = v[i]; }
 
         public int subMeshCount
         {
@@ -80,8 +72,7 @@ namespace UnityEngine
             return true;
         }
 
-        public void Clear() => Clear(true);
-        public void Clear(bool keepVertexLayout)
+        public void Clear()
         {
             verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0]; cols = new Color[0];
             for (int i = 0; i < uvs.Length; i++) uvs[i] = new Vector2[0];

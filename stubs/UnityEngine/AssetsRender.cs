@@ -183,13 +183,11 @@ namespace UnityEngine
             return transform.position + transform.rotation * new Vector3((position.x * 2f - 1f) * half.x, (position.y * 2f - 1f) * half.y, position.z);
         }
         public Vector3 WorldToScreenPoint(Vector3 position) { var v = WorldToViewportPoint(position); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
-        public Ray ViewportPointToRay(Vector3 position)
+        public Ray ScreenPointToRay(Vector3 position)
         {
-            var near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
+            var near = ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, nearClipPlane));
             return new Ray(near, orthographic ? transform.forward : near - transform.position);
         }
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(new Vector3(position.x / pixelWidth, position.y / pixelHeight, 0f));
         // Half width and height of the view at a distance along the view axis.
         Vector2 HalfSize(float distance)
         {

@@ -26,19 +26,17 @@ namespace UnityEngine
     {
         Color32[] data;
         bool readable = true;
-        TextureFormat format;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive");
-            w = width; h = height; format = textureFormat;
+            w = width; h = height;
             data = new Color32[w * h];
         }
 
-        static Texture2D white, black;
+        static Texture2D white;
         public static Texture2D whiteTexture => white != null ? white : white = Solid("UnityWhite", new Color32(255, 255, 255, 255));
-        public static Texture2D blackTexture => black != null ? black : black = Solid("UnityBlack", new Color32(0, 0, 0, 255));
         static Texture2D Solid(string name, Color32 c)
         {
             var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
@@ -46,13 +44,9 @@ namespace UnityEngine
             return t;
         }
 
-        public bool isReadable => readable;
-
         Color32[] Data => readable ? data : throw new InvalidOperationException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
-        static Color32 Q(Color c) => c;
 
-        public Color GetPixel(int x, int y) => Data[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < w && y < h) Data[y * w + x] = Q(color); }
+        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < w && y < h) Data[y * w + x] = color; }
         public Color[] GetPixels() => GetPixels(0, 0, w, h);
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
@@ -68,7 +62,7 @@ namespace UnityEngine
             Check(x, y, blockWidth, blockHeight);
             if (colors == null || colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
             var d = Data;
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) d[(y + j) * w + x + i] = Q(colors[j * blockWidth + i]);
+            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) d[(y + j) * w + x + i] = colors[j * blockWidth + i];
         }
         public void SetPixels32(Color32[] colors) => SetPixels32(0, 0, w, h, colors);
         public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
@@ -89,13 +83,6 @@ namespace UnityEngine
             _ = Data;
             if (makeNoLongerReadable) { readable = false; data = null; }
         }
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, false);
-        public bool Reinitialize(int width, int height, TextureFormat textureFormat, bool hasMipMap)
-        {
-            if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
-            w = width; h = height; format = textureFormat; data = new Color32[w * h];
-            return true;
-        }
 
         internal bool Decode(byte[] bytes, bool markNonReadable)
         {
@@ -103,7 +90,7 @@ namespace UnityEngine
             ImageResult img;
             try { img = ImageResult.FromMemory(bytes, ColorComponents.RedGreenBlueAlpha); }
             catch (Exception) { return false; }
-            w = img.Width; h = img.Height; format = TextureFormat.RGBA32; data = new Color32[w * h];
+            w = img.Width; h = img.Height; data = new Color32[w * h];
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
                 {
@@ -118,24 +105,14 @@ namespace UnityEngine
     public static class ImageConversion
     {
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.Decode(data, markNonReadable);
-        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.Decode(data, false);
     }
 
     public class RenderTexture : Texture
     {
-        static RenderTexture current;
-        bool created;
-        readonly int depth;
-        readonly RenderTextureFormat format;
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default)
-        {
-            w = width; h = height; this.depth = depth; this.format = format;
-        }
-        public static RenderTexture active { get => current; set => current = value; }
-        public bool Create() { created = true; return true; }
-        public void Release() => created = false;
-        public bool IsCreated() => created;
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default) { w = width; h = height; }
+        public static RenderTexture active { get; set; }
+        public bool Create() => true;
+        public void Release() { }
     }
 
     // Referenced by GUIStyle and GUISkin; glyphs are not rasterised here.
@@ -148,7 +125,6 @@ namespace UnityEngine
         Vector2 pivotPx;
         float ppu;
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
@@ -160,8 +136,6 @@ namespace UnityEngine
         public Texture2D texture => tex;
         public Rect rect => area;
         public Rect textureRect => area;
-        public Vector2 pivot => pivotPx;
-        public float pixelsPerUnit => ppu;
         public bool packed => false;
         public SpritePackingRotation packingRotation => SpritePackingRotation.None;
         public Bounds bounds

@@ -100,11 +100,6 @@ namespace UnityEngine
                 return playing && !paused || Time.unscaledTime < oneShotsUntil;
             }
         }
-        public float time
-        {
-            get { Advance(); return position; }
-            set { Sync(); position = clipRef == null ? 0f : Mathf.Clamp(value, 0f, clipRef.length); }
-        }
 
         public void Play()
         {
@@ -113,7 +108,6 @@ namespace UnityEngine
             playing = true; paused = false; position = 0f;
             running.Add(this);
         }
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null || !isActiveAndEnabled) return;
@@ -122,17 +116,6 @@ namespace UnityEngine
         public void Stop() { Sync(); playing = paused = false; position = 0f; oneShotsUntil = -1f; running.Remove(this); }
         public void Pause() { if (!playing || paused) return; Sync(); paused = true; }
         public void UnPause() { if (!paused) return; Sync(); paused = false; }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var source = go.AddComponent<AudioSource>();
-            source.clip = clip; source.spatialBlend = 1f; source.volume = volume;
-            source.Play();
-            Destroy(go, clip.length * (Time.timeScale < 0.01f ? 0.01f : Time.timeScale));
-        }
 
         internal static void ListenerPauseChanging() { foreach (var s in running) s.Sync(); }
     }

@@ -23,7 +23,7 @@ namespace UnityEngine
         public RenderMode renderMode { get => mode; set { mode = value; Place(); } }
         internal bool isRoot { get { var p = transform.parent; return p == null || p.GetComponentInParent<Canvas>(true) == null; } }
         internal bool screenSized => isRoot && (mode == RenderMode.ScreenSpaceOverlay || mode == RenderMode.ScreenSpaceCamera && worldCamera != null);
-        public Canvas rootCanvas { get { var c = this; for (var p = transform.parent; p != null; p = p.parent) { var o = p.GetComponent<Canvas>(); if (o != null) c = o; } return c; } }
+        internal Canvas rootCanvas { get { var c = this; for (var p = transform.parent; p != null; p = p.parent) { var o = p.GetComponent<Canvas>(); if (o != null) c = o; } return c; } }
 
         internal void Place()
         {
@@ -49,8 +49,7 @@ namespace UnityEngine
 
     public sealed class CanvasGroup : Behaviour
     {
-        public float alpha = 1f;
-        public bool interactable = true, blocksRaycasts = true, ignoreParentGroups;
+        public bool interactable = true, blocksRaycasts = true;
     }
 
     // The rect follows the engine's layout: size = sizeDelta + parent size * (anchorMax - anchorMin), and the pivot
@@ -108,17 +107,6 @@ namespace UnityEngine
             }
         }
 
-        public void GetLocalCorners(Vector3[] fourCornersArray)
-        {
-            var r = rect;
-            fourCornersArray[0] = new Vector3(r.xMin, r.yMin); fourCornersArray[1] = new Vector3(r.xMin, r.yMax);
-            fourCornersArray[2] = new Vector3(r.xMax, r.yMax); fourCornersArray[3] = new Vector3(r.xMax, r.yMin);
-        }
-        public void GetWorldCorners(Vector3[] fourCornersArray)
-        {
-            GetLocalCorners(fourCornersArray);
-            for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
-        }
     }
 
     public static class RectTransformUtility
@@ -172,7 +160,6 @@ namespace UnityEngine.UI
         internal readonly List<Vector2> uvs = new List<Vector2>();
         internal readonly List<int> indices = new List<int>();
         public int currentVertCount => positions.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { positions.Clear(); colors.Clear(); uvs.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) { positions.Add(position); colors.Add(color); uvs.Add(uv0); }
         public void AddTriangle(int idx0, int idx1, int idx2)
@@ -194,7 +181,6 @@ namespace UnityEngine.UI
         public virtual Texture mainTexture => Texture2D.whiteTexture;
 
         protected override void OnEnable() => SetVerticesDirty();
-        public virtual void SetAllDirty() => SetVerticesDirty();
         public virtual void SetVerticesDirty()
         {
             if (!isActiveAndEnabled || rectTransform == null) return;
@@ -219,14 +205,12 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public Sprite sprite;
-        public override Texture mainTexture => sprite != null ? sprite.texture : base.mainTexture;
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture;
         public Rect uvRect = new Rect(0f, 0f, 1f, 1f);
-        public override Texture mainTexture => texture != null ? texture : base.mainTexture;
     }
 
     public class Text : MaskableGraphic
@@ -247,14 +231,14 @@ namespace UnityEngine.UI
 
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
 
-        // A parent CanvasGroup that is not interactable blocks this one, up to a group that ignores its parents.
+        // An enabled CanvasGroup on this object or a parent that is not interactable blocks it.
         public virtual bool IsInteractable()
         {
             if (!interactable) return false;
             for (var t = transform; t != null; t = t.parent)
             {
                 var g = t.GetComponent<CanvasGroup>();
-                if (g != null && g.enabled) { if (!g.interactable) return false; if (g.ignoreParentGroups) break; }
+                if (g != null && g.enabled && !g.interactable) return false;
             }
             return true;
         }

@@ -684,8 +684,8 @@ namespace MineKnuckle
             if (music != null) music.Dispose();
             if (recordings != null) recordings.Dispose();
             Survival.Dispose(); FoodAssets.Dispose(); TridentAssets.Dispose(); AdventureAssets.Dispose(); PixelText.Reset();
-            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             if (Registry != null) Registry.Dispose();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             BlockAssets.Dispose(); FireAssets.Dispose(); ParticleAssets.Dispose(); ToolAssets.Dispose(); MinecraftAssets.Dispose(); MinecraftAudio.Dispose(); PixelNumbers.Reset();
             // Clears the static instance only when it still points to this plugin.
             if (Instance == this) Instance = null;

@@ -163,11 +163,6 @@ namespace UnityEngine.SceneManagement
         public string name => SceneManager.Info(id)?.name;
         public int buildIndex => SceneManager.Info(id)?.buildIndex ?? -1;
         public bool IsValid() => SceneManager.Info(id) != null;
-        public GameObject[] GetRootGameObjects()
-        {
-            int me = id;
-            return Object.FindAll(typeof(GameObject), true).Cast<GameObject>().Where(g => g.transform.parent == null && g.sceneRef.id == me).Reverse().ToArray();
-        }
         public bool Equals(Scene other) => id == other.id;
         public override bool Equals(object obj) => obj is Scene s && s.id == id;
         public override int GetHashCode() => id;
@@ -198,7 +193,6 @@ namespace UnityEngine.SceneManagement
         internal static SceneInfo Info(int id) => scenes.TryGetValue(id, out var i) ? i : null;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
         public static Scene GetActiveScene() => new Scene { id = activeId };
@@ -207,27 +201,6 @@ namespace UnityEngine.SceneManagement
             if (go.transform.parent != null) throw new ArgumentException("Gameobject is not a root in a scene");
             if (!scene.IsValid()) throw new ArgumentException("Scene is invalid");
             go.MoveToScene(scene);
-        }
-
-        // Loads a scene at once: in Single mode, every object outside DontDestroyOnLoad goes.
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            var old = GetActiveScene();
-            var scene = New(sceneName, scenes.Count - 1);
-            if (mode == LoadSceneMode.Single)
-            {
-                foreach (var s in scenes.Keys.ToList())
-                {
-                    if (s == dontDestroyScene.id || s == scene.id) continue;
-                    var gone = new Scene { id = s };
-                    foreach (var g in gone.GetRootGameObjects()) Object.DestroyImmediate(g);
-                    scenes.Remove(s);
-                    sceneUnloaded?.Invoke(gone);
-                }
-                activeId = scene.id;
-            }
-            sceneLoaded?.Invoke(scene, mode);
-            if (mode == LoadSceneMode.Single) activeSceneChanged?.Invoke(old, scene);
         }
     }
 }

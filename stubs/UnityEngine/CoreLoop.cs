@@ -215,7 +215,8 @@ namespace UnityEngine
             var events = queuedEvents.ToList();
             queuedEvents.Clear();
             events.Add(new Event { type = EventType.Repaint, mousePosition = Input.GuiMouse });
-            foreach (var e in events) GUI.Dispatch(e, Sorted().Where(mb => mb.HasMessage("OnGUI")).ToList());
+            var drawing = Sorted().Where(mb => mb.HasMessage("OnGUI")).ToList();
+            foreach (var e in events) GUI.Dispatch(e, drawing);
             var due = pendingDestroy.Where(p => p.at <= Time.time).ToList();
             pendingDestroy.RemoveAll(p => p.at <= Time.time);
             foreach (var p in due) Object.DestroyImmediate(p.obj);

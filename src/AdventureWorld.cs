@@ -77,7 +77,7 @@ namespace MineKnuckle
             if (!Launch(owner, true, 1f, item)) return false;
             // Pearls have a 1 second cooldown, set only after a successful launch.
             pearlReady = Time.time + 1f;
-            MinecraftAudio.Pearl(owner.cam.transform.position, false);
+            MinecraftAudio.Pearl(owner.cam.transform.position);
             return true;
         }
 

@@ -87,7 +87,7 @@ namespace MineKnuckle
                 // book is cleared.
                 GameLanguage.Refresh(selectedTool); HeroSurface.RefreshHeld(selectedTool); selectedBook = null;
                 MineKnucklePlugin.Instance.RefreshLoadout();
-                MinecraftAudio.Creature("anvil_land", anvil.transform.position, 0.45f, 1f);
+                MinecraftAudio.Creature("anvil_land", anvil.transform.position, 0.45f);
             }
         }
         private static string Message(AnvilResult result)

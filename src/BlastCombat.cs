@@ -19,7 +19,7 @@ namespace MineKnuckle
         /// True when nothing between origin and point blocks the line. Held items, primed
         /// explosives, stored items, the target itself and the owner's colliders never block.
         /// </summary>
-        internal static bool Visible(Vector3 origin, Vector3 point, Collider target, GameEntity owner, bool ignoreBlocks)
+        internal static bool Visible(Vector3 origin, Vector3 point, Collider target, GameEntity owner, bool ignoreBlocks = false)
         {
             Vector3 delta = point - origin;
             float distance = delta.magnitude;

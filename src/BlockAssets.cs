@@ -61,7 +61,7 @@ namespace MineKnuckle
         internal static Mesh Cube()
         {
             if (cube != null) return cube;
-            cube = ToolAssets.MakeMesh(PixelGeometry.Cube(), "MineKnuckle cube", false);
+            cube = ToolAssets.MakeMesh(PixelGeometry.Cube(), "MineKnuckle cube");
             return cube;
         }
 
@@ -69,8 +69,8 @@ namespace MineKnuckle
         {
             if (kind == BlockKind.DragonEgg) return DecorBlockAssets.DragonEggMesh();
             if (kind == BlockKind.QuartzSlab) return DecorBlockAssets.SlabMesh();
-            if (BlockPalette.IsStairs(kind)) return SandstoneStairsAssets.Mesh(false);
-            if (kind == BlockKind.Cake) return CakeAssets.Mesh(0);
+            if (BlockPalette.IsStairs(kind)) return SandstoneStairsAssets.Mesh();
+            if (kind == BlockKind.Cake) return CakeAssets.Mesh();
             if (kind == BlockKind.Pumpkin || kind == BlockKind.JackOLantern)
                 return PumpkinAssets.Mesh();
             if (kind == BlockKind.Anvil) return AnvilAssets.Mesh();
@@ -78,13 +78,13 @@ namespace MineKnuckle
             if (kind == BlockKind.Torch)
             {
                 if (torch == null) torch = ToolAssets.MakeMesh(RedstoneGeometry.Torch(
-                    ToolAssets.Mask(MinecraftAssets.Texture("torch"))), "Minecraft placed torch", false);
+                    ToolAssets.Mask(MinecraftAssets.Texture("torch"))), "Minecraft placed torch");
                 return torch;
             }
             if (kind == BlockKind.RedstoneTorch)
             {
                 if (redstoneTorch == null) redstoneTorch = ToolAssets.MakeMesh(RedstoneGeometry.Torch(
-                    ToolAssets.Mask(MinecraftAssets.Texture("redstone_torch"))), "Minecraft redstone torch", false);
+                    ToolAssets.Mask(MinecraftAssets.Texture("redstone_torch"))), "Minecraft redstone torch");
                 return redstoneTorch;
             }
             // Every kind not handled above renders as the shared unit cube.

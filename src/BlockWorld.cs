@@ -1674,7 +1674,7 @@ namespace MineKnuckle {
             Physics.SyncTransforms();
         }
 
-        internal void Show(Aim aim, bool mining, BlockKind selected = BlockKind.Grass) {
+        internal void Show(Aim aim, bool mining = false, BlockKind selected = BlockKind.Grass) {
             if (preview == null) return;
             preview.SetActive(aim.HasSurface);
             if (!aim.HasSurface) return;
@@ -2392,7 +2392,7 @@ namespace MineKnuckle {
             if (player == null || player.dead || player.GetGodmode()) return;
             Vector3 target = player.cCon != null ? player.cCon.bounds.center : player.transform.position;
             float exposure = ExplosiveRules.Exposure(Vector3.Distance(origin, target), 8f * Size * blastScale);
-            if (exposure <= 0f || !BlastCombat.Visible(origin, target, player.cCon, player, false)) return;
+            if (exposure <= 0f || !BlastCombat.Visible(origin, target, player.cCon, player)) return;
             float amount = player.maxHealth * healthFraction * exposure;
             Damageable.DamageInfo info = Damageable.DamageInfo.CreateDamageInfo(amount,
                 "mineknuckle_lucky_explosion", new System.Collections.Generic.List<string>(new[] { "explosion", "explosive" }), null);

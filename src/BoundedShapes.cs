@@ -95,7 +95,7 @@ namespace MineKnuckle
                             center[0], center[1], center[2],
                             tangent[0], tangent[1], tangent[2],
                             bitangent[0], bitangent[1], bitangent[2],
-                            u, v, u, v, false);
+                            u, v, u, v);
                     }
                 }
             }
@@ -141,7 +141,7 @@ namespace MineKnuckle
                 : stairs != null ? SandstoneStairsGeometry.Build(stairs.OuterCorner)
                 : block.Kind == BlockKind.Anvil ? AnvilGeometry.Build()
                 : IronBarsGeometry.Build(mask),
-                ToolAssets.Mask(crack), crack.width, crack.height), "Shaped mining cracks " + key, false);
+                ToolAssets.Mask(crack), crack.width, crack.height), "Shaped mining cracks " + key);
             cache[key] = cached;
             return cached;
         }

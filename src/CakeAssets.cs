@@ -9,7 +9,7 @@ namespace MineKnuckle {
         /// </summary>
         private static readonly Mesh[] meshes = new Mesh[7]; private static Material material;
         private static Texture2D atlas; private static Sprite icon;
-        internal static Mesh Mesh(int bites) {
+        internal static Mesh Mesh(int bites = 0) {
             bites = CakeGeometry.ClampBites(bites);
             if (meshes[bites] == null) meshes[bites] = ToolAssets.MakeMesh(CakeGeometry.Build(bites), "Minecraft cake bites " + bites, false);
             return meshes[bites];

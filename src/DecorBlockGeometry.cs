@@ -30,12 +30,12 @@ namespace MineKnuckle
                 // upper texture rows.
                 float v0=b[6]/16f,v1=b[7]/16f,bottom=1f-b[4]/16f,top=1f-b[1]/16f;
                 // Six faces per box: top, bottom, then the four sides.
-                geometry.Quad(center,lift+sy,z,sx,0,0,0,0,-sz,v1,1-v1,v0,1-v0,false);
-                geometry.Quad(center,lift-sy,z,sx,0,0,0,0,sz,v1,1-v1,v0,1-v0,false);
-                geometry.Quad(center,lift,z+sz,sx,0,0,0,sy,0,v1,top,v0,bottom,false);
-                geometry.Quad(center,lift,z-sz,-sx,0,0,0,sy,0,v1,top,v0,bottom,false);
-                geometry.Quad(center+sx,lift,z,0,0,-sz,0,sy,0,v1,top,v0,bottom,false);
-                geometry.Quad(center-sx,lift,z,0,0,sz,0,sy,0,v1,top,v0,bottom,false);
+                geometry.Quad(center,lift+sy,z,sx,0,0,0,0,-sz,v1,1-v1,v0,1-v0);
+                geometry.Quad(center,lift-sy,z,sx,0,0,0,0,sz,v1,1-v1,v0,1-v0);
+                geometry.Quad(center,lift,z+sz,sx,0,0,0,sy,0,v1,top,v0,bottom);
+                geometry.Quad(center,lift,z-sz,-sx,0,0,0,sy,0,v1,top,v0,bottom);
+                geometry.Quad(center+sx,lift,z,0,0,-sz,0,sy,0,v1,top,v0,bottom);
+                geometry.Quad(center-sx,lift,z,0,0,sz,0,sy,0,v1,top,v0,bottom);
             }
             return geometry;
         }

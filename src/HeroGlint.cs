@@ -66,7 +66,7 @@ namespace MineKnuckle
                     new Vector2(0.5f, 0.5f), 64f);
             return e.Icon;
         }
-        internal static Material Material(string key, bool edge, Texture2D source = null)
+        internal static Material Material(string key, bool edge = false, Texture2D source = null)
         {
             Entry e = Get(key, source);
             if (!edge)

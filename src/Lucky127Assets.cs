@@ -17,7 +17,7 @@ internal static class Lucky127Assets {
     /// </summary>
     internal static Mesh AuraMesh(string key,LuckyMobPart part,int width,int height){
         if(!aura.TryGetValue(key,out var mesh)){
-            mesh=ToolAssets.MakeMesh(LuckyMobGeometry.Build(part,width,height,null),"Original wither energy shell "+key,false);
+            mesh=ToolAssets.MakeMesh(LuckyMobGeometry.Build(part,width,height),"Original wither energy shell "+key);
             aura.Add(key,mesh);
         }
         return mesh;
@@ -29,7 +29,7 @@ internal static class Lucky127Assets {
         // The skull is a single 8x8x8 box centred on the origin, on a 64x64 texture, built once
         // and shared by every skull.
         if(skull==null)skull=ToolAssets.MakeMesh(LuckyMobGeometry.Build(new LuckyMobPart("wither skull",new float[6],
-            new[]{new LuckyMobBox(0,0,new[]{-4f,-4,-4,8,8,8},new float[3],false)},new LuckyMobPart[0]),64,64,null),"Original wither skull cuboid",false);
+            new[]{new LuckyMobBox(0,0,new[]{-4f,-4,-4,8,8,8},new float[3])}),64,64),"Original wither skull cuboid");
         var go=new GameObject("Minecraft wither skull"){layer=layer};go.transform.SetParent(parent,false);
         go.AddComponent<MeshFilter>().sharedMesh=skull;var renderer=go.AddComponent<MeshRenderer>();
         renderer.sharedMaterial=LuckyMobAssets.Material(blue?"lucky127_wither_invulnerable":"lucky127_wither",-1);

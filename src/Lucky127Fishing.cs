@@ -89,7 +89,7 @@ internal static class Lucky127Fishing {
         }
         if(bobberMesh==null){Texture2D texture=MinecraftAssets.Texture("fishing_hook");
             bobberMesh=ToolAssets.MakeMesh(PixelGeometry.Flat(ToolAssets.Mask(texture),texture.width,texture.height),
-                "Minecraft fishing hook billboard",false);}
+                "Minecraft fishing hook billboard");}
     }
 
     internal static void Tick(float dt){

@@ -99,7 +99,7 @@ namespace MineKnuckle
         internal static Material Material(Item item, bool cast)
         {
             Texture2D texture = Texture(item, cast); if (texture == null) return null;
-            if (item.prefabName == Lucky127ItemRules.EnchantedGoldenApple) return HeroGlint.Material("golden_apple", false);
+            if (item.prefabName == Lucky127ItemRules.EnchantedGoldenApple) return HeroGlint.Material("golden_apple");
             Material result;
             if (materials.TryGetValue(texture.name, out result)) return result;
             result = BlockMaterialFactory.Create(BlockMaterialFactory.Resolve(), texture, Vector2.one, texture.name);

@@ -10,7 +10,7 @@ namespace MineKnuckle
         /// <summary>
         /// The alpha array is stored bottom row first; null means every texel is opaque.
         /// </summary>
-        internal static PixelGeometry Build(LuckyMobPart part, int width, int height, bool[] alpha,
+        internal static PixelGeometry Build(LuckyMobPart part, int width, int height, bool[] alpha = null,
             float shell = 0f)
         {
             // && binds tighter than ||, so the alpha length is checked only when alpha is given.

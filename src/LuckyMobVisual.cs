@@ -191,7 +191,7 @@ namespace MineKnuckle
         public void Dispose()
         { if (extra != null) { extra.Dispose(); extra = null; } if (poseRoot != null) { poseRoot.SetActive(false); UnityEngine.Object.Destroy(poseRoot); } parts.Clear(); drinkBottle = null; }
     }
-    internal sealed class LuckyMobBox { internal readonly int U, V; internal readonly float[] Shape, Deform; internal readonly bool Mirror; internal LuckyMobBox(int u, int v, float[] shape, float[] deform, bool mirror) { U = u; V = v; Shape = shape; Deform = deform; Mirror = mirror; } }
-    internal sealed class LuckyMobPart { internal readonly string Name; internal readonly float[] Pose; internal readonly LuckyMobBox[] Boxes; internal readonly LuckyMobPart[] Children; internal LuckyMobPart(string name, float[] pose, LuckyMobBox[] boxes, LuckyMobPart[] children) { Name = name; Pose = pose; Boxes = boxes; Children = children; } }
+    internal sealed class LuckyMobBox { internal readonly int U, V; internal readonly float[] Shape, Deform; internal readonly bool Mirror; internal LuckyMobBox(int u, int v, float[] shape, float[] deform, bool mirror = false) { U = u; V = v; Shape = shape; Deform = deform; Mirror = mirror; } }
+    internal sealed class LuckyMobPart { internal readonly string Name; internal readonly float[] Pose; internal readonly LuckyMobBox[] Boxes; internal readonly LuckyMobPart[] Children; internal LuckyMobPart(string name, float[] pose, LuckyMobBox[] boxes, params LuckyMobPart[] children) { Name = name; Pose = pose; Boxes = boxes; Children = children; } }
     internal sealed class LuckyMobModel { internal readonly int Width, Height; internal readonly LuckyMobPart Root; internal LuckyMobModel(int width, int height, LuckyMobPart root) { Width = width; Height = height; Root = root; } }
 }

@@ -407,7 +407,7 @@ namespace MineKnuckle
                     combat.Cancel();
                     World.HideDamage();
                     aim = World.GetFireAim(player, reach.Value);
-                    if (aim.Target != null) World.Show(aim, false);
+                    if (aim.Target != null) World.Show(aim);
                     else World.HidePreview();
                     // A fresh press acts immediately. Holding repeats every 0.35 s.
                     if (tool.Gate.Held && (tool.Gate.Pressed || Time.time >= nextPlace))

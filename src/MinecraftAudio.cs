@@ -144,7 +144,7 @@ namespace MineKnuckle
                 position, 0.7f, 1f, 0f);
         }
 
-        internal static void Pearl(Vector3 position, bool impact)
+        internal static void Pearl(Vector3 position, bool impact = false)
         {
             // The two-entry portal group alternates between the two clips. The throw pitch lies
             // between 0.33 and 0.5.
@@ -178,7 +178,7 @@ namespace MineKnuckle
         }
 
         internal static void Creature(string asset, Vector3 position,
-            float volume, float pitch)
+            float volume, float pitch = 1f)
         {
             Play(asset, position, volume, pitch, 1f);
         }

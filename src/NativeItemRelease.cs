@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace MineKnuckle
@@ -12,8 +11,6 @@ namespace MineKnuckle
     {
         internal static void Release(Item item, Item_Object drop, Vector3 position, Vector3 direction)
         {
-            if (item == null) throw new ArgumentNullException("item");
-            if (drop == null) throw new ArgumentNullException("drop");
             drop.transform.position = position;
             drop.gameObject.SetActive(true);
             Rigidbody body = drop.GetComponent<Rigidbody>();

@@ -6,8 +6,7 @@ namespace MineKnuckle
 {
     /// <summary>
     /// A decoded WAV file: interleaved samples in -1..1, the channel count and the sample rate.
-    /// Reads what WaveExport writes (16-bit PCM with a 44-byte header) and any RIFF file whose
-    /// chunks hold 8, 16, 24 or 32-bit PCM or 32-bit float, extensible headers included.
+    /// Reads 16-bit PCM, as WaveExport writes it and as the embedded sounds are stored.
     /// </summary>
     internal sealed class PcmWave
     {
@@ -20,7 +19,6 @@ namespace MineKnuckle
         /// </summary>
         internal static PcmWave Read(Stream stream)
         {
-            if (stream == null) throw new ArgumentNullException("stream");
             using (var reader = new BinaryReader(stream, Encoding.ASCII, true))
             {
                 try
@@ -44,8 +42,6 @@ namespace MineKnuckle
                         if (size < 16) throw new InvalidDataException("WAV format chunk is too short.");
                         format = BitConverter.ToUInt16(body, 0); channels = BitConverter.ToUInt16(body, 2);
                         rate = BitConverter.ToInt32(body, 4); bits = BitConverter.ToUInt16(body, 14);
-                        // The extensible format keeps the real code at the start of its sub-format.
-                        if (format == 0xFFFE && size >= 26) format = BitConverter.ToUInt16(body, 24);
                     }
                 }
                 catch (EndOfStreamException error) { throw new InvalidDataException("Truncated WAV stream.", error); }
@@ -69,21 +65,9 @@ namespace MineKnuckle
         private static PcmWave Decode(byte[] data, int format, int channels, int rate, int bits)
         {
             if (rate <= 0) throw new InvalidDataException("WAV sample rate must be positive.");
-            bool pcm = format == 1 && (bits == 8 || bits == 16 || bits == 24 || bits == 32);
-            if (!pcm && !(format == 3 && bits == 32)) throw new InvalidDataException("Unsupported WAV encoding " + format + " at " + bits + " bits.");
-            int width = bits / 8, frames = data.Length / (width * channels);
-            var samples = new float[frames * channels];
-            for (int i = 0, at = 0; i < samples.Length; i++, at += width)
-            {
-                switch (format == 3 ? 0 : bits)
-                {
-                    case 0: samples[i] = BitConverter.ToSingle(data, at); break;
-                    case 8: samples[i] = (data[at] - 128) / 128f; break;
-                    case 16: samples[i] = BitConverter.ToInt16(data, at) / 32768f; break;
-                    case 24: samples[i] = ((data[at] | data[at + 1] << 8 | data[at + 2] << 16) << 8 >> 8) / 8388608f; break;
-                    default: samples[i] = BitConverter.ToInt32(data, at) / 2147483648f; break;
-                }
-            }
+            if (format != 1 || bits != 16) throw new InvalidDataException("Unsupported WAV encoding " + format + " at " + bits + " bits.");
+            var samples = new float[data.Length / (2 * channels) * channels];
+            for (int i = 0; i < samples.Length; i++) samples[i] = BitConverter.ToInt16(data, i * 2) / 32768f;
             return new PcmWave { Samples = samples, Channels = channels, Rate = rate };
         }
     }

@@ -29,7 +29,7 @@ namespace MineKnuckle {
         /// </summary>
         internal void Quad(float cx, float cy, float cz, float ux, float uy, float uz,
                            float vx, float vy, float vz,
-                           float u0, float v0, float u1, float v1, bool edge) {
+                           float u0, float v0, float u1, float v1, bool edge = false) {
             int i = Vertices.Count;
             Vertices.Add(new PixelVertex { X = cx - ux - vx, Y = cy - uy - vy, Z = cz - uz - vz, U = u0, V = v0 });
             Vertices.Add(new PixelVertex { X = cx + ux - vx, Y = cy + uy - vy, Z = cz + uz - vz, U = u1, V = v0 });

@@ -22,8 +22,8 @@ namespace MineKnuckle
                 foreach(int index in normal.Front) result.Front.Add(first+index);
             }
             // Minecraft redstone_torch model uses uv 0,0,16,16 => px ranges [7,9].
-            result.Quad(0f,0.125f,0f,0.0625f,0f, 0f,0f,0f,-0.0625f, 0.4375f,0.5f,0.5625f,0.625f, false);
-            result.Quad(0f,-0.5f,0f,0.0625f,0f, 0f,0f,0f,0.0625f, 0.4375f,0.0625f,0.5625f,0.1875f, false);
+            result.Quad(0f,0.125f,0f,0.0625f,0f, 0f,0f,0f,-0.0625f, 0.4375f,0.5f,0.5625f,0.625f);
+            result.Quad(0f,-0.5f,0f,0.0625f,0f, 0f,0f,0f,0.0625f, 0.4375f,0.0625f,0.5625f,0.1875f);
             return result;
         }
     }

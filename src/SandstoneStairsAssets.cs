@@ -16,7 +16,7 @@ namespace MineKnuckle
         /// </summary>
         private static Mesh straight;
         private static Mesh outer;
-        internal static Mesh Mesh(bool outerCorner)
+        internal static Mesh Mesh(bool outerCorner = false)
         {
             if(outerCorner)
             {

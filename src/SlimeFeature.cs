@@ -16,7 +16,7 @@ namespace MineKnuckle
         {
             if (mesh == null)
             {
-                mesh = ToolAssets.MakeMesh(SlimeGeometry.Build(), "Minecraft slime shell and core", false);
+                mesh = ToolAssets.MakeMesh(SlimeGeometry.Build(), "Minecraft slime shell and core");
             }
             return mesh;
         }

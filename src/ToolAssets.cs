@@ -36,7 +36,7 @@ namespace MineKnuckle
             return mask;
         }
 
-        internal static Mesh MakeMesh(PixelGeometry geometry, string name, bool twoParts)
+        internal static Mesh MakeMesh(PixelGeometry geometry, string name, bool twoParts = false)
         {
             List<Vector3> vertices = new List<Vector3>();
             List<Vector2> uvs = new List<Vector2>();

@@ -20,7 +20,7 @@ public class AssetTests
         foreach (BlockKind kind in kinds) Assert.NotNull(MinecraftAssets.BlockAtlas(kind));
         var parent = new GameObject("skins").transform;
         foreach (LuckyMobKind kind in Enum.GetValues(typeof(LuckyMobKind)))
-            if (kind != LuckyMobKind.Zombie) Assert.NotNull(LuckyMobVisual.Create(parent, kind, 1f));
+            Assert.NotNull(LuckyMobVisual.Create(parent, kind, 1f));
         foreach (var clip in LuckyMobAudioCatalog.Entries.Values.SelectMany(clips => clips))
             MinecraftAudio.Creature(clip.Asset, Vector3.zero, 1f, 1f);
         Assert.DoesNotContain("[Error", Session.Log.ToString());

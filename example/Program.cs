@@ -1,6 +1,6 @@
 // The start. It plays the host's part and no more: it points the loader's and the engine's
-// folders at a working folder, loads the plug-in through the loader stand-in, presses the game's
-// Play, runs frames, and reads one plain command a line from standard input.
+// folders at a working folder, loads the plug-in through the loader stand-in with the game at its
+// main menu, and reads one plain command a line from standard input (play presses the game's Play).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -14,7 +14,7 @@ using UnityEngine;
 
 public static class Host
 {
-    public const string Help = "commands: frames N | press|hold|release KEY (a KeyCode, or a game button such as Hand-Right) | "
+    public const string Help = "commands: play | frames N | press|hold|release KEY (a KeyCode, or a game button such as Hand-Right) | "
         + "turn YAW PITCH | mouse X Y | click X Y | scroll DY | console LINE | inv | blocks [RADIUS] | quit";
 
     public static UI_GamemodeScreen Screen { get; private set; }
@@ -48,6 +48,7 @@ public static class Host
         string rest = line.Trim().Substring(words[0].Length).Trim();
         switch (words[0].ToLowerInvariant())
         {
+            case "play": Play(); return "";
             case "frames": EngineHost.RunFrames(words.Length > 1 ? int.Parse(words[1]) : 1); return "";
             case "press": Set(words[1], true); EngineHost.Step(); Set(words[1], false); EngineHost.Step(); return "";
             case "hold": Set(words[1], true); EngineHost.Step(); return "";
@@ -118,7 +119,6 @@ public static class Program
     public static int Main(string[] args)
     {
         Host.Start(Path.GetFullPath(args.Length > 0 ? args[0] : "run"));
-        Host.Play();
         Console.WriteLine(Host.Help);
         string line;
         while ((line = Console.ReadLine()) != null)

@@ -316,7 +316,11 @@ public class GameHookTests
             Session.StartRun("builder");
             EngineHost.RunFrames(12, 0.25f);
             Assert.Contains("Minecraft music started: game / game.ogg", Session.Log.ToString());
-            Assert.True(soundtrack.mute);
+            // A block's place sound and a game sound effect stay audible.
+            MinecraftAudio.Place(BlockKind.Stone, Vector3.zero);
+            AudioManager.PlaySound(AudioClip.Create("effect", 4410, 1, 44100, false), Vector3.zero, 1f, 1f, 0f, false, 0f, null, "");
+            EngineHost.RunFrames(2);
+            Assert.All(UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None), audio => Assert.Equal(audio == soundtrack, audio.mute));
         }
         finally { Directory.Delete(bundle, true); }
     }

@@ -247,6 +247,9 @@ public class ItemTests
         Assert.True(crawler.velocity.z < 0f && crawler.velocity.y > 0f, "pulled at " + crawler.velocity);
         Wait(0.5f);
         Assert.False(Lucky127Fishing.IsCast(rod));
+        // The catch comes to the player (at z 0), not past it.
+        Wait(2f);
+        Assert.InRange(crawler.transform.position.z, 0f, 2f);
         NoErrors();
     }
 

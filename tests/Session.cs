@@ -33,7 +33,7 @@ static class Session
     /// Presses Play, picks the kit in the picker and presses its start button.
     public static void StartRun(string kit = "builder")
     {
-        Host.Play();
+        Host.Run("play");
         object menu = Private(Plugin, "loadout");
         Rect anchor = (Rect)AccessTools.Method(Private(menu, "playAnchor").GetType(), "Area").Invoke(Private(menu, "playAnchor"), new object[] { 1f });
         float scale = LoadoutMenu.MenuScale(Screen.width, Screen.height, StarterKits.All.Length, anchor.y);

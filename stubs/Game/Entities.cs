@@ -138,7 +138,7 @@ public class GameEntity : MonoBehaviour, Damageable
         return false;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void AddForce(Vector3 force, string type = "") { velocity += force; }
+    public virtual void AddForce(Vector3 force, string type = "") { velocity += force * 0.1f; }
     public virtual void SetForce(Vector3 force) { velocity = force; }
     public virtual void AddForceAtPosition(Vector3 force, Vector3 point, string type = "") { AddForce(force, type); }
     public virtual void AddAcceleration(Vector3 acceleration) { velocity += acceleration * Time.deltaTime; }

@@ -246,7 +246,9 @@ public class UT_AudioClipHandler : MonoBehaviour
 public class AudioManager : MonoBehaviour
 {
     public static AudioManager instance;
+    /// The sources that play the game's music; one-off sounds play on the pool.
     internal static List<AudioSource> auds = new List<AudioSource>();
+    static List<AudioSource> pool = new List<AudioSource>();
     public AudioMixerGroup soundtrackMixer, gameMixer, UIMixer;
     public List<AudioSource> music = new List<AudioSource>();
 
@@ -263,19 +265,20 @@ public class AudioManager : MonoBehaviour
         soundtrack.outputAudioMixerGroup = soundtrackMixer; soundtrack.loop = true;
         soundtrack.Play();
         music.Add(soundtrack);
+        auds = new List<AudioSource> { soundtrack };
     }
 
     public static AudioSource PlaySound(AudioClip clip, Vector3 position, float volume, float pitch, float spatial, bool loop, float delay,
         Transform parent, string group)
     {
         if (clip == null || instance == null) return null;
-        auds.RemoveAll(source => source == null);
-        AudioSource free = auds.Find(source => !source.isPlaying && !source.loop);
+        pool.RemoveAll(source => source == null);
+        AudioSource free = pool.Find(source => !source.isPlaying && !source.loop);
         if (free == null)
         {
             free = new GameObject("Sound").AddComponent<AudioSource>();
             free.transform.SetParent(instance.transform, false);
-            auds.Add(free);
+            pool.Add(free);
         }
         if (parent != null) free.transform.SetParent(parent, false);
         free.transform.position = position;

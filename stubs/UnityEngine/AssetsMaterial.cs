@@ -90,7 +90,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly PropertyValues props = new PropertyValues();
-        public bool isEmpty => props.values.Count == 0;
         public void Clear() => props.values.Clear();
         public void SetFloat(string name, float value) => props.Set(name, value);
         public void SetFloat(int id, float value) => props.Set(PropertyValues.N(id), value);

@@ -19,7 +19,6 @@ namespace UnityEngine
         static string root = Path.Combine(Directory.GetCurrentDirectory(), "run");
         internal static void SetRoot(string folder) => root = Path.GetFullPath(folder);
         public static string persistentDataPath => Path.Combine(root, "persistent");
-        public static string dataPath => Path.Combine(root, "Game_Data");
         public static bool isFocused => true;
         public static void OpenURL(string url) => EngineHost.OpenedUrls.Add(url);
     }
@@ -213,8 +212,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
         // Listeners set up in the editor; events built in code have none.
         public int GetPersistentEventCount() => 0;
         public void Invoke() { foreach (var d in listeners.ToArray()) d(); }

@@ -16,7 +16,6 @@ namespace UnityEngine
         {
             if (isDown ? held.Add(key) : held.Remove(key)) (isDown ? pressed : released).Add(key);
         }
-        public static void SetMouseButton(int button, bool isDown) => SetKey(KeyCode.Mouse0 + button, isDown);
         public static void SetMousePosition(Vector3 position) => mouse = position;
         public static void SetScroll(Vector2 delta) => pendingScroll = delta;
         internal static void Pulse(KeyCode key) { SetKey(key, true); pulsed.Add(key); }
@@ -42,9 +41,7 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => held.Contains(key) || down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition => mouse;
         public static Vector2 mouseScrollDelta => scroll;
     }

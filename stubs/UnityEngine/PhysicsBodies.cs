@@ -14,7 +14,6 @@ namespace UnityEngine
         FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
     }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
 
     public struct RaycastHit
     {
@@ -53,7 +52,6 @@ namespace UnityEngine
         internal static Vector3 Offset(Vector3 center, Quaternion rotation, Vector3 scale) => rotation * Vector3.Scale(center, scale);
         public Bounds bounds { get { var s = Live ? WorldShape() : Shape.None; return s.kind < 0 ? default : s.Aabb; } }
         public Vector3 ClosestPoint(Vector3 position) { var s = WorldShape(); return s.kind < 0 ? position : s.ClosestPoint(position); }
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             var hits = Live ? Physics.Sweep(Shape.Point(ray.origin, 0f), ray.direction, maxDistance, new[] { this }, true) : new List<RaycastHit>();
@@ -110,24 +108,12 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public float skinWidth { get; set; } = 0.08f;
-        public float stepOffset { get; set; } = 0.3f;
-        public float slopeLimit { get; set; } = 45f;
-        public float minMoveDistance { get; set; } = 0.001f;
-        public bool detectCollisions { get; set; } = true;
         public bool enableOverlapRecovery { get; set; } = true;
         public Vector3 velocity { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
         bool grounded;
         public bool isGrounded => grounded;
-        float fallSpeed;
         internal override Shape ShapeAt(Vector3 p, Quaternion q, Vector3 s) => Shape.Capsule(p + Offset(center, q, s), q, s, radius, height, 1);
-
-        public bool SimpleMove(Vector3 speed)
-        {
-            fallSpeed = grounded ? 0f : fallSpeed + Physics.gravity.y * Time.deltaTime;
-            Move(new Vector3(speed.x, fallSpeed, speed.z) * Time.deltaTime);
-            return grounded;
-        }
 
         public CollisionFlags Move(Vector3 motion)
         {
@@ -186,18 +172,13 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
-        public float linearDamping { get => drag; set => drag = value; }
         public float angularDrag { get; set; } = 0.05f;
         public RigidbodyConstraints constraints { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         Vector3 acceleration;
         bool sleeping;
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void Sleep() => sleeping = true;
-        public void WakeUp() => sleeping = false;
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             sleeping = false;

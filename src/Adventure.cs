@@ -210,7 +210,7 @@ namespace MineKnuckle
                 float bob=power>.1f?(float)Math.Sin((animation-.1f)*1.3f)*(power-.1f)*.004f:0;
                 p=p.Translate(side*-.2785682f,.18344387f,.15731531f).Rotate(-13.935f,0).Rotate(side*35.3f,1).Rotate(-side*9.785f,2).Translate(0,bob,power*.04f).Scale(1,1,1+power*.2f).Rotate(-side*45,1);
             }
-            return p.Translate(side*1.13f/16,.2f,.070625f).Rotate(-90,1).Rotate(25,2).Scale(68/100f,68/100f,68/100f).Scale(1,1,-1);
+            return p.Translate(side*1.13f/16,.2f,.070625f).Rotate(-side*90,1).Rotate(side*25,2).Scale(68/100f,68/100f,68/100f).Scale(1,1,-1);
         }
 
         internal static HandPose Small(int side,float throwProgress)

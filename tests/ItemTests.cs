@@ -304,6 +304,15 @@ public class ItemTests
         Assert.Equal(1f, AdventureRules.BowPower(3f));
         Assert.Equal(new[] { 0, 1, 2, 3 }, new[] { AdventureRules.BowStage(1f, false), AdventureRules.BowStage(0.64f, true),
             AdventureRules.BowStage(0.65f, true), AdventureRules.BowStage(0.9f, true) });
+        // The left hand's bow is the right hand's mirrored in x, drawn or not.
+        foreach (bool drawing in new[] { false, true })
+        {
+            ToolPoint left = AdventureMotion.Bow(1f, drawing, -1).Transform(new ToolPoint(0.3f, -0.2f, 0.5f)),
+                right = AdventureMotion.Bow(1f, drawing, 1).Transform(new ToolPoint(-0.3f, -0.2f, 0.5f));
+            Assert.Equal(-right.X, left.X, 4);
+            Assert.Equal(right.Y, left.Y, 4);
+            Assert.Equal(right.Z, left.Z, 4);
+        }
         Assert.Equal(0.8179f, AdventureRules.Drag(1f), 3);
         // Blocking needs a quarter second of raising and a hit from in front; fire-like and
         // pearl damage get through whatever their case.

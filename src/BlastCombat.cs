@@ -55,7 +55,7 @@ namespace MineKnuckle
                 GameEntity entity = Entity(collider);
                 // The throwing player is left out here and only pushed further down. Colliders
                 // with no entity still go through.
-                if (entity == player || entity != null && (!entity.damageable || entity.dead)) continue;
+                if (entity != null && (entity == player || !entity.damageable || entity.dead)) continue;
                 Damageable damageable = entity as Damageable ?? collider.GetComponent<Damageable>() ??
                     collider.GetComponentInParent<Damageable>();
                 if (damageable == null) continue;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace MineKnuckle
 {
@@ -131,7 +132,7 @@ namespace MineKnuckle
         sealed class Lease
         {
             Transform root, outer, inner; Vector3 originalPosition, originalScale, relativePosition;
-            Quaternion originalRotation, relativeRotation; LineRenderer line;
+            Quaternion originalRotation, relativeRotation; LineRenderer line; Scene originalScene;
             Vector3[] originalLine, shiftedLine; int lineCount;
             bool pose, applied, hideLine, lineWas;
             struct Hidden { internal Renderer R; internal bool Was; }
@@ -198,7 +199,7 @@ namespace MineKnuckle
                     eyeTransform.rotation * yaw);
                 outer.localScale = factors;
                 inner.localPosition = Vector3.zero; inner.localRotation = inverseYaw; inner.localScale = Vector3.one;
-                root = owned; originalPosition = root.localPosition; originalRotation = root.localRotation;
+                root = owned; originalScene = root.gameObject.scene; originalPosition = root.localPosition; originalRotation = root.localRotation;
                 originalScale = root.localScale;
                 // Stored relative to the camera, so under inner the item keeps its camera-relative
                 // pose and only the mapping changes it.
@@ -269,7 +270,9 @@ namespace MineKnuckle
             {
                 if (!applied) return; applied = false;
                 if (pose && root != null && root.parent == inner)
-                { root.SetParent(null, false); root.SetLocalPositionAndRotation(originalPosition, originalRotation); root.localScale = originalScale; }
+                { root.SetParent(null, false);
+                  if (originalScene.IsValid() && originalScene.isLoaded) SceneManager.MoveGameObjectToScene(root.gameObject, originalScene);
+                  root.SetLocalPositionAndRotation(originalPosition, originalRotation); root.localScale = originalScale; }
                 foreach (Hidden item in visibility) if (item.R != null) item.R.forceRenderingOff = item.Was;
                 if (line != null)
                 {

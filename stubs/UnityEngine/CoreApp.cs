@@ -162,6 +162,7 @@ namespace UnityEngine.SceneManagement
         public string name => SceneManager.Info(id)?.name;
         public int buildIndex => SceneManager.Info(id)?.buildIndex ?? -1;
         public bool IsValid() => SceneManager.Info(id) != null;
+        public bool isLoaded => IsValid();
         public bool Equals(Scene other) => id == other.id;
         public override bool Equals(object obj) => obj is Scene s && s.id == id;
         public override int GetHashCode() => id;

@@ -76,9 +76,9 @@ namespace MineKnuckle
         {
             clip.Build(source,triangles,pose);
             ToolProjection p=HeldToolView.Projection(camera);
-            // Floors DepthScale so that .05 × DepthScale ≥ nearClipPlane + .01. With a near plane
-            // of .3 the floor is 6.2. The .05 matches AdventureMeshClip.Near.
-            p.DepthScale=Mathf.Max(p.DepthScale,(camera.nearClipPlane+.01f)/.05f);
+            // Floors DepthScale so that AdventureMeshClip.Near × DepthScale ≥ nearClipPlane + .01.
+            // With a near plane of .3 the floor is 6.2.
+            p.DepthScale=Mathf.Max(p.DepthScale,(camera.nearClipPlane+.01f)/AdventureMeshClip.Near);
             vertices.Clear(); uv.Clear();
             foreach (var v in clip.Vertices)
             {

@@ -72,11 +72,11 @@ namespace MineKnuckle
 
             // Random spawns are removed down to 160, but the last one of any kind is never
             // removed. With at most seven kinds the loop always ends.
-            if (p.Count > 160)
+            if (p.Count > LuckyMobRules.ActiveLimit)
             {
                 Dictionary<LuckyMobKind, int> totals = new Dictionary<LuckyMobKind, int>();
                 foreach (LuckyMobSpawn s in p) { int n; totals.TryGetValue(s.Kind, out n); totals[s.Kind] = n + 1; }
-                while (p.Count > 160)
+                while (p.Count > LuckyMobRules.ActiveLimit)
                 {
                     int i = random.Next(p.Count); LuckyMobKind k = p[i].Kind;
                     // A kind with one spawn left is skipped and the index is drawn again.

@@ -153,7 +153,7 @@ namespace MineKnuckle {
 			if(Kind==LuckyMobKind.Pig)PanicTower(away);
 			if(!dead){panicDirection=away.normalized;Impulse=Vector3.ClampMagnitude(Impulse+(panicDirection*3.2f*Unit+Vector3.up*1.8f*Unit),60f*Unit);
 				recoverRequested=true;recoveryAt=0f;avoidClock=0f;progress.Reset();
-				if(LuckyMobRules.Panics(Kind)){FleeClock=4f;Desired=panicDirection;ThinkClock=0f;}else if(attacker!=null)ThinkClock=0f;}
+				if(LuckyMobRules.Panics(Kind)){FleeClock=LuckyMobRules.PanicSeconds;Desired=panicDirection;ThinkClock=0f;}else if(attacker!=null)ThinkClock=0f;}
 			if(Owner!=null)Owner.MobAttacked(this,attacker); return killed;
 		}
 		public override void Kill(string type, Damageable.DamageInfo info) {
@@ -196,7 +196,7 @@ namespace MineKnuckle {
 		/// </summary>
 		LuckyMobEntity TowerBase(){LuckyMobEntity b=this;for(int i=0;i<16&&b.Mount!=null&&!b.Mount.dead&&b.Mount!=b;i++)b=b.Mount;return b;}
 		void PanicTower(Vector3 away){LuckyMobEntity b=TowerBase();if(b.Kind!=LuckyMobKind.Pig)return;
-			b.FleeClock=4f;b.panicDirection=away.normalized;b.Desired=b.panicDirection;b.ThinkClock=0f;b.avoidClock=0f;b.progress.Reset();b.recoverRequested=true;}
+			b.FleeClock=LuckyMobRules.PanicSeconds;b.panicDirection=away.normalized;b.Desired=b.panicDirection;b.ThinkClock=0f;b.avoidClock=0f;b.progress.Reset();b.recoverRequested=true;}
 		/// <summary>
 		/// A NaN or infinite component makes the sum NaN or infinite. Huge finite components whose
 		/// sum overflows are rejected too.
@@ -249,11 +249,11 @@ namespace MineKnuckle {
 			if(Kind==LuckyMobKind.Ghast){StepGhast(player,dt,toTarget,hasTarget,visible);return;}
 			// The fuse sound plays only when the fuse starts from zero. Detonated keeps the blast
 			// to one at 1.5 s.
-			if(Kind==LuckyMobKind.Creeper){float old=Fuse;Fuse=LuckyMobRules.StepFuse(Fuse,dt,hasTarget&&toTarget.sqrMagnitude<3f*3f*Unit*Unit,visible);if(old<=0f&&Fuse>0f)MinecraftAudio.Fuse(transform.position);if(Fuse>=1.5f&&!Detonated){Detonated=true;Owner.DetonateMob(this,player);return;}}
-			bool attack=false;if(hasTarget&&visible&&AttackClock<=0f&&Age>=1.25f){
-				if(Kind==LuckyMobKind.Witch&&horizontalDistance<12f*Unit){AttackClock=3f;Owner.MobPotion(this,player);LuckyMobAudio.Special(Kind,"throw",transform.position);attack=true;AttackPose=.35f;}
+			if(Kind==LuckyMobKind.Creeper){float old=Fuse;Fuse=LuckyMobRules.StepFuse(Fuse,dt,hasTarget&&toTarget.sqrMagnitude<3f*3f*Unit*Unit,visible);if(old<=0f&&Fuse>0f)MinecraftAudio.Fuse(transform.position);if(Fuse>=LuckyMobRules.CreeperFuse&&!Detonated){Detonated=true;Owner.DetonateMob(this,player);return;}}
+			bool attack=false;if(hasTarget&&visible&&AttackClock<=0f&&Age>=LuckyMobRules.InitialGrace){
+				if(Kind==LuckyMobKind.Witch&&horizontalDistance<12f*Unit){AttackClock=LuckyMobRules.WitchPeriod;Owner.MobPotion(this,player);LuckyMobAudio.Special(Kind,"throw",transform.position);attack=true;AttackPose=.35f;}
 				else if(Kind==LuckyMobKind.Llama&&horizontalDistance<12f*Unit){AttackClock=2f;Owner.MobSpit(this,player);attack=true;AttackPose=.3f;}
-				else if(LuckyMobRules.CanContactAttack(Kind,ModelScale)&&LuckyMobRules.MeleeReady(Kind,Friendly,hasTarget,visible,Age,AttackClock,horizontalDistance,toTarget.y,Body.radius+Unit*.75f,Body.height+Unit*.75f)){AttackClock=1.2f;Owner.MobStrike(this,Target);LuckyMobAudio.Special(Kind,"attack",transform.position);attack=true;AttackPose=.3f;}
+				else if(LuckyMobRules.CanContactAttack(Kind,ModelScale)&&LuckyMobRules.MeleeReady(Kind,Friendly,hasTarget,visible,Age,AttackClock,horizontalDistance,toTarget.y,Body.radius+Unit*.75f,Body.height+Unit*.75f)){AttackClock=LuckyMobRules.AttackPeriod;Owner.MobStrike(this,Target);LuckyMobAudio.Special(Kind,"attack",transform.position);attack=true;AttackPose=.3f;}
 			}
 			bool hop=LuckyMobRules.Hops(Kind);
 			bool panicking=FleeClock>0f&&LuckyMobRules.Panics(Kind);bool pet=CommandSitting&&Friendly&&LuckyMobRules.Pet(Kind)&&!hasTarget&&!panicking;
@@ -279,7 +279,7 @@ namespace MineKnuckle {
 			Vector3 facing=driveVelocity;facing.y=0;if(facing.sqrMagnitude>.04f)transform.rotation=Quaternion.RotateTowards(transform.rotation,Quaternion.LookRotation(facing,Vector3.up),180f*dt);
 			// Footsteps play every 0.42 s while grounded and moving faster than 0.4 Unit/s.
 			float speed=(transform.position-before).magnitude/Mathf.Max(.001f,dt);if(Kind==LuckyMobKind.GiantZombie){speed=traveled.magnitude/Mathf.Max(.001f,dt);gait.Tick(traveled.magnitude,dt,Unit,ModelScale,Grounded);}stepClock-=dt;if(Grounded&&speed>.4f*Unit&&stepClock<=0f){stepClock=.42f;LuckyMobAudio.Step(Kind,transform.position);}
-			Visual.SetSitting(pet);Visual.SetDrinking(drinking);Visual.SetPanicking(panicking);Visual.SetOnLand(onLand);Visual.SetFuse(Fuse/1.5f);Visual.SetFlash(Mathf.Max(HitFlash>0f?1:0,Fuse>0f?(Mathf.Sin(Age*30f)>.4f?.8f:0f):0f));Visual.Tick(Age,Kind==LuckyMobKind.GiantZombie?gait.Speed:speed/Mathf.Max(.01f,Unit),Kind==LuckyMobKind.GiantZombie?gait.Phase:Age*6f,attack||AttackPose>0f,!Grounded);
+			Visual.SetSitting(pet);Visual.SetDrinking(drinking);Visual.SetPanicking(panicking);Visual.SetOnLand(onLand);Visual.SetFuse(Fuse/LuckyMobRules.CreeperFuse);Visual.SetFlash(Mathf.Max(HitFlash>0f?1:0,Fuse>0f?(Mathf.Sin(Age*30f)>.4f?.8f:0f):0f));Visual.Tick(Age,Kind==LuckyMobKind.GiantZombie?gait.Speed:speed/Mathf.Max(.01f,Unit),Kind==LuckyMobKind.GiantZombie?gait.Phase:Age*6f,attack||AttackPose>0f,!Grounded);
 		}
 		bool TickWitchDrink(float dt) {
 			if (Kind != LuckyMobKind.Witch) return false;
@@ -287,7 +287,7 @@ namespace MineKnuckle {
 			if (DrinkClock > 0f) { DrinkClock=Mathf.Max(0f,DrinkClock-dt); if(DrinkClock<=0f){ Heal(Mathf.Min(maxHealth-health, 8f*HealthUnit)); } return true; }
 			// A drink starts only when more than one HealthUnit is missing, at most every 12 s.
 			// The next attack waits until 0.2 s after the drink ends.
-			if(HealClock<=0f&&health<maxHealth-HealthUnit){ DrinkClock=1.6f; HealClock=12f; AttackClock=Mathf.Max(AttackClock,DrinkClock+.2f); LuckyMobAudio.Special(Kind,"drink",transform.position); return true; }
+			if(HealClock<=0f&&health<maxHealth-HealthUnit){ DrinkClock=LuckyMobRules.WitchDrinkSeconds; HealClock=LuckyMobRules.WitchHealCooldown; AttackClock=Mathf.Max(AttackClock,DrinkClock+.2f); LuckyMobAudio.Special(Kind,"drink",transform.position); return true; }
 			return false;
 		}
 		void TickSquidAir(float dt) {
@@ -295,12 +295,12 @@ namespace MineKnuckle {
 			if (IsInWater()) { AirClock=AirPulse=0f; return; }
 			// Out of water a squid has 6 s of air, then takes 2 HealthUnits per second.
 			// Decrementing AirPulse keeps the leftover time.
-			AirClock+=dt; if(AirClock<6f)return; AirPulse+=dt; if(AirPulse<1f)return; AirPulse--;
+			AirClock+=dt; if(AirClock<LuckyMobRules.SquidAirGrace)return; AirPulse+=dt; if(AirPulse<LuckyMobRules.SquidAirPulse)return; AirPulse--;
 			Damageable.DamageInfo damage=Damageable.DamageInfo.CreateDamageInfo(2f*HealthUnit,"suffocation",new List<string>{"LightAttack","bypass_shield"},null); damage.position=AimPoint;
 			Damage(damage);
 		}
 		void Think(ENT_Player player) {
-			if(Target==null||Target.dead||Vector3.Distance(Target.transform.position,transform.position)>200f*Unit)Target=null;
+			if(Target==null||Target.dead||Vector3.Distance(Target.transform.position,transform.position)>LuckyMobRules.PursuitRange*Unit)Target=null;
 			if(Friendly&&Kind==LuckyMobKind.Wolf&&CommandSitting)Target=null;
 			if(LuckyMobRules.Panics(Kind)){if(FleeClock>0f){Desired=panicDirection;return;}Target=null;}
 			if(LuckyMobRules.Hostile(Kind)&&Target==null&&player!=null&&!player.dead&&!player.noclip&&Vector3.Distance(player.transform.position,transform.position)<40f*Unit)Target=player;
@@ -324,7 +324,7 @@ namespace MineKnuckle {
 			}
 			driveVelocity = Vector3.MoveTowards(driveVelocity, acceleration, 2f * Unit * dt);
 			Move((driveVelocity + Impulse) * dt); Impulse = Vector3.MoveTowards(Impulse, Vector3.zero, 8f * Unit * dt);
-			if (hasTarget && visible && AttackClock <= 0f && Age >= 1.25f && toTarget.sqrMagnitude < 32f*32f*Unit*Unit) { AttackClock = 3f; AttackPose = .7f; Owner.MobFireball(this, player); }
+			if (hasTarget && visible && AttackClock <= 0f && Age >= LuckyMobRules.InitialGrace && toTarget.sqrMagnitude < 32f*32f*Unit*Unit) { AttackClock = 3f; AttackPose = .7f; Owner.MobFireball(this, player); }
 			Visual.SetFlash(HitFlash > 0f ? 1 : 0); Visual.Tick(Age, driveVelocity.magnitude / Unit, Age * 2f, AttackPose > 0f, true);
 		}
 		void StepBat(float dt) {
@@ -407,7 +407,7 @@ namespace MineKnuckle {
 		}
 		void TryFollowTeleport(ENT_Player player) {
 			// Only fires more than 100 world units from the player, at most once per 2 s of Age.
-			if(!CanDefend||player==null||player.dead||Age<teleportAt||Vector3.Distance(transform.position,player.transform.position)<100f)return;
+			if(!CanDefend||player==null||player.dead||Age<teleportAt||Vector3.Distance(transform.position,player.transform.position)<LuckyMobRules.WolfTeleportDistance)return;
 			teleportAt=Age+2f;
 			// Tries eight spots 45 degrees apart, 2.5 Units around the player. The starting angle
 			// is shifted by Variant, so wolves with different Variants try different spots first.

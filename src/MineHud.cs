@@ -12,8 +12,8 @@ internal void Draw(HotbarSlot[]slots,bool holdingTool,string reason,int selected
 SpriteTexture(new Rect(barX,barY,400.4f,48.4f),"hud_hotbar");float right=barX+400.4f+13.2f;var side=MinecraftAssets.Texture("hud_hotbar");GUI.DrawTextureWithTexCoords(new Rect(right,barY,24.2f,48.4f),side,new Rect(0,0,22f/364f,1),true);GUI.DrawTextureWithTexCoords(new Rect(right+24.2f,barY,24.2f,48.4f),side,new Rect(342f/364f,0,22f/364f,1),true);
 MinecraftUi.Text(new Rect(right,barY-13,48.4f,10),"0",1,true);
 // Index 9 selects the extra slot; any other value outside 0-8 draws no highlight.
-if(selected==9)SpriteTexture(new Rect(right-2.2f,barY-2.2f,52.8f,50.6f),"hud_hotbar_selection");if(selected>=0&&selected<9)SpriteTexture(new Rect(barX-2.2f+selected*44f,barY-2.2f,52.8f,50.6f),"hud_hotbar_selection");
-for(int i=0;i<9;i++){HotbarSlot item=slots!=null&&i<slots.Length?slots[i]:null;DrawSlot(new Rect(barX+2.2f+i*44f,barY+2.2f,44,44),item);}DrawStats(barX,barY,health,hunger,hurt,vitals,poisoned,regenerating);
+if(selected==InventoryHotbar.EmptyHand)SpriteTexture(new Rect(right-2.2f,barY-2.2f,52.8f,50.6f),"hud_hotbar_selection");if(selected>=0&&selected<InventoryHotbar.Capacity)SpriteTexture(new Rect(barX-2.2f+selected*44f,barY-2.2f,52.8f,50.6f),"hud_hotbar_selection");
+for(int i=0;i<InventoryHotbar.Capacity;i++){HotbarSlot item=slots!=null&&i<slots.Length?slots[i]:null;DrawSlot(new Rect(barX+2.2f+i*44f,barY+2.2f,44,44),item);}DrawStats(barX,barY,health,hunger,hurt,vitals,poisoned,regenerating);
 // The finally block restores the matrix, color and depth even if drawing throws, so other IMGUI
 // code is not left scaled.
 if(holdingTool)Shadow(new Rect(barX-30,barY-61,460.4f,22),reason??"",title);}finally{GUI.matrix=old;GUI.color=oldColor;GUI.depth=oldDepth;}}

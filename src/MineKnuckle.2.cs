@@ -125,7 +125,7 @@ internal static class PotionRuntime {
 				// factor is 0.99^0.5, about 0.995. Gravity adds 20 units/s² downward.
 				flight.Velocity = flight.Velocity * Mathf.Pow(.99f, step * 20) + Vector3.down * (20 * step);
 				if (player.cam != null) { flight.Object.transform.rotation = player.cam.transform.rotation; }
-				if (flight.Age >= 20) { Remove(flight); break; }
+				if (flight.Age >= PotionRules.FlightLifetime) { Remove(flight); break; }
 			}
 		}
 		particles.Tick(player.cam, delta);
@@ -175,9 +175,9 @@ internal static class PotionRuntime {
 		// The local player within 4 units is added directly, in case the overlap query misses
 		// their collider. The HashSet keeps each entity once even when several of its colliders
 		// overlap.
-		if (player != null && !player.dead && Vector3.Distance(point, player.transform.position) < 4) { targets.Add(player); }
+		if (player != null && !player.dead && Vector3.Distance(point, player.transform.position) < PotionRules.Radius) { targets.Add(player); }
 		if (direct != null) { if (direct is ENT_Player || direct is Denizen || direct is LuckyMobEntity) { targets.Add(direct); } }
-		var colliders = Physics.OverlapSphere(point, 4, -1, QueryTriggerInteraction.Ignore);
+		var colliders = Physics.OverlapSphere(point, PotionRules.Radius, -1, QueryTriggerInteraction.Ignore);
 		foreach (var collider in colliders) {
 			if (collider == null || collider.GetComponentInParent<HandItem>() != null || StoredItems.ColliderIsStored(collider)) { continue; }
 			var entity = BlastCombat.Entity(collider);

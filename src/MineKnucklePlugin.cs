@@ -613,7 +613,7 @@ namespace MineKnuckle
                 // When the held item is not in the hotbar and the hand is empty, the selected slot
                 // is shown if it is an empty slot in 0 to 8. Otherwise 9 is passed, which is past
                 // the nine slots.
-                if (held < 0 && Inventory.instance.itemHands[1].currentItem == null) held = controls.Selected >= 0 && controls.Selected < 9 && hotbar.Slots[controls.Selected] == null ? controls.Selected : 9;
+                if (held < 0 && Inventory.instance.itemHands[1].currentItem == null) held = controls.Selected >= 0 && controls.Selected < InventoryHotbar.Capacity && hotbar.Slots[controls.Selected] == null ? controls.Selected : InventoryHotbar.EmptyHand;
                 string potionLabel = PotionHud.HeldLabel(playerForHud);
                 if (!string.IsNullOrEmpty(potionLabel)) label = potionLabel;
                 string enchantText = HeldEnchantmentLabel.Read(playerForHud);

@@ -283,7 +283,7 @@ namespace MineKnuckle
                     if (value != null && value.StartsWith(Key, System.StringComparison.Ordinal) &&
                         int.TryParse(value.Substring(Key.Length), System.Globalization.NumberStyles.None,
                         System.Globalization.CultureInfo.InvariantCulture, out seconds) &&
-                        seconds >= 60 && seconds <= 300) return seconds;
+                        seconds >= PotionRules.MinimumDuration && seconds <= PotionRules.MaximumDuration) return seconds;
                 }
             // The upper bound is exclusive, so durations are 60..300 seconds.
             int generated = Random.Range(60, 301);
@@ -577,7 +577,7 @@ namespace MineKnuckle
                     throwAge += Time.deltaTime;
                     // Throws after a 0.16 s windup. If Throw fails, the bottle stays in hand and
                     // the throw needs a new press.
-                    if (throwAge >= 0.16f)
+                    if (throwAge >= PotionRules.ThrowWindup)
                     {
                         throwing = false;
                         if (PotionRuntime.Throw(hand.GetPlayer(), item))
@@ -597,7 +597,7 @@ namespace MineKnuckle
             int side = hand.id == 0 ? -1 : 1;
             // Motion runs 0..1 over the windup. At 0.08 s it is 0.5, giving -27.5 degrees on axis
             // 0 and side times 6 degrees on axis 2.
-            float motion = throwing ? Mathf.Clamp01(throwAge / 0.16f) : 0f;
+            float motion = throwing ? Mathf.Clamp01(throwAge / PotionRules.ThrowWindup) : 0f;
             HandPose pose = AdventureMotion.Small(side, motion);
             pose = pose.Rotate(-55f * motion, 0);
             pose = pose.Rotate(side * 12 * motion, 2);

@@ -119,12 +119,12 @@ namespace MineKnuckle
         /// <summary>
         /// Immune skips only the harmful factor. Speed and Slowness together give 1.5 × 0.6 = 0.9.
         /// </summary>
-        internal float Speed(bool immune){return (Active(PotionEffect.Speed)?1.5f:1f)*(!immune&&Active(PotionEffect.Slowness)?.6f:1f);}
+        internal float Speed(bool immune){return (Active(PotionEffect.Speed)?PotionRules.FastSpeed:1f)*(!immune&&Active(PotionEffect.Slowness)?PotionRules.SlowSpeed:1f);}
         /// <summary>
         /// Strength and Weakness together give 3 − 4 = −1.
         /// </summary>
         internal float Melee(bool immune){return (Active(PotionEffect.Strength)?3f:0f)-(!immune&&Active(PotionEffect.Weakness)?4f:0f);}
-        internal float JumpMultiplier{get{return Active(PotionEffect.Strength)?1.5f:1f;}}internal float AttackRate{get{return Active(PotionEffect.Weakness)?.5f:1f;}}
+        internal float JumpMultiplier{get{return Active(PotionEffect.Strength)?PotionRules.StrongJump:1f;}}internal float AttackRate{get{return Active(PotionEffect.Weakness)?PotionRules.WeakAttackRate:1f;}}
         internal void Apply(PotionEffect effect,float strength,float selectedSeconds=PotionRules.DefaultDuration){ApplyExact(effect,PotionRules.ScaledDuration(effect,strength,selectedSeconds));}
         /// <summary>
         /// Reapplying keeps the longer of the current and new time, so durations never add up.

@@ -39,14 +39,14 @@ namespace MineKnuckle
                         // Top up existing stacks to 64 first. Stacks already at or above 64 get
                         // nothing. For example, one stack of 40 with a target of 100 rises to 64,
                         // and then a new stack of 36 is made.
-                        int add=Math.Min(missing,64-count);
+                        int add=Math.Min(missing,StackData.Maximum-count);
                         if(add>0) { StackData.Set(stack,count+add); missing-=add; }
                     }
                     // Whatever is still missing comes in new stacks of at most 64. For example,
                     // 150 becomes 64, 64 and 22.
                     while(missing>0)
                     {
-                        int add=Math.Min(missing,64);
+                        int add=Math.Min(missing,StackData.Maximum);
                         create(kind,add);
                         missing-=add;
                     }

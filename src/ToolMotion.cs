@@ -5,7 +5,7 @@ struct ToolPoint{internal float X,Y,Z;internal ToolPoint(float x,float y,float z
 /// Offsets along the axes are scaled by 0.68, the ModelScale value, but Origin is not. With unit
 /// axes, (1,0,0) lands 0.68 from Origin.
 /// </summary>
-struct ToolRigidPose{internal ToolPoint XAxis,YAxis,ZAxis,Origin;internal ToolPoint Transform(ToolPoint p){return Origin+(XAxis*p.X+YAxis*p.Y+ZAxis*p.Z)*.68f;}}
+struct ToolRigidPose{internal ToolPoint XAxis,YAxis,ZAxis,Origin;internal ToolPoint Transform(ToolPoint p){return Origin+(XAxis*p.X+YAxis*p.Y+ZAxis*p.Z)*ToolMotion.ModelScale;}}
 static class ToolMotion{
 internal const float ModelScale=.68f,TanHalfFov=.70020753f;
 /// <summary>

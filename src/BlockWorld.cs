@@ -1283,11 +1283,10 @@ namespace MineKnuckle {
             if (available <= 0) { reason = "NO TORCHES LEFT"; return false; }
             if (blocks.ContainsKey(aim.Cell)) { reason = "CELL OCCUPIED"; return false; }
             RaycastHit hit;
-            // This local ray shadows the root field, which is reached as this.root below.
-            Ray root = new Ray(new Vector3(center.x, center.y + Size * 0.5f, center.z), Vector3.down);
+            Ray ray = new Ray(new Vector3(center.x, center.y + Size * 0.5f, center.z), Vector3.down);
             // Casts 2.01 blocks down from the cell top against the support alone.
-            if (!support.Raycast(root, out hit, Size * 2.01f) || hit.normal.y < 0.5f) return false;
-            Vector3 localSurface = this.root.transform.InverseTransformPoint(hit.point);
+            if (!support.Raycast(ray, out hit, Size * 2.01f) || hit.normal.y < 0.5f) return false;
+            Vector3 localSurface = root.transform.InverseTransformPoint(hit.point);
             // The surface point, nudged up, must fall in the aimed cell. Otherwise the torch would
             // float or sink into another cell.
             if (!Grid.Outside(localSurface.x, localSurface.y, localSurface.z, Size, new Cell(0, 1, 0)).Equals(aim.Cell))
@@ -1941,11 +1940,11 @@ namespace MineKnuckle {
         internal bool MineWithHero(MineBlock block, Item weapon) {
             if (block == null) return false;
             HeroProfile profile = HeroItems.Read(weapon);
-            BlockKind replaced = block.Kind;
+            BlockKind mined = block.Kind;
             Vector3 origin = block.transform.position;
             if (!Mine(block)) return false;
-            if (HeroItems.FortuneMaterial(replaced) && HeroRules.ExtraDrop(profile, UnityEngine.Random.value))
-                drops.Spawn(root.transform, origin, replaced, layer, Size);
+            if (HeroItems.FortuneMaterial(mined) && HeroRules.ExtraDrop(profile, UnityEngine.Random.value))
+                drops.Spawn(root.transform, origin, mined, layer, Size);
             return true;
         }
 
@@ -2293,23 +2292,23 @@ namespace MineKnuckle {
                 if (block != null && blocks.TryGetValue(block.Cell, out MineBlock current) && block == current)
                     redstoneSupports.Remove(block.Cell);
             LuckyCleanup.Batch(created,
-                marker => {
-                    if (marker == null) return;
+                block => {
+                    if (block == null) return;
                     MineBlock current;
-                    if (blocks.TryGetValue(marker.Cell, out current) && marker == current) {
-                        blocks.Remove(marker.Cell);
-                        redstoneSupports.Remove(marker.Cell);
-                        DisconnectChest(marker.Cell);
+                    if (blocks.TryGetValue(block.Cell, out current) && block == current) {
+                        blocks.Remove(block.Cell);
+                        redstoneSupports.Remove(block.Cell);
+                        DisconnectChest(block.Cell);
                     }
-                    if (damageTarget == marker) HideDamage();
-                    SpecialBlockRemoving(marker);
-                    foreach (Collider support in marker.GetComponents<Collider>())
+                    if (damageTarget == block) HideDamage();
+                    SpecialBlockRemoving(block);
+                    foreach (Collider support in block.GetComponents<Collider>())
                         RemoveRedstoneSupport(support);
-                    if (marker.Hold != null) marker.Hold.ForceDropHands();
+                    if (block.Hold != null) block.Hold.ForceDropHands();
                 },
-                marker => {
-                    if (marker == null) return;
-                    GameObject obj = marker.gameObject;
+                block => {
+                    if (block == null) return;
+                    GameObject obj = block.gameObject;
                     try {
                         obj.SetActive(false);
                     } finally {

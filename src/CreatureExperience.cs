@@ -87,8 +87,7 @@ namespace MineKnuckle
             awards.GetOrCreateValue(__instance).Paid=false;
             __state.Alive=true;
             // Captured before Kill runs so the orbs appear where the creature was.
-            Vector3 position=__instance.transform.position;
-            __state.Position=position;
+            __state.Position=__instance.transform.position;
             __state.Points=CreatureExperience.Native(__instance.GetType().Name, __instance.maxHealth);
         }
 

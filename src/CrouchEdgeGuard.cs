@@ -244,12 +244,12 @@ namespace MineKnuckle
             {
                 if((instruction.opcode==OpCodes.Callvirt || instruction.opcode==OpCodes.Call) && object.Equals(instruction.operand,move))
                 {
-                    CodeInstruction ground=new CodeInstruction(OpCodes.Ldarg_0);
+                    CodeInstruction loadPlayer=new CodeInstruction(OpCodes.Ldarg_0);
                     // Branches that targeted the Move call now enter at the inserted code, so no
                     // path skips Constrain.
-                    instruction.MoveLabelsTo(ground);
-                    instruction.MoveBlocksTo(ground);
-                    yield return ground;
+                    instruction.MoveLabelsTo(loadPlayer);
+                    instruction.MoveBlocksTo(loadPlayer);
+                    yield return loadPlayer;
                     yield return new CodeInstruction(OpCodes.Ldarg_0);
                     yield return new CodeInstruction(OpCodes.Ldflda, velocity);
                     yield return new CodeInstruction(OpCodes.Call, constrain);

@@ -22,20 +22,20 @@ namespace MineKnuckle
             {
                 // Pixels 0..16 map to -0.5..0.5. Center is (min+max)/32 - 0.5 and half-size is
                 // (max-min)/32, so 6..10 gives center 0 and half-size 0.125.
-                float center=(b[0]+b[3])/32f-.5f;
-                float lift=(b[1]+b[4])/32f-.5f;
+                float x=(b[0]+b[3])/32f-.5f;
+                float y=(b[1]+b[4])/32f-.5f;
                 float z=(b[2]+b[5])/32f-.5f;
                 float sx=(b[3]-b[0])/32f,sy=(b[4]-b[1])/32f,sz=(b[5]-b[2])/32f;
                 // V is divided by 16 and Y rows are flipped, so the box top pixel samples the
                 // upper texture rows.
                 float v0=b[6]/16f,v1=b[7]/16f,bottom=1f-b[4]/16f,top=1f-b[1]/16f;
                 // Six faces per box: top, bottom, then the four sides.
-                geometry.Quad(center,lift+sy,z,sx,0,0,0,0,-sz,v1,1-v1,v0,1-v0);
-                geometry.Quad(center,lift-sy,z,sx,0,0,0,0,sz,v1,1-v1,v0,1-v0);
-                geometry.Quad(center,lift,z+sz,sx,0,0,0,sy,0,v1,top,v0,bottom);
-                geometry.Quad(center,lift,z-sz,-sx,0,0,0,sy,0,v1,top,v0,bottom);
-                geometry.Quad(center+sx,lift,z,0,0,-sz,0,sy,0,v1,top,v0,bottom);
-                geometry.Quad(center-sx,lift,z,0,0,sz,0,sy,0,v1,top,v0,bottom);
+                geometry.Quad(x,y+sy,z,sx,0,0,0,0,-sz,v1,1-v1,v0,1-v0);
+                geometry.Quad(x,y-sy,z,sx,0,0,0,0,sz,v1,1-v1,v0,1-v0);
+                geometry.Quad(x,y,z+sz,sx,0,0,0,sy,0,v1,top,v0,bottom);
+                geometry.Quad(x,y,z-sz,-sx,0,0,0,sy,0,v1,top,v0,bottom);
+                geometry.Quad(x+sx,y,z,0,0,-sz,0,sy,0,v1,top,v0,bottom);
+                geometry.Quad(x-sx,y,z,0,0,sz,0,sy,0,v1,top,v0,bottom);
             }
             return geometry;
         }

@@ -77,10 +77,10 @@ namespace MineKnuckle
                     if (tool != null && tool.MaterialRank < 3) { slot.Preview = MinecraftAssets.Texture(tool.Texture); continue; }
                     if (slot.Item != null && slot.Item.prefabName == "WK_MineKnuckleDiamondSword") { slot.Preview = MinecraftAssets.Texture("diamond_sword"); continue; }
                     if (slot.Item != null && slot.Item.prefabName == "WK_MineKnuckleTrident") { slot.Preview = TridentAssets.IconTexture(); continue; }
-                    bool tvTool = slot.Pickaxe || (slot.Item != null && (slot.Item.prefabName == "WK_MineKnuckleDiamondAxe" || slot.Item.prefabName == "WK_MineKnuckleDiamondShovel" || slot.Item.prefabName == "WK_MineKnuckleDiamondSword"));
-                    if (tvTool || slot.Blocks)
+                    bool modelTool = slot.Pickaxe || (slot.Item != null && (slot.Item.prefabName == "WK_MineKnuckleDiamondAxe" || slot.Item.prefabName == "WK_MineKnuckleDiamondShovel" || slot.Item.prefabName == "WK_MineKnuckleDiamondSword"));
+                    if (modelTool || slot.Blocks)
                     {
-                        if (tvTool)
+                        if (modelTool)
                         {
                             var kind = slot.Item.prefabName == "WK_MineKnuckleDiamondSword" ? ToolKind.Sword
                                 : slot.Item.prefabName == "WK_MineKnuckleDiamondAxe" ? ToolKind.Axe
@@ -242,21 +242,21 @@ namespace MineKnuckle
                 camera.useOcclusionCulling = false;
                 camera.transform.rotation = Quaternion.identity;
             }
-            var worldVector = Matrix4x4.Rotate(orientation);
+            var rotation = Matrix4x4.Rotate(orientation);
             Bounds bounds = default(Bounds);
             bool hasBounds = false;
             // Bounds come from all eight rotated corners of each mesh box, so the fit follows the
             // viewing orientation.
             foreach (var part in parts)
             {
-                var matrix = worldVector * part.Local;
-                var mesh = part.Mesh.bounds;
+                var matrix = rotation * part.Local;
+                var meshBounds = part.Mesh.bounds;
                 for (int x = -1; x <= 1; x += 2)
                     for (int y = -1; y <= 1; y += 2)
                         for (int z = -1; z <= 1; z += 2)
                         {
-                            var point = matrix.MultiplyPoint3x4(mesh.center +
-                                Vector3.Scale(mesh.extents, new Vector3(x, y, z)));
+                            var point = matrix.MultiplyPoint3x4(meshBounds.center +
+                                Vector3.Scale(meshBounds.extents, new Vector3(x, y, z)));
                             if (!hasBounds) { bounds = new Bounds(point, Vector3.zero); hasBounds = true; }
                             else bounds.Encapsulate(point);
                         }
@@ -266,7 +266,7 @@ namespace MineKnuckle
             // view spans 1.2 units, leaving 0.1 on each side. Example: a model 2 wide and 0.5 tall
             // gets scale 0.5. The 0.0001 floor avoids dividing by zero.
             float scale = 1f / Mathf.Max(0.0001f, Mathf.Max(bounds.size.x, bounds.size.y));
-            var model = Matrix4x4.Scale(Vector3.one * scale) * Matrix4x4.Translate(-bounds.center) * worldVector;
+            var model = Matrix4x4.Scale(Vector3.one * scale) * Matrix4x4.Translate(-bounds.center) * rotation;
             var hero = ENT_Player.GetPlayer();
             var anchor = hero != null && hero.cam != null ? hero.cam.transform.position : Vector3.zero;
             // The distance is at least 3, keeping the nearest face past the 0.1 near plane. The

@@ -111,7 +111,7 @@ namespace MineKnuckle
             float x=(logicalWidth-260f)*.5f,y=(logicalHeight-340f)*.5f;
             MinecraftUi.Fill(new Rect(0,0,logicalWidth,logicalHeight),new Color(0,0,0,.65f));
             GUI.DrawTextureWithTexCoords(new Rect(x,y,260f,316f),MinecraftAssets.Texture("book_open"),new Rect(0.078125f,0.296875f,0.5703125f,0.703125f),true);
-            MinecraftUi.PlainText(new Rect(x+30,y+19,200f,12),(page+1)+" / "+pages.Count,Math.Max(1,(int)Math.Round((double)scale)),true,new Color(.35f,.28f,.20f),scale);
+            MinecraftUi.PlainText(new Rect(x+30,y+19,200f,12),(page+1)+" / "+pages.Count,Math.Max(1,(int)Math.Round(scale)),true,new Color(.35f,.28f,.20f),scale);
             for(int line=0;line<pages[page].Count;line++)MinecraftUi.PlainText(new Rect(x+32,y+39f+line*12.5f,198f,12.5f),pages[page][line],fontPixels,false,new Color(.14f,.10f,.08f),scale);
             if(Arrow(new Rect(x+32,y+283f,28f,17f),"book_previous",page>0,scale))page--;
             if(Arrow(new Rect(x+200f,y+283f,28f,17f),"book_next",page+1<pages.Count,scale))page++;

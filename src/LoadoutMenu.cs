@@ -269,10 +269,10 @@ namespace MineKnuckle
                 StarterKit draft = StarterKits.Find(draftKit);
                 if (preRun)
                 {
-                    Rect npc = new Rect(anchor.x / scale, anchor.y / scale, anchor.width / scale, anchor.height / scale);
-                    if (MinecraftUi.Button(npc, "Начать забег", false, true)) Queue(1);
-                    float textLeft = npc.x + npc.width + 12f;
-                    MinecraftUi.Text(new Rect(textLeft, npc.y, Mathf.Max(1f, width - textLeft - 24f), npc.height), notice.Length > 0 ? notice : draft.Description, 1f, true, new Color(0.8f, 0.8f, 0.8f));
+                    Rect playArea = new Rect(anchor.x / scale, anchor.y / scale, anchor.width / scale, anchor.height / scale);
+                    if (MinecraftUi.Button(playArea, "Начать забег", false, true)) Queue(1);
+                    float textLeft = playArea.x + playArea.width + 12f;
+                    MinecraftUi.Text(new Rect(textLeft, playArea.y, Mathf.Max(1f, width - textLeft - 24f), playArea.height), notice.Length > 0 ? notice : draft.Description, 1f, true, new Color(0.8f, 0.8f, 0.8f));
                 }
                 else MinecraftUi.Text(new Rect(left, top + 254f + extra, 520f, 12f), notice.Length > 0 ? notice : draft.Description, 1f, true, new Color(0.8f, 0.8f, 0.8f));
                 if (DeveloperAccess.Enabled && Live && !preRun && MinecraftUi.Button(new Rect(left + 126f, top + 273f + extra, 116f, 20f), "Пополнить", false)) Queue(3);

@@ -29,7 +29,7 @@ namespace MineKnuckle
         internal static void Offset(float amount)
         {
             // Moves every waiting drop vertically by the same amount.
-            foreach (Pending spare in pending) spare.Position += Vector3.up * amount;
+            foreach (Pending reward in pending) reward.Position += Vector3.up * amount;
         }
 
         internal static void Tick()
@@ -42,7 +42,7 @@ namespace MineKnuckle
                 Pending reward = pending[i];
                 if (reward.Item == null || reward.Item.hasBeenDestroyed) { pending.RemoveAt(i); continue; }
                 // Items queued for another scene are destroyed, never spawned there.
-                if (reward.Scene != (int)player.gameObject.scene.handle)
+                if (reward.Scene != player.gameObject.scene.handle)
                 {
                     reward.Item.Destroy(true);
                     pending.RemoveAt(i);

@@ -243,16 +243,16 @@ namespace MineKnuckle
                     bool hovered = area.Contains(Event.current.mousePosition);
                     MinecraftUi.Fill(area, hovered ? new Color(.52f, .52f, .52f) : new Color(.32f, .32f, .32f));
                     MinecraftUi.Fill(new Rect(area.x + 1, area.y + 1, 26, 1), new Color(.12f, .12f, .12f));
-                    HotbarSlot next = visual[slot];
-                    if (next == null) continue;
+                    HotbarSlot entry = visual[slot];
+                    if (entry == null) continue;
                     // Clicks only queue. Tick applies them on a later frame.
                     if (GUI.Button(area, "", GUIStyle.none)) Queue(100 + slot);
-                    if (next.Preview != null)
-                        GUI.DrawTexture(new Rect(area.x + 3, area.y + 2, 22, 22), next.Preview,
+                    if (entry.Preview != null)
+                        GUI.DrawTexture(new Rect(area.x + 3, area.y + 2, 22, 22), entry.Preview,
                             ScaleMode.ScaleToFit, true);
-                    if (next.Count > 1)
-                        MinecraftUi.Text(new Rect(area.x + 1, area.y + 19, 25, 8), next.Count.ToString(), 1);
-                    if (hovered) hover = ModText.Get(next.Name) + " ×" + next.Count;
+                    if (entry.Count > 1)
+                        MinecraftUi.Text(new Rect(area.x + 1, area.y + 19, 25, 8), entry.Count.ToString(), 1);
+                    if (hovered) hover = ModText.Get(entry.Name) + " ×" + entry.Count;
                 }
                 float rowTop = top + 32 + rows * 30;
                 MinecraftUi.Text(new Rect(left + 12, rowTop + 1, panelWidth - 24, 14),

@@ -65,8 +65,8 @@ namespace MineKnuckle
             }
             // bg must hold 16*16 pixels for SetPixels, so both source textures must be 16x16.
             // Point filtering keeps the pixels sharp.
-            Texture2D created = new Texture2D(16, 16, TextureFormat.RGBA32, false) { name = "Minecraft spawn egg " + species, filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.DontSave };
-            result = created; result.SetPixels(bg); result.Apply(false, false); eggTextures.Add(species, result); return result;
+            result = new Texture2D(16, 16, TextureFormat.RGBA32, false) { name = "Minecraft spawn egg " + species, filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp, hideFlags = HideFlags.DontSave };
+            result.SetPixels(bg); result.Apply(false, false); eggTextures.Add(species, result); return result;
         }
         internal static Texture2D Texture(Item item, bool cast = false)
         {

@@ -24,7 +24,7 @@ internal static class Lucky127Status {
 
     internal static void ClearEffectsOnly(ENT_Player player) {
         if (player != null && owner != null && owner != player) return;
-        owner = null;float zero = 0;pulse = zero;wither = zero;invasion = zero;
+        owner = null;pulse = 0;wither = 0;invasion = 0;
     }
     internal static void Clear() { ClearEffectsOnly(null); bosses.Clear(); }
 

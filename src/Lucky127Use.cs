@@ -18,7 +18,7 @@ namespace MineKnuckle
             if (!tool.Available || !tool.Gate.Pressed) return true;
             if (id == Lucky127ItemRules.FishingRod) { Lucky127Fishing.Use(tool); return true; }
 
-            ENT_Player player = ((Hand_Base)tool).hand.GetPlayer();
+            ENT_Player player = tool.hand.GetPlayer();
             MineKnucklePlugin plugin = MineKnucklePlugin.Instance;
             if (player == null || player.cam == null || plugin == null || plugin.Lucky == null) return true;
             float reach = 5f * plugin.World.Size;

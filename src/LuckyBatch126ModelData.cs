@@ -11,7 +11,7 @@ namespace MineKnuckle
 		/// </summary>
 		internal static LuckyMobModel Stand()
 		{
-			LuckyMobModel model = new LuckyMobModel(64, 64, new LuckyMobPart("root", new float[6], new LuckyMobBox[0],
+			return new LuckyMobModel(64, 64, new LuckyMobPart("root", new float[6], new LuckyMobBox[0],
 				new LuckyMobPart("head", new float[]{0, 1, 0, 0, 0, 0}, new[]{new LuckyMobBox(0, 0, new float[]{-1, -7, -1, 2, 7, 2}, new float[3])}),
 				new LuckyMobPart("hat", new float[6], new[]{new LuckyMobBox(32, 0, new float[]{-4, -8, -4, 8, 8, 8}, new float[]{.5f, .5f, .5f})}),
 				new LuckyMobPart("body", new float[6], new[]{new LuckyMobBox(0, 26, new float[]{-6, 0, -1.5f, 12, 3, 3}, new float[3])}),
@@ -23,7 +23,6 @@ namespace MineKnuckle
 				new LuckyMobPart("left_body_stick", new float[6], new[]{new LuckyMobBox(48, 16, new float[]{1, 3, -1, 2, 7, 2}, new float[3])}),
 				new LuckyMobPart("shoulder_stick", new float[6], new[]{new LuckyMobBox(0, 48, new float[]{-4, 10, -1, 8, 2, 2}, new float[3])}),
 				new LuckyMobPart("base_plate", new float[]{0, 12, 0, 0, 0, 0}, new[]{new LuckyMobBox(0, 32, new float[]{-6, 11, -6, 12, 1, 12}, new float[3])})));
-			return model;
 		}
 
 		/// <summary>

@@ -29,8 +29,7 @@ namespace MineKnuckle
             data.RemoveAll(entry => entry != null && entry.StartsWith(Key, StringComparison.Ordinal));
             data.Add(Key + LuckyEquipmentRules.Encode(profile));
             item.data = data;
-            bool russian = ModText.Russian;
-            item.itemName = LuckyEquipmentRules.Name(profile, russian);
+            item.itemName = LuckyEquipmentRules.Name(profile, ModText.Russian);
         }
         internal static string Name(Item item, bool russian)
         {

@@ -104,7 +104,7 @@ namespace MineKnuckle {
             if (kind == NativeEncounterSource.Other) return;
             // Capacity and activity are checked before the seen mark, so a native turned away here
             // can be observed and rolled again later.
-            if (pendingAmbient.Count >= 48 || !native.gameObject.activeInHierarchy) return;
+            if (pendingAmbient.Count >= AmbientEcologyRules.MaxPending || !native.gameObject.activeInHierarchy) return;
             var manager = CL_GameManager.gMan;
             if (manager == null || manager.noReplaceCount != 0) return;
             SeenSpawn seen;
@@ -155,17 +155,17 @@ namespace MineKnuckle {
                         player == null || player.dead ||
                         source.gameObject.scene != player.gameObject.scene ||
                         !registry.Ready || !world.Ready) continue;
-                    var generation = CL_GameManager.gMan;
-                    if (generation == null || generation.noReplaceCount != 0 ||
-                        generation.lockPlayer || generation.lockPlayerInput) continue;
+                    var manager = CL_GameManager.gMan;
+                    if (manager == null || manager.noReplaceCount != 0 ||
+                        manager.lockPlayer || manager.lockPlayerInput) continue;
                     // A horseman spawns as a three-creature mounted stack, so it is reserved as
                     // three against the 160-creature cap.
                     int cost = item.Kind == AmbientEncounter.Horseman ? 3 : 1;
-                    if (MobCount + cost > 160) continue;
+                    if (MobCount + cost > LuckyMobRules.ActiveLimit) continue;
                     int ambient = 0;
                     foreach (MobGroup existing in mobGroups)
                         if (existing.Ambient != null) ambient++;
-                    if (ambient >= 6) continue;
+                    if (ambient >= AmbientEcologyRules.MaxEncounters) continue;
                     Vector3 position;
                     if (!TryAmbientPosition(source, item.Kind, out position)) continue;
                     ReplaceAmbient(source, item.Room, item.Kind, position, player);
@@ -295,7 +295,7 @@ namespace MineKnuckle {
                 // Past 512 live orbs, the rest of the value goes into the newest orb, so no
                 // experience is lost and no new object is made. The total is capped at 1000 first.
                 // The loop ends only if OrbValue returns at least 1.
-                if (batch126Orbs.Count >= 512) {
+                if (batch126Orbs.Count >= LuckyBatch126SceneRules.OrbLimit) {
                     batch126Orbs[batch126Orbs.Count - 1].Value += value;
                     continue;
                 }
@@ -315,7 +315,7 @@ namespace MineKnuckle {
             if (plan.Count == 0) return false;
             // The oldest groups are evicted whole until the new plan fits under 160. A lone plan
             // larger than 160 still spawns once no groups remain.
-            while (MobCount + plan.Count > 160 && mobGroups.Count > 0) { RemoveMobGroup(mobGroups[0]); mobGroups.RemoveAt(0); }
+            while (MobCount + plan.Count > LuckyMobRules.ActiveLimit && mobGroups.Count > 0) { RemoveMobGroup(mobGroups[0]); mobGroups.RemoveAt(0); }
             var group = new MobGroup();
             try {
                 foreach (LuckyMobSpawn spec in plan)
@@ -517,7 +517,7 @@ namespace MineKnuckle {
                 spent = true;
                 // Eviction runs after spending but before this group is published, so the new mob
                 // can never evict itself.
-                while (MobCount + 1 > 160 && mobGroups.Count > 0) { RemoveMobGroup(mobGroups[0]); mobGroups.RemoveAt(0); }
+                while (MobCount + 1 > LuckyMobRules.ActiveLimit && mobGroups.Count > 0) { RemoveMobGroup(mobGroups[0]); mobGroups.RemoveAt(0); }
                 mobGroups.Add(group); mobOwner = this;
                 mob.Activate(player); CL_Leaderboard.WK_Leaderboard_Core.disableLeaderboards = true;
                 StackData.DestroyIfEmpty(item); return true;
@@ -583,11 +583,11 @@ namespace MineKnuckle {
             if (id == "B086") return Batch126Pole(origin, player, out reason);
             if (id == "B088") return Batch126Baby(origin, player, out reason);
             bool bottles = id == "B060";
-            int count = bottles ? LuckyBatch126SceneRules.BottleCount(batch126Random) : 40;
+            int count = bottles ? LuckyBatch126SceneRules.BottleCount(batch126Random) : LuckyBatch126SceneRules.Eggs;
             if (!bottles && id != "B059") return false;
             // At most 256 thrown bottles or eggs are in flight at once. A burst that would exceed
             // this is refused as a whole, not trimmed.
-            if (batch126Projectiles.Count + count > 256) {
+            if (batch126Projectiles.Count + count > LuckyBatch126SceneRules.ProjectileLimit) {
                 reason = Text("Дождись приземления предыдущего залпа.",
                     "Wait for the previous burst to land.");
                 return false;
@@ -610,7 +610,7 @@ namespace MineKnuckle {
                 }
                 if (!bottles) {
                     var rewards = new List<Reward>();
-                    for (int i = 0; i < 20; i++)
+                    for (int i = 0; i < LuckyBatch126SceneRules.Diamonds; i++)
                         rewards.Add(new Reward(ResourceItems.Id("diamond")));
                     // Rewards appends its drops to nativeRewards, so the entries from this index
                     // onward are exactly the diamonds just made.
@@ -621,7 +621,7 @@ namespace MineKnuckle {
                         if (native == null) continue;
                         // Twenty diamonds are spaced 18 degrees apart on a ring of 1.2*Scale, each
                         // then launched with its own random velocity.
-                        float direction = (i - first) * Mathf.PI * 2f / 20f;
+                        float direction = (i - first) * Mathf.PI * 2f / LuckyBatch126SceneRules.Diamonds;
                         native.transform.position = origin + new Vector3(Mathf.Sin(direction) * 1.2f,
                             0.45f, Mathf.Cos(direction) * 1.2f) * Scale;
                         Rigidbody body = native.GetComponent<Rigidbody>();
@@ -680,7 +680,7 @@ namespace MineKnuckle {
             structureCount++;
             batch126Strikes.Add(new Batch126Strike {
                 Local = Root.InverseTransformPoint(origin + Vector3.up * (10f * Scale)),
-                Left = 5.3f
+                Left = LuckyBatch126SceneRules.LightningDelay
             });
             reason = created == 10
                 ? Text("Девять цветов керамики, алмазный блок и отложенная молния.",
@@ -691,7 +691,7 @@ namespace MineKnuckle {
         }
         bool Batch126Baby(Vector3 origin, ENT_Player player, out string reason) {
             reason = null;
-            if (batch126Statues.Count >= 24) {
+            if (batch126Statues.Count >= LuckyBatch126SceneRules.StatueLimit) {
                 reason = Text("Сначала разбей одну из маленьких стоек.",
                     "Break one of the small stands first.");
                 return false;
@@ -706,11 +706,11 @@ namespace MineKnuckle {
                 holder.transform.SetParent(Root, false);
                 holder.transform.localScale = Vector3.one * Scale;
                 RaycastHit hit;
-                Vector3 down = origin + Vector3.up * (0.5f * Scale);
-                Vector3 ground = Vector3.down * (2f * Scale);
+                Vector3 rayStart = origin + Vector3.up * (0.5f * Scale);
+                Vector3 rayMove = Vector3.down * (2f * Scale);
                 // A ray 2*Scale down from 0.5*Scale above the block sets the stand on the first
                 // surface. With no hit it goes 0.5*Scale below the block point.
-                holder.transform.position = Batch126Trace(down, ground, player, out hit)
+                holder.transform.position = Batch126Trace(rayStart, rayMove, player, out hit)
                     ? hit.point + Vector3.up * (0.015f * Scale)
                     : origin - Vector3.up * (0.5f * Scale);
                 // The stand faces the player: the player's yaw plus 180 degrees.
@@ -813,12 +813,12 @@ namespace MineKnuckle {
                 Batch126Orb orb = batch126Orbs[i];
                 if (orb.Object == null) { batch126Orbs.RemoveAt(i); continue; }
                 orb.Age += dt;
-                if (orb.Age > 300f) { UnityEngine.Object.Destroy(orb.Object); batch126Orbs.RemoveAt(i); continue; }
+                if (orb.Age > LuckyBatch126SceneRules.OrbLifetime) { UnityEngine.Object.Destroy(orb.Object); batch126Orbs.RemoveAt(i); continue; }
                 Vector3 at = orb.Object.transform.position,
                     target = player.cCon != null ? player.transform.TransformPoint(player.cCon.center)
                         : player.transform.position + Vector3.up * (0.65f * Scale),
-                    delta3 = target - at;
-                float distance = delta3.magnitude;
+                    toTarget = target - at;
+                float distance = toTarget.magnitude;
                 // An orb cannot be collected in its first 0.2 s, so orbs burst right next to the
                 // player still scatter before being absorbed.
                 if (orb.Age > 0.2f && distance < 0.8f * Scale) {
@@ -834,7 +834,7 @@ namespace MineKnuckle {
                     float attraction = 1f - distance / (8f * Scale);
                     // Attraction applies within 8*Scale and grows as (1-d/8)² * 40. At Scale 1, an
                     // orb 4 units away gets 0.25*40 = 10 units/s² toward the player.
-                    orb.Velocity += delta3 / distance * (attraction * attraction * 40f * Scale * dt);
+                    orb.Velocity += toTarget / distance * (attraction * attraction * 40f * Scale * dt);
                 }
                 Vector3 move = orb.Velocity * dt; RaycastHit hit;
                 if (Batch126Trace(at, move, player, out hit)) {
@@ -1216,7 +1216,7 @@ namespace MineKnuckle {
                 targets.Add(player);
             foreach (Collider collider in Physics.OverlapSphere(point, radius, -1, QueryTriggerInteraction.Collide)) {
                 // The direct target and the player count toward the limit of 32.
-                if (targets.Count >= 32) break;
+                if (targets.Count >= LuckyEquipmentRules.MaximumTargets) break;
                 if (collider == null || collider.GetComponentInParent<HandItem>() != null || StoredItems.ColliderIsStored(collider)) continue;
                 GameEntity entity = BlastCombat.Entity(collider);
                 if (entity != null && !entity.dead && seen.Add(entity)) targets.Add(entity);
@@ -1254,7 +1254,7 @@ namespace MineKnuckle {
         }
         bool EquipmentMobs(Vector3 origin, ENT_Player player, LuckyMobKind[] kinds) {
             // At most three mobs are made, and never past the 160-creature cap.
-            if (kinds == null || kinds.Length == 0 || kinds.Length > 3 || MobCount + kinds.Length > 160) return false;
+            if (kinds == null || kinds.Length == 0 || kinds.Length > LuckyEquipmentRules.MaximumMobsPerEffect || MobCount + kinds.Length > LuckyMobRules.ActiveLimit) return false;
             var group = new MobGroup();
             bool published = false;
             try {
@@ -1279,7 +1279,7 @@ namespace MineKnuckle {
         }
         void EquipmentExperience(Vector3 origin, ENT_Player player) {
             int count = UnityEngine.Random.Range(20, 31);
-            if (batch126Projectiles.Count + count > 256) return;
+            if (batch126Projectiles.Count + count > LuckyBatch126SceneRules.ProjectileLimit) return;
             var prepared = new List<Batch126Projectile>();
             try {
                 for (int i = 0; i < count; i++) {
@@ -1304,7 +1304,7 @@ namespace MineKnuckle {
             int existing = Root.GetComponentsInChildren<LuckyEquipmentFirework>(true).Length;
             // No more than 40 rockets exist under Root, inactive ones included. Once 40 are
             // present, count is zero or less and nothing launches.
-            int count = Math.Min(20, 40 - existing);
+            int count = Math.Min(LuckyEquipmentRules.FireworkCount, LuckyEquipmentRules.FireworkLimit - existing);
             for (int i = 0; i < count; i++) {
                 float angle = i * Mathf.PI * 2f / Math.Max(1, count);
                 var o = LuckyBatch126Assets.Sprite(Root, "firework_rocket", world.Layer);
@@ -1788,9 +1788,9 @@ namespace MineKnuckle {
         readonly List<WitchBottle> witchBottles = new List<WitchBottle>();
         readonly LuckyMobHearts mobHearts = new LuckyMobHearts();
         readonly LuckyMobDeathVisual mobDeathVisual = new LuckyMobDeathVisual();
-        readonly RaycastHit[] mobProjectileHits = new RaycastHit[64];
+        readonly RaycastHit[] witchBottleHits = new RaycastHit[64];
         readonly List<MobProjectile> mobProjectiles = new List<MobProjectile>();
-        readonly RaycastHit[] moreProjectileHits = new RaycastHit[64];
+        readonly RaycastHit[] mobProjectileHits = new RaycastHit[64];
         readonly List<FallingParticle> fallingParticles = new List<FallingParticle>();
         readonly List<LightningVisual> lightningVisuals = new List<LightningVisual>();
         readonly List<BedrockSign> bedrockSigns = new List<BedrockSign>();
@@ -1817,7 +1817,7 @@ namespace MineKnuckle {
                 reason = Text("Сценарий существ не найден.", "Creature scenario not found."); return false;
             }
             bool cleared = false;
-            while (MobCount + plan.Count > 160 && mobGroups.Count > 0) {
+            while (MobCount + plan.Count > LuckyMobRules.ActiveLimit && mobGroups.Count > 0) {
                 RemoveMobGroup(mobGroups[0]);
                 mobGroups.RemoveAt(0);
                 cleared = true;
@@ -2039,7 +2039,7 @@ namespace MineKnuckle {
             int split = LuckyMobRules.SplitCount(mob.Kind, mob.ModelScale);
             // Splitting happens only if every child fits under the 160 cap. The children appear
             // 0.6 apart, scaled by their new size.
-            if (split > 0 && MobCount + split <= 160) {
+            if (split > 0 && MobCount + split <= LuckyMobRules.ActiveLimit) {
                 float nextScale = LuckyMobRules.SplitScale(mob.ModelScale);
                 for (int i = 0; i < split; i++) {
                     LuckyMobEntity child = CreateMob(group, new LuckyMobSpawn(mob.Kind, 0f, 0f, 0f, nextScale, 0, false, -1),
@@ -2060,20 +2060,20 @@ namespace MineKnuckle {
                 Vector3 point = bottle.Object.transform.position, step = bottle.Velocity * delta; float distance = step.magnitude;
                 int best = -1; float nearest = distance; bottle.Age += delta;
                 int count = distance > 0.0001f ? Physics.SphereCastNonAlloc(point, 0.07f * Scale, step / distance,
-                    mobProjectileHits, distance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide) : 0;
-                for (int h = 0; h < count; h++) { Collider collider = mobProjectileHits[h].collider;
+                    witchBottleHits, distance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide) : 0;
+                for (int h = 0; h < count; h++) { Collider collider = witchBottleHits[h].collider;
                     if (collider == null || collider.GetComponentInParent<HandItem>() != null || StoredItems.ColliderIsStored(collider)) continue;
                     GameEntity entity = BlastCombat.Entity(collider);
                     if (bottle.Caster != null && entity == bottle.Caster) continue;
                     if (collider.isTrigger && entity == null) continue;
-                    if (mobProjectileHits[h].distance < nearest) { nearest = mobProjectileHits[h].distance; best = h; }
+                    if (witchBottleHits[h].distance < nearest) { nearest = witchBottleHits[h].distance; best = h; }
                 }
                 // A full hit buffer may hide the true nearest hit. The bottle is then discarded
                 // without splashing.
-                bool fell = count == mobProjectileHits.Length;
+                bool fell = count == witchBottleHits.Length;
                 if (best >= 0 | fell || bottle.Age > 8f) {
                     witchBottles.RemoveAt(i); bottle.Object.SetActive(false); UnityEngine.Object.Destroy(bottle.Object);
-                    if (best >= 0 && !fell) { RaycastHit contact = PearlCollision.Contact(mobProjectileHits[best], point, step, 0.07f * Scale); PotionRuntime.SplashAt(contact.point, bottle.Potion, player, bottle.Gate, 60f, BlastCombat.Entity(contact.collider), bottle.Caster, null); }
+                    if (best >= 0 && !fell) { RaycastHit contact = PearlCollision.Contact(witchBottleHits[best], point, step, 0.07f * Scale); PotionRuntime.SplashAt(contact.point, bottle.Potion, player, bottle.Gate, 60f, BlastCombat.Entity(contact.collider), bottle.Caster, null); }
                     if (player.dead) return;
                 } else { bottle.Object.transform.position = point + step; bottle.Object.transform.Rotate(Vector3.forward, delta * 220f, Space.Self); bottle.Velocity += Vector3.down * (20f * Scale * delta); }
             }
@@ -2160,7 +2160,7 @@ namespace MineKnuckle {
             o.transform.localScale = Vector3.one * (fireball ? 0.85f : 1.6f) * Scale;
             // A fireball flies straight at 9*Scale. Spit takes a lobbed path timed by
             // SpitFlightTime.
-            Vector3 velocity = direction * 9f * Scale;
+            Vector3 velocity = direction * LuckyMobProjectileRules.FireballSpeed * Scale;
             if (!fireball) {
                 float flight = LuckyMobProjectileRules.SpitFlightTime(
                     new Vector2(targetPoint.x - origin.x, targetPoint.z - origin.z).magnitude, Scale);
@@ -2217,8 +2217,8 @@ namespace MineKnuckle {
                     LuckyMobProjectileRules.SpitFallStep(delta, Scale);
                 float distance = step.magnitude; int best = -1; float nearest = distance;
                 int count = distance > 0.0001f ? Physics.SphereCastNonAlloc(point, (shot.Fireball ? .2f : .18f) * Scale,
-                    step / distance, moreProjectileHits, distance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide) : 0;
-                for (int h = 0; h < count; h++) { Collider c = moreProjectileHits[h].collider;
+                    step / distance, mobProjectileHits, distance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Collide) : 0;
+                for (int h = 0; h < count; h++) { Collider c = mobProjectileHits[h].collider;
                     if (c == null || c.GetComponentInParent<HandItem>() != null || StoredItems.ColliderIsStored(c) ||
                         c.gameObject == shot.Object) continue;
                     GameEntity hit = BlastCombat.Entity(c);
@@ -2226,18 +2226,18 @@ namespace MineKnuckle {
                     // A trigger counts only when it belongs to an entity or a block. Other trigger
                     // volumes let the shot pass.
                     if (c.isTrigger && hit == null && c.GetComponentInParent<MineBlock>() == null) continue;
-                    if (moreProjectileHits[h].distance < nearest) { nearest = moreProjectileHits[h].distance; best = h; }
+                    if (mobProjectileHits[h].distance < nearest) { nearest = mobProjectileHits[h].distance; best = h; }
                 }
-                bool fell = count == moreProjectileHits.Length;
-                if (best >= 0 | fell || shot.Age >= 8f) {
+                bool fell = count == mobProjectileHits.Length;
+                if (best >= 0 | fell || shot.Age >= LuckyMobProjectileRules.Lifetime) {
                     mobProjectiles.RemoveAt(i); shot.Object.SetActive(false); UnityEngine.Object.Destroy(shot.Object);
                     if (best >= 0 && !fell) {
-                        RaycastHit moved = PearlCollision.Contact(moreProjectileHits[best], point, step, (shot.Fireball ? .2f : .18f) * Scale);
-                        if (shot.Fireball) MobFireballImpact(shot, moved, player);
-                        else MobProjectileDamage(shot, BlastCombat.Entity(moved.collider), moved.point, 1f, player);
+                        RaycastHit contact = PearlCollision.Contact(mobProjectileHits[best], point, step, (shot.Fireball ? .2f : .18f) * Scale);
+                        if (shot.Fireball) MobFireballImpact(shot, contact, player);
+                        else MobProjectileDamage(shot, BlastCombat.Entity(contact.collider), contact.point, 1f, player);
                     }
                 }
-                else { shot.Object.transform.position = point + step; if (shot.Fireball && player.cam != null) shot.Object.transform.rotation = player.cam.transform.rotation; else if (!shot.Fireball && shot.Velocity.sqrMagnitude > .001f) shot.Object.transform.rotation = Quaternion.LookRotation(shot.Velocity); if (!shot.Fireball) shot.Velocity += Vector3.down * (3f * Scale * delta); }
+                else { shot.Object.transform.position = point + step; if (shot.Fireball && player.cam != null) shot.Object.transform.rotation = player.cam.transform.rotation; else if (!shot.Fireball && shot.Velocity.sqrMagnitude > .001f) shot.Object.transform.rotation = Quaternion.LookRotation(shot.Velocity); if (!shot.Fireball) shot.Velocity += Vector3.down * (LuckyMobProjectileRules.SpitGravity * Scale * delta); }
             }
             if (mobProjectiles.Count > 0) Physics.SyncTransforms();
         }
@@ -2246,7 +2246,7 @@ namespace MineKnuckle {
         /// exposure. The entity struck directly gets the direct-hit flag.
         /// </summary>
         void MobFireballImpact(MobProjectile shot, RaycastHit hit, ENT_Player player) {
-            Vector3 point = hit.point + hit.normal * .03f * Scale; float radius = 2f * Scale; var exposure = new Dictionary<GameEntity, float>();
+            Vector3 point = hit.point + hit.normal * .03f * Scale; float radius = LuckyMobProjectileRules.BlastRadius * Scale; var exposure = new Dictionary<GameEntity, float>();
             foreach (Collider collider in Physics.OverlapSphere(point, radius, -1, QueryTriggerInteraction.Collide)) {
                 if (collider == null || collider.GetComponentInParent<HandItem>() != null || StoredItems.ColliderIsStored(collider)) continue;
                 GameEntity entity = BlastCombat.Entity(collider); if (entity == null || entity.dead || !entity.damageable) continue;
@@ -2288,7 +2288,7 @@ namespace MineKnuckle {
                     shot.Age=0f;
                     // The age is reset, so a returned shot gets a full 8 seconds, and it is nudged
                     // 0.12*Scale ahead to leave the player's hit volume.
-                    shot.Velocity=player.cam.transform.forward*9f*Scale;shot.Object.transform.position+=player.cam.transform.forward*(0.12f*Scale);MinecraftAudio.Attack(shot.Object.transform.position,true);Physics.SyncTransforms();return true;
+                    shot.Velocity=player.cam.transform.forward*LuckyMobProjectileRules.FireballSpeed*Scale;shot.Object.transform.position+=player.cam.transform.forward*(0.12f*Scale);MinecraftAudio.Attack(shot.Object.transform.position,true);Physics.SyncTransforms();return true;
                 }
             return false;
         }
@@ -2306,9 +2306,9 @@ namespace MineKnuckle {
 
         bool NextBatch(string id, Vector3 origin, ENT_Player player, out string reason) {
             switch (id) {
-                case "B015": return Rewards(origin, new[] { new Reward(ItemCatalog.BlockId(BlockKind.Obsidian), 14) }, player, out reason);
-                case "B022": return Rewards(origin, new[] { new Reward(ItemCatalog.BlockId(BlockKind.HayBale), 8) }, player, out reason);
-                case "B031": return Rewards(origin, new[] { new Reward(ItemCatalog.BlockId(BlockKind.Cake), 1) }, player, out reason);
+                case "B015": return Rewards(origin, new[] { new Reward(ItemCatalog.BlockId(BlockKind.Obsidian), LuckyNextBatchRules.ObsidianCount) }, player, out reason);
+                case "B022": return Rewards(origin, new[] { new Reward(ItemCatalog.BlockId(BlockKind.HayBale), LuckyNextBatchRules.HayCount) }, player, out reason);
+                case "B031": return Rewards(origin, new[] { new Reward(ItemCatalog.BlockId(BlockKind.Cake), LuckyNextBatchRules.CakeCount) }, player, out reason);
                 case "B037": return Rewards(origin, new[] { new Reward(ItemCatalog.BlockId(BlockKind.Pumpkin), UnityEngine.Random.Range(8, 17)), new Reward(ItemCatalog.BlockId(BlockKind.JackOLantern), UnityEngine.Random.Range(8, 17)) }, player, out reason);
                 case "B081": return FallingResource(id, BlockKind.IronBlock, origin, player, out reason);
                 case "B082": return FallingResource(id, BlockKind.GoldBlock, origin, player, out reason);
@@ -2324,7 +2324,7 @@ namespace MineKnuckle {
         bool FallingResource(string id, BlockKind kind, Vector3 origin, ENT_Player player, out string reason) {
             if (!StructureBudget(out reason)) return false;
             MineBlock block;
-            if (!world.LuckySpawnFallingBlock(kind, origin, 7f * Scale, player, out block, out reason)) return false;
+            if (!world.LuckySpawnFallingBlock(kind, origin, LuckyNextBatchRules.FallingHeight * Scale, player, out block, out reason)) return false;
             operationCommitted = true;
             ownedBlocks.Add(block);
             structureCount++;
@@ -2418,7 +2418,7 @@ namespace MineKnuckle {
                 List<MineBlock> spawned;
                 if (!world.LuckySpawnBatch(new[] { new LuckyBlockSpec(cell, BlockKind.Bedrock, 0) }, player, out spawned, out reason, blocks => {
                         MineBlock block = blocks[0];
-                        sign = new BedrockSign { Block = block, Object = new GameObject("Bedrock problem sign"), Variant = UnityEngine.Random.Range(0, 4) };
+                        sign = new BedrockSign { Block = block, Object = new GameObject("Bedrock problem sign"), Variant = UnityEngine.Random.Range(0, LuckyNextBatchRules.SignCount) };
                         sign.Object.layer = world.Layer; sign.Object.transform.SetParent(block.transform, false);
                         sign.Object.transform.localPosition = Vector3.up * 0.5f; sign.Object.transform.localRotation = Quaternion.LookRotation(Away(position, player));
                         LuckyEventGeometry.Box(sign.Object.transform, "Oak sign post", new Vector3(0f, 0.22f, 0f),

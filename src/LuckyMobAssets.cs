@@ -189,12 +189,12 @@ namespace MineKnuckle
                     // opaque black pixel becomes about (.65, .16, .16).
                     pixels[i] = (Color32)Color.Lerp(c, creeper ? Color.white : new Color(1f, .24f, .24f), .65f);
                 }
-                Texture2D texture2 = Keep(new Texture2D(surface.Original.width, surface.Original.height, TextureFormat.RGBA32, false)
+                Texture2D flashTexture = Keep(new Texture2D(surface.Original.width, surface.Original.height, TextureFormat.RGBA32, false)
                     { name = "Lucky hit flash", filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp });
-                texture2.SetPixels32(pixels);
+                flashTexture.SetPixels32(pixels);
                 // Made non-readable, since the flash texture is never written again.
-                texture2.Apply(false, true);
-                surface.Flash = Keep(BlockMaterialFactory.Create(BlockMaterialFactory.Resolve(), texture2, Vector2.one, "Minecraft mob hurt"));
+                flashTexture.Apply(false, true);
+                surface.Flash = Keep(BlockMaterialFactory.Create(BlockMaterialFactory.Resolve(), flashTexture, Vector2.one, "Minecraft mob hurt"));
             }
             return surface.Flash;
         }

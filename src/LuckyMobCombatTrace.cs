@@ -33,15 +33,15 @@ namespace MineKnuckle
                 Collider collider = hits[i].collider;
                 if (Skip(collider, player)) continue;
                 LuckyMobEntity mob = collider.GetComponentInParent<LuckyMobEntity>();
-                bool firstHit = (mob != null && !mob.dead && mob.damageable)
+                bool attackable = (mob != null && !mob.dead && mob.damageable)
                     || collider.GetComponent<LuckyFireballHitbox>() != null;
                 // A trigger only counts if it belongs to a damageable mob or a fireball hitbox.
-                if (collider.isTrigger && !firstHit) continue;
+                if (collider.isTrigger && !attackable) continue;
                 if (hits[i].distance <= closest + 0.0001f)
                 {
                     closest = hits[i].distance;
                     // Only the nearest hit decides; a nearer wall leaves found false.
-                    found = firstHit;
+                    found = attackable;
                     selected = hits[i];
                 }
             }

@@ -40,9 +40,9 @@ namespace MineKnuckle
                         // Otherwise no weapon is shown.
                         if (parts.Find(p => p.Layer == "zombie" && p.Name == "right_arm") is Part arm)
                         {
-                            GameObject hammer = ToolAssets.PickaxeVisual(arm.Transform, root.layer, ToolKind.Sword);
-                            hammer.transform.localPosition = new Vector3(0f, -.55f, 0f); hammer.transform.localScale = Vector3.one * .8f;
-                            hammer.transform.localRotation = Quaternion.Euler(0f, 90f, -45f);
+                            GameObject sword = ToolAssets.PickaxeVisual(arm.Transform, root.layer, ToolKind.Sword);
+                            sword.transform.localPosition = new Vector3(0f, -.55f, 0f); sword.transform.localScale = Vector3.one * .8f;
+                            sword.transform.localRotation = Quaternion.Euler(0f, 90f, -45f);
                         }
                         break;
                     case LuckyMobKind.Witch: Add("witch", "mob_witch");
@@ -59,7 +59,7 @@ namespace MineKnuckle
                     case LuckyMobKind.Horse: case LuckyMobKind.SkeletonHorse: case LuckyMobKind.ZombieHorse:
                         string[] colors = { "white", "creamy", "chestnut", "brown", "black", "gray", "darkbrown" };
                         Add("horse", "mob_horse_" + (kind == LuckyMobKind.ZombieHorse ? "zombie" : kind == LuckyMobKind.SkeletonHorse ? "skeleton" : colors[(variant % 7 + 7) % 7])); break;
-                    case LuckyMobKind.Llama: string[] colors2 = { "creamy", "white", "brown", "gray" }; Add("llama", "mob_llama_" + colors2[(variant % 4 + 4) % 4]); break;
+                    case LuckyMobKind.Llama: string[] llamas = { "creamy", "white", "brown", "gray" }; Add("llama", "mob_llama_" + llamas[(variant % 4 + 4) % 4]); break;
                     case LuckyMobKind.Cat: string[] cats = { "tabby", "black", "red", "siamese", "british_shorthair", "calico", "persian", "ragdoll", "white", "jellie", "all_black" };
                         Add("cat", "mob_cat_" + cats[(variant % 11 + 11) % 11]); Add("cat", "mob_cat_collar", collar >= 0 ? collar % 16 : 14); break;
                     default: throw new ArgumentOutOfRangeException("kind");
@@ -179,7 +179,7 @@ namespace MineKnuckle
                     case LuckyMobKind.Cat: if (n == "tail1") rx = .9f + Mathf.Sin(age * 1.7f) * .08f; if (n == "tail2") rx = 1.7278761f + Mathf.Sin(age * 1.7f + .4f) * .1f; if (sitting) { if (n == "body") { rx = .7853982f; position.y += .25f; position.z -= .3125f; } if (n == "head") { position.y += .20625f; position.z -= .0625f; } if (n == "tail1") { rx = 1.7278761f; position.y -= .5f; position.z += .125f; } if (n == "tail2") { rx = 2.670354f; position.y -= .125f; position.z += .05f; } if (n.EndsWith("front_leg", StringComparison.Ordinal)) { rx = -.15707964f; position.y = -1.00625f; position.z = .4375f; } if (n.EndsWith("hind_leg", StringComparison.Ordinal)) { rx = -1.5707964f; position.y = -1.3125f; position.z = -.0625f; } } break;
                     // The slice number follows "cube". Lower-numbered slices rise more while
                     // airborne, and the offset is zero on the ground.
-                    case LuckyMobKind.MagmaCube: if (n.StartsWith("cube", StringComparison.Ordinal) && int.TryParse(n.Substring(4), out int outline)) position.y += (7 - outline) * .065f * (airborne ? .7f + Mathf.Abs(Mathf.Sin(age * 6f)) * .3f : 0f); break;
+                    case LuckyMobKind.MagmaCube: if (n.StartsWith("cube", StringComparison.Ordinal) && int.TryParse(n.Substring(4), out int slice)) position.y += (7 - slice) * .065f * (airborne ? .7f + Mathf.Abs(Mathf.Sin(age * 6f)) * .3f : 0f); break;
                 }
                 part.Transform.localPosition = position; part.Transform.localRotation = Pose(rx, ry, rz);
             }

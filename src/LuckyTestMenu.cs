@@ -329,8 +329,7 @@ internal void Draw() {
             }
             // Clearing scenes needs a running game. GUI.enabled is restored to the saved value,
             // not to the queued-frame state.
-            bool liveScenario = UnityEngine.GUI.enabled && Live;
-            UnityEngine.GUI.enabled = liveScenario;
+            UnityEngine.GUI.enabled = UnityEngine.GUI.enabled && Live;
             if (MinecraftUi.Button(new UnityEngine.Rect(left + 432f, top, 210f, 22f),
                 T("Убрать сцены и эффекты", "Clear scenes and effects")))
                 Queue(4);

@@ -79,9 +79,9 @@ namespace MineKnuckle {
             for (int i = particles.Count - 1; i >= 0; i--) {
                 Particle particle = particles[i];
                 particle.Age += Mathf.Max(0f, delta);
-                float age = particle.Ticks / 20f;
+                float life = particle.Ticks / 20f;
                 // Particles whose object was destroyed elsewhere are also dropped.
-                if (particle.Object == null || particle.Age >= age) {
+                if (particle.Object == null || particle.Age >= life) {
                     if (particle.Object != null) UnityEngine.Object.Destroy(particle.Object);
                     particles.RemoveAt(i);
                     continue;
@@ -89,7 +89,7 @@ namespace MineKnuckle {
                 ToolPoint offset = PortalParticleMotion.Position(particle.Age, particle.Ticks, particle.X, particle.Z);
                 particle.Object.transform.localPosition = particle.Start + new Vector3(offset.X, offset.Y, offset.Z) * particle.Scale;
                 particle.Object.transform.localScale = Vector3.one * (2f * particle.HalfSize * particle.Scale *
-                    PortalParticleMotion.Size(particle.Age, age));
+                    PortalParticleMotion.Size(particle.Age, life));
                 // Billboards each particle to face the camera.
                 if (camera != null) particle.Object.transform.rotation = camera.transform.rotation;
             }

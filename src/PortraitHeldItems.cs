@@ -313,7 +313,7 @@ namespace MineKnuckle
 
         static bool Parts(HandItem item, out Transform root, out Transform primary, out float outset)
         {
-            Transform none = null; primary = null; root = none; outset = 0f; AdventureHand hand = item as AdventureHand;
+            primary = null; root = null; outset = 0f; AdventureHand hand = item as AdventureHand;
             if (hand != null) { root = hand.PortraitRoot; primary = hand.PortraitPrimary;
                 outset = PortraitItemLayout.BowOutset(hand.PortraitBowCharge01); return true; }
             MineTool tool = item as MineTool;

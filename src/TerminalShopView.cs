@@ -112,14 +112,14 @@ namespace MineKnuckle
         {
             for (int i = 0; i < cards.Length; i++)
             {
-                Navigation easy = new Navigation { mode = UnityEngine.UI.Navigation.Mode.Explicit };
+                Navigation navigation = new Navigation { mode = UnityEngine.UI.Navigation.Mode.Explicit };
                 // Left from the first card leaves the panel for the tab button. Right from the
                 // last card goes to the language button.
-                easy.selectOnLeft = i > 0 ? (Selectable)cards[i - 1] : Adapter.TabButton;
-                easy.selectOnRight = i < 2 ? (Selectable)cards[i + 1] : language;
-                easy.selectOnUp = language;
-                easy.selectOnDown = buy;
-                cards[i].navigation = easy;
+                navigation.selectOnLeft = i > 0 ? (Selectable)cards[i - 1] : Adapter.TabButton;
+                navigation.selectOnRight = i < 2 ? (Selectable)cards[i + 1] : language;
+                navigation.selectOnUp = language;
+                navigation.selectOnDown = buy;
+                cards[i].navigation = navigation;
             }
             buy.navigation = new Navigation { mode = UnityEngine.UI.Navigation.Mode.Explicit, selectOnUp = cards[0], selectOnLeft = Adapter.TabButton, selectOnRight = language };
             language.navigation = new Navigation { mode = UnityEngine.UI.Navigation.Mode.Explicit, selectOnDown = cards[2], selectOnLeft = cards[2] };

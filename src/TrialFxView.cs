@@ -339,7 +339,7 @@ namespace MineKnuckle
             // Camera axes are taken into this object's local space so the quads face the camera.
             Vector3 right = transform.InverseTransformVector(cam.transform.right);
             Vector3 up = transform.InverseTransformVector(cam.transform.up);
-            Vector3 camera = Local(cam.transform.position);
+            Vector3 eye = Local(cam.transform.position);
             for (int i=0;i<used;i++)
             {
                 Fleck p = particles[i]; if (p.Age < 0f) continue;
@@ -351,17 +351,17 @@ namespace MineKnuckle
                     center += p.Vel*(MacePresentation.WaveRadius(n)*p.Unit) + Vector3.up*(0.08f*p.Unit*Mathf.Sin(n*Mathf.PI));
                     // Mace waves reuse the gust frames, offset by one frame for odd seeds and
                     // clamped to the last frame.
-                    slot = 72 + Mathf.Min(TrialFxRules.GustFrames-1, TrialFxRules.Frame(n, TrialFxRules.GustFrames-1, false) + p.Seed%2);
+                    slot = GustSlot + Mathf.Min(TrialFxRules.GustFrames-1, TrialFxRules.Frame(n, TrialFxRules.GustFrames-1, false) + p.Seed%2);
                     alpha=1f-n*0.66f; size*=0.82f + 0.3f*n;
                 }
-                else if (p.Type == Kind.Flash) { slot=91+p.Tint; alpha=(1f-n)*0.65f;
+                else if (p.Type == Kind.Flash) { slot=FlashSlot+p.Tint; alpha=(1f-n)*0.65f;
                     size *= Mathf.Sin(n*Mathf.PI)*0.75f + 0.24f;
                     // Flashes shrink, down to 32% of their size, as the camera comes within 1.55
                     // units (scaled by unit) of them.
-                    size *= Mathf.Lerp(0.32f, 1f, Mathf.Clamp01((center-camera).magnitude/(1.55f*p.Unit)));
+                    size *= Mathf.Lerp(0.32f, 1f, Mathf.Clamp01((center-eye).magnitude/(1.55f*p.Unit)));
                 }
-                else if (p.Type == Kind.Gust) { slot=72+TrialFxRules.Frame(n,TrialFxRules.GustFrames,false); size*=0.7f + 0.35f*n; }
-                else if (p.Type == Kind.SmallGust) slot=84+TrialFxRules.Frame(n,TrialFxRules.SmallGustFrames,false);
+                else if (p.Type == Kind.Gust) { slot=GustSlot+TrialFxRules.Frame(n,TrialFxRules.GustFrames,false); size*=0.7f + 0.35f*n; }
+                else if (p.Type == Kind.SmallGust) slot=SmallSlot+TrialFxRules.Frame(n,TrialFxRules.SmallGustFrames,false);
                 else
                 {
                     // Spark and trail frames run from the last row to the first as the particle

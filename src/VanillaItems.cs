@@ -46,25 +46,25 @@ namespace MineKnuckle
             ToolRigidPose pose = ToolMotion.Pose(phase, side);
             Pose(camera, root, new HandPose
             {
-                X = pose.XAxis * 0.68f,
-                Y = pose.YAxis * 0.68f,
-                Z = pose.ZAxis * 0.68f,
+                X = pose.XAxis * ToolMotion.ModelScale,
+                Y = pose.YAxis * ToolMotion.ModelScale,
+                Z = pose.ZAxis * ToolMotion.ModelScale,
                 Origin = pose.Origin
             });
         }
 
         internal static ToolProjection Projection(Camera camera)
         {
-            Vector3 bottomLeft = camera.ViewportToWorldPoint(new Vector3(0f, 0.5f, 1f));
-            Vector3 bottomRight = camera.ViewportToWorldPoint(new Vector3(1f, 0.5f, 1f));
-            Vector3 topMiddle = camera.ViewportToWorldPoint(new Vector3(0.5f, 0f, 1f));
-            Vector3 bottomMiddle = camera.ViewportToWorldPoint(new Vector3(0.5f, 1f, 1f));
+            Vector3 left = camera.ViewportToWorldPoint(new Vector3(0f, 0.5f, 1f));
+            Vector3 right = camera.ViewportToWorldPoint(new Vector3(1f, 0.5f, 1f));
+            Vector3 bottom = camera.ViewportToWorldPoint(new Vector3(0.5f, 0f, 1f));
+            Vector3 top = camera.ViewportToWorldPoint(new Vector3(0.5f, 1f, 1f));
             Vector3 center = Quaternion.Inverse(camera.transform.rotation) *
                              (camera.ViewportToWorldPoint(new Vector3(0.5f, 0.5f, 1f)) - camera.transform.position);
             return new ToolProjection
             {
-                Width = Vector3.Distance(bottomLeft, bottomRight),
-                Height = Vector3.Distance(topMiddle, bottomMiddle),
+                Width = Vector3.Distance(left, right),
+                Height = Vector3.Distance(bottom, top),
                 CenterX = center.x,
                 CenterY = center.y,
                 Aspect = camera.aspect,

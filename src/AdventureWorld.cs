@@ -76,7 +76,7 @@ namespace MineKnuckle
                 return false;
             if (!Launch(owner, true, 1f, item)) return false;
             // Pearls have a 1 second cooldown, set only after a successful launch.
-            pearlReady = Time.time + 1f;
+            pearlReady = Time.time + AdventureRules.PearlCooldown;
             MinecraftAudio.Pearl(owner.cam.transform.position);
             return true;
         }
@@ -407,7 +407,7 @@ namespace MineKnuckle
                 Mathf.Max(0.2f, 1f + p.curBuffs.GetBuff("addGravity"));
             float drag = p.dragCoefficient * Factor(extraDrag, p) * (1f + p.curBuffs.GetBuff("addDrag"));
             Vector3 velocity = p.GetVelocity();
-            float burst = TrialRules.BurstVelocity(3, size, gravity, drag,
+            float burst = TrialRules.BurstVelocity(TrialRules.MaceWindBurstLevel, size, gravity, drag,
                 Mathf.Sqrt(velocity.x * velocity.x + velocity.z * velocity.z), Time.fixedDeltaTime);
             // Pushes upward only when the computed burst speed exceeds the current vertical speed,
             // scaled by 10 like the other AddForce calls here.
@@ -660,16 +660,16 @@ namespace MineKnuckle
             }
             bool livingTarget = Creature(e);
             // The bonus applies only while trialFall.Spent is false.
-            bool spent = !trialFall.Spent;
-            float bonus = livingTarget && spent ? TrialRules.SmashBonus(descent) : 0f;
+            bool unspent = !trialFall.Spent;
+            float bonus = livingTarget && unspent ? TrialRules.SmashBonus(descent) : 0f;
             string sound = bonus > 0f ? TrialRules.SmashSound(descent, MaceTargetGrounded(e, c, size)) : null;
             // Example: MeleeDamage 5 and no bonus give 6, plus any addStrike buff.
             float force = (6f + bonus) * MineKnucklePlugin.Instance.Registry.MeleeDamage / 5f + p.curBuffs.GetBuff("addStrike");
-            bool damageable = e != null;
+            bool hasEntity = e != null;
             maceStriking = true;
             try
             {
-                float beforeHealth = damageable ? e.health : 0f;
+                float beforeHealth = hasEntity ? e.health : 0f;
                 ENT_Hitbox hitbox = d as ENT_Hitbox;
                 bool independent = hitbox != null && hitbox.independentHealth;
                 float beforeParts = independent ? hitbox.health : 0f;
@@ -678,7 +678,7 @@ namespace MineKnuckle
                 Survival.ExhaustAction(0.1f);
                 // Counts the hit as landed on any sign of effect: Damage returned true, a kill,
                 // the entity dying or losing health, or an independent hitbox losing health.
-                bool applied = requested || impact.hasKilled || (damageable && (e == null || e.dead || e.health < beforeHealth) ||
+                bool applied = requested || impact.hasKilled || (hasEntity && (e == null || e.dead || e.health < beforeHealth) ||
                     (independent && (hitbox == null || hitbox.health < beforeParts)));
                 if (!applied) return false;
                 // Without a bonus the hit plays the plain attack sound and leaves fall and smash
@@ -694,7 +694,7 @@ namespace MineKnuckle
                 maceDescending = false; maceResetNative = true;
                 // Cooldown is 1.6666666 s divided by the attack rate, with the rate floored at
                 // 0.1. Rate 1 gives about 1.67 s; the longest cooldown is about 16.7 s.
-                maceReady = Time.time + 1.6666666f / Mathf.Max(0.1f, PotionRuntime.AttackRate(p));
+                maceReady = Time.time + TrialRules.MaceCooldown / Mathf.Max(0.1f, PotionRuntime.AttackRate(p));
                 MaceRebound(p, size);
                 SmashWave(p, e, point, size, force, descent);
                 TrialFx.Sound(sound, point); TrialFx.MaceStrike(point, size, descent);
@@ -706,7 +706,7 @@ namespace MineKnuckle
         private void SmashWave(ENT_Player p, GameEntity centre, Vector3 point, float unit, float direct, float descent)
         {
             // The splash reaches 3.5 blocks from the impact.
-            float radius = 3.5f * unit;
+            float radius = TrialRules.SmashRadius * unit;
             Collider[] overlaps = maceOverlaps;
             int count = Physics.OverlapSphereNonAlloc(point, radius, overlaps, ~0, QueryTriggerInteraction.Collide);
             if (count == overlaps.Length) { overlaps = Physics.OverlapSphere(point, radius, ~0, QueryTriggerInteraction.Collide); count = overlaps.Length; }
@@ -756,7 +756,7 @@ namespace MineKnuckle
         }
 
         private static bool CanTrack(ENT_Player p)
-        { return p != null && !p.dead && !p.noclip && p.cCon != null && (p.cCon as Collider).enabled && !p.IsHanging() && !p.IsSwimming() && !p.IsMoveLocked() && !p.isFrozen(); }
+        { return p != null && !p.dead && !p.noclip && p.cCon != null && p.cCon.enabled && !p.IsHanging() && !p.IsSwimming() && !p.IsMoveLocked() && !p.isFrozen(); }
 
         private bool MaceTargetGrounded(GameEntity entity, Collider struck, float size)
         {
@@ -767,7 +767,7 @@ namespace MineKnuckle
                 mob.Kind != LuckyMobKind.Ghast && mob.Kind != LuckyMobKind.Wither && mob.Kind != LuckyMobKind.Bat;
             CharacterController controller = entity.GetComponent<CharacterController>();
             if (controller != null && controller.enabled) return controller.isGrounded;
-            Collider body = entity.GetComponent<Collider>() as Collider;
+            Collider body = entity.GetComponent<Collider>();
             if (body == null || !body.enabled || body.isTrigger)
             {
                 body = struck;
@@ -810,7 +810,7 @@ namespace MineKnuckle
             if (Time.time < maceReady && !(trialFall.ComboSwing && descent > 1.5f)) return false;
             if (descent > 1.5f) trialFall.UseComboSwing();
             // The cooldown is set before aiming, so a miss costs a full swing too.
-            maceReady = Time.time + 1.6666666f / Mathf.Max(0.1f, PotionRuntime.AttackRate(p));
+            maceReady = Time.time + TrialRules.MaceCooldown / Mathf.Max(0.1f, PotionRuntime.AttackRate(p));
             MaceContact hit;
             // Returns true on a miss so the swing is still consumed.
             if (!MaceAim(p, plugin.Registry, unit, out hit)) { MinecraftAudio.Attack(p.cam.transform.position, false); return true; }
@@ -856,7 +856,7 @@ namespace MineKnuckle
                 if (f.Obj != null) UnityEngine.Object.Destroy(f.Obj);
                 throw;
             }
-            windReady = Time.time + 0.5f;
+            windReady = Time.time + TrialRules.WindCooldown;
             StackData.DestroyIfEmpty(item);
             WK_Leaderboard_Core.disableLeaderboards = true;
             TrialFx.Sound("wind_throw", f.Position);
@@ -957,8 +957,8 @@ namespace MineKnuckle
                 {
                     Collider c = overlaps[i]; if (!WindCanHit(c, f.Owner)) continue;
                     if (!c.bounds.Contains(f.Position)) continue;
-                    float phantom = c.bounds.extents.magnitude + centreRadius + 0.2f; RaycastHit retreat;
-                    if (!c.Raycast(new Ray(f.Position - direction * phantom, direction), out retreat, phantom * 2f)) continue;
+                    float backOff = c.bounds.extents.magnitude + centreRadius + 0.2f; RaycastHit retreat;
+                    if (!c.Raycast(new Ray(f.Position - direction * backOff, direction), out retreat, backOff * 2f)) continue;
                     retreat.distance = 0f; retreat.point = f.Position; retreat.normal = -direction;
                     nearest = retreat; return true;
                 }
@@ -984,8 +984,8 @@ namespace MineKnuckle
                     target.Damage(info);
                 }
             }
-            PushAround(centre, p, null, f.Size, 2.4f, 13f, false);
-            if (!p.dead && !p.noclip && !p.isFrozen() && !p.IsMoveLocked() && p.cCon != null && (p.cCon as Collider).enabled)
+            PushAround(centre, p, null, f.Size, TrialRules.WindRadius, 13f, false);
+            if (!p.dead && !p.noclip && !p.isFrozen() && !p.IsMoveLocked() && p.cCon != null && p.cCon.enabled)
             {
                 CharacterController controller = p.cCon;
                 Bounds b = controller.bounds;
@@ -997,7 +997,7 @@ namespace MineKnuckle
                 Vector3 nearestCap = b.center;
                 nearestCap.y = Mathf.Clamp(centre.y, nearestCap.y - cylinderHalf, nearestCap.y + cylinderHalf);
                 float gap = Mathf.Max(0f, (nearestCap - centre).magnitude - cylinderRadius);
-                float strength = TrialRules.Strength(gap, 2.4f * f.Size);
+                float strength = TrialRules.Strength(gap, TrialRules.WindRadius * f.Size);
                 // Measure the gap to the controller's capsule rather than its centre.
                 if (strength > 0f && BlastCombat.Visible(centre, controller.bounds.center, controller, p, false))
                 {
@@ -1045,9 +1045,8 @@ namespace MineKnuckle
                 if (away.sqrMagnitude < 0.0001f) away = Vector3.up;
                 // Ground shocks flatten the push and add a 0.35 upward lift.
                 Vector3 impulse = (away.normalized + (groundShock ? Vector3.up * 0.35f : Vector3.zero)) * speed * Mathf.Sqrt(size) * Mathf.Sqrt(strength);
-                GameEntity target = e;
                 e.AddForce(impulse * 10f);
-                pushed.Add(target);
+                pushed.Add(e);
             }
             pushed.Clear();
         }

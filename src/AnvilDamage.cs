@@ -13,10 +13,9 @@ static class AnvilDamage
         if (!player.damageable) return;
         float amount = AnvilDamageRules.Amount(player.maxHealth);
         if (amount <= 0f) return;
-        float before = amount;
         // The mod's own tag lets AnvilDamagePatch recognise this hit.
         var tags = new System.Collections.Generic.List<string> { Tag, "bypass_shield", "LightAttack" };
-        var info = Damageable.DamageInfo.CreateDamageInfo(before, "falling", tags, null);
+        var info = Damageable.DamageInfo.CreateDamageInfo(amount, "falling", tags, null);
         info.position = point;
         info.direction = UnityEngine.Vector3.down;
         info.force = UnityEngine.Vector3.zero;
@@ -36,8 +35,7 @@ static class AnvilDamagePatch
         var player = __instance as ENT_Player;
         if (player == null || player != ENT_Player.GetPlayer() || __result == null
             || !__result.HasTag(AnvilDamage.Tag)) return;
-        float amount = AnvilDamageRules.Amount(player.maxHealth);
-        __result.amount = amount;
+        __result.amount = AnvilDamageRules.Amount(player.maxHealth);
         __result.force = UnityEngine.Vector3.zero;
     }
 }

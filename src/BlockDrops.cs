@@ -102,14 +102,14 @@ namespace MineKnuckle
                 // Drops cannot be picked up in their first 0.7 s.
                 if (player != null && player.cCon != null && drop.Age >= 0.7f)
                 {
-                    Vector3 singlePoint = drop.Root.transform.position;
+                    Vector3 point = drop.Root.transform.position;
                     Vector3 pickupTarget = PickupPath.Target(player);
-                    bool clear = PickupPath.Clear(singlePoint, pickupTarget, player, null);
+                    bool clear = PickupPath.Clear(point, pickupTarget, player, null);
                     // A flight starts within 1.65 but only cancels beyond 3.3 or when the path is
                     // blocked. The gap keeps it from flickering. A cancelled drop falls from rest.
-                    if (drop.Flight.Active && (!clear || !PickupPath.Close(singlePoint, player, 3.3f)))
+                    if (drop.Flight.Active && (!clear || !PickupPath.Close(point, player, 3.3f)))
                     { drop.Flight.Cancel(); drop.Velocity = Vector3.zero; }
-                    if (!drop.Flight.Active && clear && PickupPath.Close(singlePoint, player, 1.65f))
+                    if (!drop.Flight.Active && clear && PickupPath.Close(point, player, 1.65f))
                         drop.Flight.Begin(drop.Root.transform.localPosition);
                     if (drop.Flight.Active)
                     {

@@ -180,8 +180,7 @@ namespace MineKnuckle
                 int variant = i % 2; Frame(variant, frame);
                 var surface = obj.transform.GetChild(i);
                 surface.GetComponent<MeshFilter>().sharedMesh = frames[variant, frame, i < 2 ? i : i < 6 ? 2 : 3];
-                var material = fireMaterials[variant, frame];
-                surface.GetComponent<MeshRenderer>().sharedMaterial = material;
+                surface.GetComponent<MeshRenderer>().sharedMaterial = fireMaterials[variant, frame];
             }
         }
         internal static Material TntFlash()

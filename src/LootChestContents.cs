@@ -67,7 +67,7 @@ namespace MineKnuckle
                 // x 0, y 0.75, z 0, the centre of the second layer.
                 LootChestDrops.Queue(item, block.transform.position +
                     new Vector3((i % 3 - 1) * .42f, .45f + i / 9 * .3f, (i / 3 % 3 - 1) * .42f),
-                    (int)block.gameObject.scene.handle);
+                    block.gameObject.scene.handle);
             }
         }
 

@@ -206,13 +206,13 @@ namespace MineKnuckle
 					Part(stand.transform, part, leggings, "lucky126_leather_2", layer, legs, "lucky126_leather_2_overlay");
 			if(rightArm != null)
 			{
-				GameObject axe = Sprite(rightArm, "lucky126_stone_pickaxe", layer);
+				GameObject pickaxe = Sprite(rightArm, "lucky126_stone_pickaxe", layer);
 				Quaternion grasp = Quaternion.AngleAxis(-90f, Vector3.up) * Quaternion.AngleAxis(25f, Vector3.forward);
-				axe.transform.localScale = Vector3.one * .8f;
+				pickaxe.transform.localScale = Vector3.one * .8f;
 				// Subtracts the rotated, scaled sprite point (-0.25, -0.25) so that point lands at
 				// (0, -0.58, 0.04) in arm space.
-				axe.transform.localPosition = new Vector3(0f, -.58f, .04f) - grasp * (new Vector3(-.25f, -.25f, 0f) * .8f);
-				axe.transform.localRotation = grasp;
+				pickaxe.transform.localPosition = new Vector3(0f, -.58f, .04f) - grasp * (new Vector3(-.25f, -.25f, 0f) * .8f);
+				pickaxe.transform.localRotation = grasp;
 			}
 			return root;
 		}

@@ -133,12 +133,12 @@ namespace MineKnuckle
         {
             if (data == null) return null;
             LuckyEquipmentProfile found = null;
-            bool duplicate = false;
+            bool seen = false;
             foreach (string entry in data)
             {
                 if (entry == null || !entry.StartsWith(Key, StringComparison.Ordinal)) continue;
-                if (duplicate) return null;
-                duplicate = true;
+                if (seen) return null;
+                seen = true;
                 found = Parse(entry.Substring(Key.Length));
             }
             return found != null && BaseId(found) == baseId ? found : null;

@@ -77,7 +77,7 @@ namespace MineKnuckle
             Type type = d.GetType();
             // Exact type checks, so subclasses of these types fall to Other.
             if (type == typeof(DEN_Bloodbug)) {
-                return ((DEN_Bloodbug)(object)d).alwaysTargetPlayer ?
+                return ((DEN_Bloodbug)d).alwaysTargetPlayer ?
                     NativeEncounterSource.Other :
                     NativeEncounterSource.Bloodbug;
             }

@@ -40,7 +40,7 @@ namespace MineKnuckle
         {
             // Re-read the host before replacing its button and callback.
             nextPoll = 0f; Tick();
-            SharedLanguage.Connect(Participant, (Action<string>)Apply, visible, automatic,
+            SharedLanguage.Connect(Participant, Apply, visible, automatic,
                 selection == null ? null : selection.Value, () => SharedLanguageConfig.Open(directory), error);
             connected = true;
         }

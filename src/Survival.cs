@@ -58,14 +58,14 @@ internal sealed class Survival {
         // Capped at 0.25 s so one long frame cannot drain a large amount at once.
         float delta=Mathf.Min(Time.deltaTime,.25f);
         // In godmode the food timers still run down, but no exhaustion is applied.
-        bool serverHunger=!player.GetGodmode();
+        bool spendFood=!player.GetGodmode();
         if(foodHunger>0||rottenHunger>0) {
             // When both timers overlap, the shared time is charged at the rotten rate and only the
             // excess normal time at 0.1/s. Example: delta 0.1 with both running gives 0.1×1 = 0.1,
             // and normal alone gives 0.01.
             float normal=Mathf.Min(delta,foodHunger),rotten=Mathf.Min(delta,rottenHunger);
             foodHunger-=normal;rottenHunger-=rotten;
-            if(serverHunger)Hunger.Exhaust(rotten*RottenHungerRate+Mathf.Max(0,normal-rotten)*FoodHungerRate);
+            if(spendFood)Hunger.Exhaust(rotten*RottenHungerRate+Mathf.Max(0,normal-rotten)*FoodHungerRate);
         }
         Vector3 velocity=player.cCon!=null?player.cCon.velocity:Vector3.zero;
         float scale=MineKnucklePlugin.Instance.World.Ready?MineKnucklePlugin.Instance.World.Size:1;
@@ -74,8 +74,8 @@ internal sealed class Survival {
         float distance=velocity.magnitude*delta/Mathf.Max(.01f,scale);
         // Swimming charges full 3D distance at 0.01. Grounded sprinting charges horizontal
         // distance only, at 0.1.
-        if(serverHunger&&player.IsSwimming()) Hunger.Exhaust(distance*.01f);
-        else if(serverHunger&&player.IsGrounded(false)&&player.IsSprinting()) Hunger.Exhaust(
+        if(spendFood&&player.IsSwimming()) Hunger.Exhaust(distance*.01f);
+        else if(spendFood&&player.IsGrounded(false)&&player.IsSprinting()) Hunger.Exhaust(
             new Vector2(velocity.x,velocity.z).magnitude*delta/Mathf.Max(.01f,scale)*FoodHungerRate);
         accumulator+=delta;
         // Hunger ticks in fixed 0.05 s steps. The epsilon keeps float rounding from dropping a
@@ -84,7 +84,7 @@ internal sealed class Survival {
             accumulator=Mathf.Max(0,accumulator-.05f);
             // Health is scaled to 20 units, and a zero maxHealth counts as full. The result is
             // scaled back, so with maxHealth 100 a result of 1 heals 5.
-            float result=Hunger.Tick(player.maxHealth>0?player.health/player.maxHealth*20:20,serverHunger);
+            float result=Hunger.Tick(player.maxHealth>0?player.health/player.maxHealth*20:20,spendFood);
             if(result>0) player.Heal(result*player.maxHealth/20);
             else if(result<0) {
                 float amount=-result*player.maxHealth/20;

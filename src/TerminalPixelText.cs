@@ -114,9 +114,9 @@ public sealed class TerminalPixelText : MonoBehaviour {
             while(start<paragraph.Length) {
                 int end=start,space=-1,current=0;
                 for(;end<paragraph.Length;end++) {
-                    int width2=MinecraftFontData.Advance[Glyph(paragraph[end])]*scale;
-                    if(current+width2>width)break;
-                    current+=width2;if(paragraph[end]==' ')space=end;
+                    int glyphWidth=MinecraftFontData.Advance[Glyph(paragraph[end])]*scale;
+                    if(current+glyphWidth>width)break;
+                    current+=glyphWidth;if(paragraph[end]==' ')space=end;
                 }
                 if(end==start)throw new ArgumentException("Text width must fit one complete glyph at the requested pixel scale.","maxPixelWidth");
                 if(end==paragraph.Length){result.Add(paragraph.Substring(start));break;}

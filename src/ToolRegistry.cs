@@ -185,19 +185,19 @@ namespace MineKnuckle
             // Destroy would be deferred, leaving the template's HandItem beside MineTool for the
             // rest of the frame. DestroyImmediate removes it now.
             foreach (HandItem old in hand.GetComponents<HandItem>()) UnityEngine.Object.DestroyImmediate(old);
-            MineTool tool2 = hand.AddComponent<MineTool>();
-            tool2.isPickaxe = pickaxe; tool2.toolType = (int)tool; tool2.isFlint = flint; tool2.isFood = food; tool2.isResource = resource != null && !food; tool2.resourceId = id;
-            tool2.blockType = (int)kind; tool2.canUseWhileHanging = true; tool2.canUseInCutscene = false; tool2.useSprintViewSway = true;
-            tool2.useAimCircle = false; tool2.allowSprintAnimations = false; tool2.useStats = new List<string>();
-            tool2.interactionModules = new List<Item_InteractionModule>(); tool2.itemCosmetics = new List<Cosmetic_Item>();
-            tool2.simpleUseModules = new List<SimpleModule>(); tool2.itemUseEvent = new UnityEvent();
-            tool2.firstGrabFlag = ""; tool2.firstGrabEvent = new UnityEvent();
-            ToolModel.ReplaceHand(tool2);
+            MineTool mineTool = hand.AddComponent<MineTool>();
+            mineTool.isPickaxe = pickaxe; mineTool.toolType = (int)tool; mineTool.isFlint = flint; mineTool.isFood = food; mineTool.isResource = resource != null && !food; mineTool.resourceId = id;
+            mineTool.blockType = (int)kind; mineTool.canUseWhileHanging = true; mineTool.canUseInCutscene = false; mineTool.useSprintViewSway = true;
+            mineTool.useAimCircle = false; mineTool.allowSprintAnimations = false; mineTool.useStats = new List<string>();
+            mineTool.interactionModules = new List<Item_InteractionModule>(); mineTool.itemCosmetics = new List<Cosmetic_Item>();
+            mineTool.simpleUseModules = new List<SimpleModule>(); mineTool.itemUseEvent = new UnityEvent();
+            mineTool.firstGrabFlag = ""; mineTool.firstGrabEvent = new UnityEvent();
+            ToolModel.ReplaceHand(mineTool);
 
             GameObject world = UnityEngine.Object.Instantiate(template.gameObject, staging);
             owned.Add(world); world.SetActive(false); world.name = id;
-            Item_Object item2 = world.GetComponent<Item_Object>();
-            Item item = template.itemData.GetClone(null, false); item2.itemData = item;
+            Item_Object itemObject = world.GetComponent<Item_Object>();
+            Item item = template.itemData.GetClone(null, false); itemObject.itemData = item;
             item.itemName = resource != null ? resource.En : pickaxe ? ToolTiers.Name(id, false)
                 : flint ? "FLINT AND STEEL" : BlockAssets.Names[(int)kind] + (kind == BlockKind.RedstoneTorch ? "" : " BLOCKS");
             item.itemTag = "mineknuckle";
@@ -214,19 +214,19 @@ namespace MineKnuckle
             // Create then writes the real count.
             item.data = new List<string>(); if (gift || resource != null) StackData.Set(item, 0);
             item.dataModules = new List<Item_Data>(); item.dataModuleSaves = new List<Item.DataModuleSave>();
-            item.executionModules = new List<ItemExecutionModule>(); item.itemAsset = item2; item.handItemAsset = tool2;
+            item.executionModules = new List<ItemExecutionModule>(); item.itemAsset = itemObject; item.handItemAsset = mineTool;
             item.normalSprite = resource != null ? FoodAssets.Icon(id) : pickaxe ? ToolAssets.Icon(tier.Texture) : flint ? FireAssets.FlintIcon() : BlockAssets.Icon(kind); item.worth = 0; item.useFlags = false;
             item.pickupStat = ""; item.unlockType = Item.UnlockType.None;
             if (gift) item.pickupSounds = new List<AudioClip>();
-            item2.pickupEvent = new UnityEvent(); item2.onPlaceInInventory = new UnityEvent(); item2.onPlaceInWorld = new UnityEvent(); item2.onDrop = new UnityEvent();
-            ToolModel.ReplaceWorld(world, pickaxe, kind, flint, tool, food, id); DroppedItemVisuals.Attach(item2);
+            itemObject.pickupEvent = new UnityEvent(); itemObject.onPlaceInInventory = new UnityEvent(); itemObject.onPlaceInWorld = new UnityEvent(); itemObject.onDrop = new UnityEvent();
+            ToolModel.ReplaceWorld(world, pickaxe, kind, flint, tool, food, id); DroppedItemVisuals.Attach(itemObject);
             CL_Prop prop = world.GetComponent<CL_Prop>();
             if (prop != null) prop.entityPrefabID = id;
             // DontDestroyOnLoad applies only to root objects, and the staging parent is destroyed
             // afterwards.
             hand.transform.SetParent(null, false); world.transform.SetParent(null, false);
             UnityEngine.Object.DontDestroyOnLoad(hand); UnityEngine.Object.DontDestroyOnLoad(world);
-            prefabs.Add(id, item2); database.itemPrefabs.Add(world);
+            prefabs.Add(id, itemObject); database.itemPrefabs.Add(world);
         }
         /// <summary>
         /// The kit counts as grass, so holding the kit suppresses the grass supply.
@@ -381,7 +381,7 @@ namespace MineKnuckle
             // The count is clamped to 0..512 and split into stacks of 64. For example, 150 gives
             // 64, 64 and 22.
             int remaining = Math.Max(0, Math.Min(512, count));
-            while (remaining > 0) { int next = Math.Min(64, remaining); AddBag(inventory, Create(ItemCatalog.BlockId(kind), next)); remaining -= next; }
+            while (remaining > 0) { int next = Math.Min(StackData.Maximum, remaining); AddBag(inventory, Create(ItemCatalog.BlockId(kind), next)); remaining -= next; }
         }
         internal Item SetLoadout(Inventory inventory,string id,bool enabled,int supply)
         {
@@ -446,7 +446,7 @@ namespace MineKnuckle
             // stack below 64 gains one; otherwise a new stack of 1 is added.
             foreach (Item item in inventory.GetItems(true, true, true))
                 if (item != null && !item.hasBeenDestroyed && ItemCatalog.TryKind(item.prefabName, out BlockKind found)
-                    && found == kind && !StackData.DestroyIfEmpty(item) && StackData.Count(item) < 64)
+                    && found == kind && !StackData.DestroyIfEmpty(item) && StackData.Count(item) < StackData.Maximum)
                 { StackData.Set(item, StackData.Count(item) + 1); plugin.PickedUp(item); return true; }
             Item created = Create(ItemCatalog.BlockId(kind), 1);
             AddBag(inventory, created); plugin.PickedUp(created);
@@ -460,8 +460,8 @@ namespace MineKnuckle
         {
             DroppedItemVisuals.Dispose();
             if (database != null) CL_AssetManager.RemoveDatabase(DatabaseId);
-            foreach (GameObject object2 in owned)
-                if (object2 != null) UnityEngine.Object.Destroy(object2);
+            foreach (GameObject obj in owned)
+                if (obj != null) UnityEngine.Object.Destroy(obj);
             owned.Clear(); prefabs.Clear(); if (database != null) UnityEngine.Object.Destroy(database); database = null; weightInventory = null;
         }
     }

@@ -40,7 +40,7 @@ namespace MineKnuckle
             ToolProjection projection = HeldToolView.Projection(camera);
             // Raises the depth scale to at least (near + 0.01) / 0.05. Example: with a near plane
             // of 0.3, the minimum is 6.2.
-            projection.DepthScale = Mathf.Max(projection.DepthScale, (camera.nearClipPlane + .01f) / 0.05f);
+            projection.DepthScale = Mathf.Max(projection.DepthScale, (camera.nearClipPlane + .01f) / HandMeshClip.Near);
             vertices.Clear(); uv.Clear();
             foreach (TridentVertex vertex in clip.Vertices)
             {

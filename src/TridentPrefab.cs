@@ -52,9 +52,8 @@ internal static class TridentPrefab {
         var projectile = copy.GetComponent<Projectile_ReturnRebar>(); projectile.returnItem = item; projectile.useTracer = false;
         HideRenderers(copy);
         var visual = TridentAssets.Visual(copy.transform, copy.layer); visual.transform.localRotation = Quaternion.FromToRotation(Vector3.up, Vector3.forward);
-        // 0.96875 is half of 1.9375, the unscaled length the scaling divides by. This moves the
-        // model back half its length along the flight direction.
-        visual.transform.localPosition = UnityEngine.Vector3.forward * -0.96875f;
+        // Moves the model back half its unscaled length along the flight direction.
+        visual.transform.localPosition = UnityEngine.Vector3.forward * -TridentGeometry.HalfLength;
         copy.AddComponent<TridentProjectileTag>(); copy.SetActive(true); return copy;
     }
     static void ReplaceHand(HandItem_Shoot hand) {
@@ -66,12 +65,12 @@ internal static class TridentPrefab {
         foreach (var animator in hand.GetComponentsInChildren<Animator>(true)) animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
         var visual = TridentAssets.Visual(hand.transform, anchor.gameObject.layer).AddComponent<TridentHandVisual>();
         visual.anchor = anchor; visual.spear = hand; var b = anchor.sprite.bounds;
-        visual.center = (Vector3)b.center;
+        visual.center = b.center;
         // A sprite wider than tall is treated as pointing right and turned -90 degrees about Z.
         bool rightFacing = b.size.x > b.size.y;
         visual.restRotation = rightFacing ? Quaternion.Euler(0f, 0f, -90f) : Quaternion.identity;
         // Example: a 0.5 by 1.5 sprite gives 1.5 / 1.9375, about 0.77.
-        visual.restScale = Mathf.Max(b.size.x, b.size.y) / 1.9375f; visual.CaptureRest();
+        visual.restScale = Mathf.Max(b.size.x, b.size.y) / TridentGeometry.Length; visual.CaptureRest();
     }
     static void ReplaceWorld(GameObject world) {
         // first records whether any corner was seen. Bounds use all eight corners of each mesh or
@@ -81,7 +80,7 @@ internal static class TridentPrefab {
             var mf = renderer.GetComponent<MeshFilter>(); var sr = renderer as SpriteRenderer;
             if (mf == null && sr == null) continue;
             // A MeshFilter without a mesh still adds a zero-size bound at its pivot.
-            var b = mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : sr != null && sr.sprite != null ? (Bounds)sr.sprite.bounds : default(Bounds);
+            var b = mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : sr != null && sr.sprite != null ? sr.sprite.bounds : default(Bounds);
             for (int i = 0; i < 8; i++) {
                 var corner = b.center + Vector3.Scale(b.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                 corner = world.transform.InverseTransformPoint(renderer.transform.TransformPoint(corner));
@@ -90,15 +89,15 @@ internal static class TridentPrefab {
         }
         HideRenderers(world);
         var visual = TridentAssets.Visual(world.transform, world.layer);
-        visual.transform.localPosition = first ? (Vector3)internalBounds.center : UnityEngine.Vector3.zero;
+        visual.transform.localPosition = first ? internalBounds.center : UnityEngine.Vector3.zero;
         // Z wins only when strictly longest, and a tie between X and Y picks Y.
         var axis = internalBounds.size.z > internalBounds.size.x && internalBounds.size.z > internalBounds.size.y ? UnityEngine.Vector3.forward
             : internalBounds.size.x > internalBounds.size.y ? UnityEngine.Vector3.right : UnityEngine.Vector3.up;
         visual.transform.localRotation = Quaternion.FromToRotation(UnityEngine.Vector3.up, axis);
-        float measured = first ? Mathf.Max(internalBounds.size.x, Mathf.Max(internalBounds.size.y, internalBounds.size.z)) : 1.9375f;
+        float measured = first ? Mathf.Max(internalBounds.size.x, Mathf.Max(internalBounds.size.y, internalBounds.size.z)) : TridentGeometry.Length;
         // Example: a longest side of 0.97 gives scale 0.5. A side of 0.05 or less, or no
         // renderers, keeps scale 1.
-        visual.transform.localScale = UnityEngine.Vector3.one * (measured > 0.05f ? measured / 1.9375f : 1f);
+        visual.transform.localScale = UnityEngine.Vector3.one * (measured > 0.05f ? measured / TridentGeometry.Length : 1f);
     }
     static void HideRenderers(GameObject root) { root.AddComponent<TridentNativeVisuals>().Capture(); }
 }

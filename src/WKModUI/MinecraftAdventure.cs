@@ -191,18 +191,18 @@ namespace MineKnuckle {
             return material;
         }
         internal static GameObject Visual(Transform parent, int layer, AdventureKind kind, int stage = 0) {
-            var object0 = new GameObject("Minecraft " + kind);
-            object0.layer = layer;
-            object0.transform.SetParent(parent, false);
-            object0.AddComponent<MeshFilter>().sharedMesh = Mesh(kind, stage);
-            var renderer = object0.AddComponent<MeshRenderer>();
+            var visual = new GameObject("Minecraft " + kind);
+            visual.layer = layer;
+            visual.transform.SetParent(parent, false);
+            visual.AddComponent<MeshFilter>().sharedMesh = Mesh(kind, stage);
+            var renderer = visual.AddComponent<MeshRenderer>();
             var material = Material(Key(kind, stage));
             // Extruded meshes get two material slots and the shield one; keep this in step with
             // the third MakeMesh argument.
             renderer.sharedMaterials = kind == AdventureKind.Shield ? new[] { material } : new[] { material, material };
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;
-            return object0;
+            return visual;
         }
         internal static Renderer WindPart(Transform root, int layer, bool wind) {
             string key = wind ? "trial_wind_shell" : "trial_wind_core";
@@ -223,10 +223,10 @@ namespace MineKnuckle {
                 material.name = "Minecraft wind charge atlas";
                 materials.Add("wind_charge_projectile", material);
             }
-            var object0 = new GameObject(key) { layer = layer };
-            object0.transform.SetParent(root, false);
-            object0.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var renderer = object0.AddComponent<MeshRenderer>();
+            var part = new GameObject(key) { layer = layer };
+            part.transform.SetParent(root, false);
+            part.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var renderer = part.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = material;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;
@@ -238,14 +238,14 @@ namespace MineKnuckle {
                 mesh = ToolAssets.MakeMesh(AdventureGeometry.Arrow(ToolAssets.Mask(MinecraftAssets.Texture("arrow_entity"))), "Minecraft arrow projectile", false);
                 meshes.Add("arrow_entity", mesh);
             }
-            var object0 = new GameObject("Minecraft arrow") { layer = layer };
-            object0.transform.SetParent(parent, false);
-            object0.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var renderer = object0.AddComponent<MeshRenderer>();
+            var arrow = new GameObject("Minecraft arrow") { layer = layer };
+            arrow.transform.SetParent(parent, false);
+            arrow.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var renderer = arrow.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = Material("arrow_entity");
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;
-            return object0;
+            return arrow;
         }
         internal static void Dispose() {
             foreach (var material in materials.Values) if (material != null) UnityEngine.Object.Destroy(material);
@@ -425,7 +425,7 @@ namespace MineKnuckle {
                 if (entry != null && entry.StartsWith(key, StringComparison.Ordinal) && int.TryParse(entry.Substring(key.Length), out value)) return Math.Max(0, value);
             }
             // A missing or unparsable entry means full durability. Negative values read as 0.
-            return 336;
+            return AdventureRules.ShieldDurability;
         }
         internal static void SetDurability(Item item, int value) {
             var data = item.data == null ? new List<string>() : new List<string>(item.data);

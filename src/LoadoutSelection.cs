@@ -1,85 +1,85 @@
-using System;
 using System.Collections.Generic;
 
 namespace MineKnuckle
 {
-    internal sealed class LoadoutEntry
+    /// <summary>
+    /// Keeps the ids the player switched off and per-id stack counts. Both are saved as comma
+    /// lists, the counts as "id=count" pairs.
+    /// </summary>
+    internal sealed class LoadoutSelection
     {
-        internal readonly string Id;
-        internal readonly string Name;
-        internal readonly int Group;
-        internal LoadoutEntry(string id, string name, int group) { Id = id; Name = name; Group = group; }
-        /// <summary>
-        /// Amount granted per entry. A resource item gives 1 if its stack limit is 1, 16 if it is
-        /// food, and otherwise its stack limit. Arrows give 64; wind charges, pearls and beef give
-        /// 16; any other non-block gives 1. TNT gives 16 and torches 64. Other blocks give the
-        /// supply clamped to 1..512, so 0 gives 1 and 1000 gives 512.
-        /// </summary>
-        internal int Count(int supply)
-        {
-            BlockKind kind;
-            if (!ItemCatalog.TryKind(Id, out kind))
-                return ResourceItems.Contains(Id) ? (ResourceItems.Find(Id).StackLimit == 1 ? 1 : (ResourceItems.IsFood(Id) ? 16 : ResourceItems.Find(Id).StackLimit)) : (Id == "WK_MineKnuckleArrow" ? 64 : Id == "WK_MineKnuckleWindCharge" || Id == "WK_MineKnuckleEnderPearl" || Id == "WK_MineKnuckleCookedBeef" ? 16 : 1);
-            if (kind == BlockKind.Tnt) return 16;
-            if (BlockPalette.IsTorch(kind)) return 64;
-            return Math.Max(1, Math.Min(512, supply));
-        }
-    }
+        private readonly HashSet<string> disabled = new HashSet<string>(System.StringComparer.Ordinal);
+        private readonly Dictionary<string, int> quantities = new Dictionary<string, int>(System.StringComparer.Ordinal);
 
-    internal static class LoadoutCatalog
-    {
-        /// <summary>
-        /// Indexed by LoadoutEntry.Group.
-        /// </summary>
-        internal static readonly string[] Groups = { "Природа", "Дерево", "Камень", "Постройки", "Снаряжение", "Расходники" };
-        internal static readonly LoadoutEntry[] Entries = CreateEntries();
-
-        private static LoadoutEntry[] CreateEntries()
+        internal LoadoutSelection(string saved, string amounts = "")
         {
-            List<LoadoutEntry> entries = new List<LoadoutEntry>();
-            string[] blockNames = {
-                "Земля с травой", "Камень", "Дубовые доски", "TNT", "Слизь", "Булыжник", "Сундук", "Печь", "Верстак", "Дубовое бревно", "Еловое бревно",
-                "Берёзовое бревно", "Еловые доски", "Берёзовые доски", "Бревно тёмного дуба", "Доски тёмного дуба", "Гранит", "Диорит", "Андезит",
-                "Каменные кирпичи", "Замшелый булыжник", "Глубинный сланец", "Колотый сланец", "Редстоун-факел", "Лаки-блок", "Наковальня", "Железные прутья",
-                "Песчаник", "Золотой блок", "Ступени из песчаника", "Обсидиан",
-                "Сноп сена", "Торт", "Тыква", "Светильник Джека", "Железный блок", "Алмазный блок", "Изумрудный блок", "Лазуритовый блок", "Бедрок"
-            };
-            // One entry per block kind except Torch, which is granted as the torch item. Groups
-            // are wood 1, stone other than furnace 2, grass and slime 0, and the rest 3. Kinds
-            // from 57 take decor names and wool takes wool names. Every other kind must index
-            // within the 40 blockNames.
-            for (int i = 0; i < ItemCatalog.BlockCount; i++)
+            foreach (string id in (saved ?? "").Split(','))
+                if (!string.IsNullOrWhiteSpace(id)) disabled.Add(id.Trim());
+            foreach (string pair in (amounts ?? "").Split(','))
             {
-                BlockKind kind = (BlockKind)i;
-                if (kind == BlockKind.Torch) continue;
-                int group = BlockPalette.IsWood(kind) ? 1 : (BlockPalette.IsStone(kind) && kind != BlockKind.Furnace ? 2 : kind == BlockKind.Grass || kind == BlockKind.Slime ? 0 : 3);
-                entries.Add(new LoadoutEntry(ItemCatalog.BlockId(kind), i >= 57 ? BlockPalette.DecorNameRu(kind) : (BlockPalette.IsWool(kind) ? BlockPalette.WoolNameRu(kind) : blockNames[i]), group));
+                // LastIndexOf lets an id that contains '=' still parse. split > 0 rejects an empty
+                // id. Counts that are zero, negative or unparsable are dropped, and counts above
+                // 512 are cut to 512.
+                int split = pair.LastIndexOf('=');
+                int amount;
+                if (split > 0 && int.TryParse(pair.Substring(split + 1), out amount) && amount > 0)
+                    quantities[pair.Substring(0, split)] = System.Math.Min(512, amount);
             }
-            string[] ids = { "WK_MineKnuckleDiamondPickaxe", "WK_MineKnuckleDiamondAxe", "WK_MineKnuckleDiamondShovel", "WK_MineKnuckleDiamondSword", "WK_MineKnuckleFlintAndSteel", "WK_MineKnuckleTrident", "WK_MineKnuckleBow", "WK_MineKnuckleShield", "WK_MineKnuckleTorch", "WK_MineKnuckleCookedBeef", "WK_MineKnuckleArrow", "WK_MineKnuckleEnderPearl" };
-            string[] names = { "Алмазная кирка", "Алмазный топор", "Алмазная лопата", "Алмазный меч", "Огниво", "Трезубец", "Лук", "Щит", "Факел", "Жареная говядина", "Стрелы", "Эндер-жемчуг" };
-            // The first nine ids are gear (group 4) and the rest consumables (group 5). ids and
-            // names must stay parallel.
-            for (int i = 0; i < ids.Length; i++) entries.Add(new LoadoutEntry(ids[i], names[i], i < 9 ? 4 : 5));
-            foreach (ToolTier tier in ToolTiers.All)
-                if (tier.MaterialRank < 3) entries.Add(new LoadoutEntry(tier.Id, tier.RuName, 4));
-            foreach (ResourceDefinition resource in ResourceItems.All)
-                if (resource.Id != "WK_MineKnuckleCookedBeef")
-                    entries.Add(new LoadoutEntry(resource.Id, resource.Ru, resource.IsFood ? 5 : 3));
-            entries.Add(new LoadoutEntry("WK_MineKnuckleMace", "Булава", 4));
-            entries.Add(new LoadoutEntry("WK_MineKnuckleWindCharge", "Заряд ветра", 5));
-            return entries.ToArray();
         }
 
-        /// <summary>
-        /// Linear scan that returns the first match, or null when absent.
-        /// </summary>
-        internal static LoadoutEntry Find(string id)
-        { foreach (LoadoutEntry entry in Entries) if (entry.Id == id) return entry; return null; }
-        /// <summary>
-        /// Preset 0 enables everything and 3 nothing. Preset 1 enables block groups 0–3 except TNT,
-        /// plus the diamond pickaxe, axe and shovel, the torch and beef. Any other preset enables
-        /// the axe, bow, shield, trident, torch and every consumable.
-        /// </summary>
-        internal static bool Preset(LoadoutEntry e, int preset) { if (preset == 0) return true; if (preset == 3) return false; if (preset == 1) return e.Group < 4 && e.Id != ItemCatalog.BlockId(BlockKind.Tnt) || e.Id == "WK_MineKnuckleDiamondPickaxe" || e.Id == "WK_MineKnuckleDiamondAxe" || e.Id == "WK_MineKnuckleDiamondShovel" || e.Id == "WK_MineKnuckleTorch" || e.Id == "WK_MineKnuckleCookedBeef"; return e.Id == "WK_MineKnuckleDiamondAxe" || e.Id == "WK_MineKnuckleBow" || e.Id == "WK_MineKnuckleShield" || e.Id == "WK_MineKnuckleTrident" || e.Group == 5 || e.Id == "WK_MineKnuckleTorch"; }
+        internal int Count(LoadoutEntry entry, int supply)
+        {
+            // Items that don't stack always count as 1, whatever quantity is stored for them.
+            if (!ItemCatalog.IsStack(entry.Id)) return 1;
+            int selected;
+            // Without a stored count, the entry's own default for this supply is used.
+            return quantities.TryGetValue(entry.Id, out selected) ? selected : entry.Count(supply);
+        }
+
+        internal void SetCount(string id, int count)
+        {
+            quantities[id] = ItemCatalog.IsStack(id) ? System.Math.Max(1, System.Math.Min(512, count)) : 1;
+        }
+
+        internal string SaveCounts()
+        {
+            List<string> keys = new List<string>(quantities.Keys);
+            // The ordinal sort makes equal selections always save to the same string.
+            keys.Sort(System.StringComparer.Ordinal);
+            List<string> pairs = new List<string>();
+            foreach (string id in keys) pairs.Add(id + "=" + quantities[id]);
+            return string.Join(",", pairs.ToArray());
+        }
+
+        internal LoadoutSelection Copy()
+        {
+            return new LoadoutSelection(Save(), SaveCounts());
+        }
+
+        internal void CopyFrom(LoadoutSelection other)
+        {
+            disabled.Clear();
+            foreach (string id in other.disabled) disabled.Add(id);
+            quantities.Clear();
+            foreach (KeyValuePair<string, int> pair in other.quantities) quantities.Add(pair.Key, pair.Value);
+        }
+
+        internal bool Enabled(string id)
+        {
+            return !disabled.Contains(id);
+        }
+
+        internal void Set(string id, bool enabled)
+        {
+            if (enabled) disabled.Remove(id);
+            else disabled.Add(id);
+        }
+
+        internal string Save()
+        {
+            List<string> values = new List<string>(disabled);
+            values.Sort(System.StringComparer.Ordinal);
+            return string.Join(",", values.ToArray());
+        }
     }
 }
